@@ -1,0 +1,24 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public class SwitchScene : MonoBehaviour
+{
+    public KeyCode key = KeyCode.Escape;
+    public string scene = "";
+    // Update is called once per frame
+    void Update()
+    {
+        // GetKey fires every frame the key is held, so loading may be requested repeatedly.
+        if (Input.GetKey(this.key))
+        {
+            // An empty scene name means quit instead of loading.
+            if (scene == null || scene.Length < 1)
+            {
+                //Do something is not scene
+                Application.Quit();
+                return;
+            }
+            SceneManager.LoadScene(scene);
+        }
+    }
+}
