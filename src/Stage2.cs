@@ -580,7 +580,7 @@ public class Stage2 : MonoBehaviour
                 // Each object is deactivated first because Destroy only takes effect at the end of
                 // the frame.
                 e.gameObject.SetActive(false);
-                Object.Destroy(e.gameObject);
+                Destroy(e.gameObject);
             }
         }
 

@@ -335,7 +335,7 @@ namespace BelviRen
             }
         }
 
-        public void AnimateInSequence(string[] sequence)
+        public void AnimateInSequence(params string[] sequence)
         {
             if (sequence == null || sequence.Length < 1)
                 return;

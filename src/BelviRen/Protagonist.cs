@@ -233,7 +233,7 @@ namespace BelviRen {
             }
             // With no health left, no animation is started, so the "ko" pose stays.
             if (health > 0)
-                Animate(action,loop:false);
+                Animate(action,clear:false);
         }
 
         /// <summary>

@@ -95,3 +95,11 @@ namespace UnityEngine {
         }
     }
 }
+
+namespace UnityEngine {
+    public static class RectTransformUtility {
+        /// <summary>For an overlay canvas, whose world coordinates are screen pixels.</summary>
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) =>
+            rect != null && rect.WorldRect().Contains(screenPoint);
+    }
+}

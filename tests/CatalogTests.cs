@@ -1,0 +1,22 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class CatalogTests {
+    [Fact]
+    public void ReadsTheCatalogAndFindsABouByIdAndByTitle() {
+        string root = Fixture.CatalogRoot();
+        File.WriteAllText(Path.Combine(root, "catalog.xml"), @"<Catalog>
+  <Kit id=""1"" name=""Forest"">kits/forest.png</Kit>
+  <Bou id=""10"" kit=""1"" version=""1""><type>Protagonist</type><title>Boy</title><path>bous/boy</path><image>icon.png</image></Bou>
+  <Bou id=""11"" kit=""1"" version=""1""><type>Animal</type><title>Dog</title><path>bous/dog</path><image>icon.png</image></Bou>
+</Catalog>");
+        Assert.Equal(2, CatalogManager.Load("catalog.xml"));
+        Assert.Equal(11, CatalogManager.getID("Dog"));
+        Assert.Equal(1, CatalogManager.getOrder("Dog"));
+        Assert.Equal("Boy", CatalogManager.get(10, "title").Single().Value);
+        Assert.Equal("Forest", CatalogManager.kitList.Single().name);
+    }
+}
