@@ -164,7 +164,8 @@ namespace UnityEngine.Host {
                 var tree = go.m_Transform.SelfAndDescendants().ToArray();
                 foreach (GameObject g in tree)
                     foreach (Component c in g.components.ToArray())
-                        if (c is MonoBehaviour mb && mb.enabledCalled) { mb.enabledCalled = false; CallMessage(mb, "OnDisable"); }
+                        if (c is MonoBehaviour mb) { if (mb.enabledCalled) { mb.enabledCalled = false; CallMessage(mb, "OnDisable"); } }
+                        else if (g.activeInHierarchy) c.OnEngineDeactivate();
                 foreach (GameObject g in tree)
                     foreach (Component c in g.components.ToArray())
                         if (c is MonoBehaviour mb && mb.awoken) CallMessage(mb, "OnDestroy");
