@@ -291,17 +291,18 @@ public class SerialListener2 : BelviRen.InputNotifier {
                     if (read >= 0) {
                         atemptCount = 0;
                         // Wired frame: 254, count, count slot bytes, 255. A count of 0 is notified
-                        // as an empty board and no slots are read.
+                        // as an empty board and no slots are read; the board is then polled and
+                        // waited for like any other frame.
                         if (read == 254) {
                             count = sp.ReadByte();
 
                             if (count == 0) {
-                                notify(0, new int[] { }, null); continue;
+                                slots = new int[] { }; goto handled;
                             }
                         } else {
                             count = read;
                             if (count == 0) {
-                                notify(0, new int[] { }, null); continue;
+                                slots = new int[] { }; goto handled;
                             }
                             read = sp.ReadByte();
                             if (!bluetooth) {
@@ -364,6 +365,7 @@ public class SerialListener2 : BelviRen.InputNotifier {
                     sp.Close();
                     continue;
                 }
+                handled:
                 try {
                     notify(count, slots, null);
                 } catch (System.Exception error) {

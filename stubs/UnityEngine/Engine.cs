@@ -37,8 +37,9 @@ namespace UnityEngine.Host {
         public static event Action BeforeUpdate;
         public static int MainThreadId { get; private set; }
 
-        /// <summary>Clears every object and timer; the loop's thread becomes this one.</summary>
+        /// <summary>Forgets every object (they compare equal to null) and timer; the loop's thread becomes this one.</summary>
         public static void Reset() {
+            foreach (GameObject g in all) { g.destroyed = true; foreach (Component c in g.components) c.destroyed = true; }
             all.Clear(); roots.Clear(); behaviours.Clear(); coroutines.Clear(); invokes.Clear();
             pendingDestroy.Clear(); built.Clear(); building = false; pendingScene = null;
             ActiveScene = ""; QuitRequested = false;
