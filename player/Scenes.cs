@@ -7,7 +7,7 @@ using UnityEngine.Host;
 using static Player.Build;
 
 namespace Player {
-    static partial class Scenes {
+    public static partial class Scenes {
         public static void Register() {
             Engine.SceneBuilders["Setup"] = SetupScene;
         }

@@ -7,7 +7,9 @@ using Xunit;
 public class CatalogTests {
     [Fact]
     public void ReadsTheCatalogAndFindsABouByIdAndByTitle() {
-        string root = Fixture.CatalogRoot();
+        Game.Fresh();
+        string root = Game.NewFolder("catalog");
+        Global.resourcesRoot = root;
         File.WriteAllText(Path.Combine(root, "catalog.xml"), @"<Catalog>
   <Kit id=""1"" name=""Forest"">kits/forest.png</Kit>
   <Bou id=""10"" kit=""1"" version=""1""><type>Protagonist</type><title>Boy</title><path>bous/boy</path><image>icon.png</image></Bou>

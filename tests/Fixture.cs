@@ -1,15 +1,84 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.Host;
 
-/// <summary>Shared test state: the catalog's root is resolved once per process by the game, so
-/// every test that loads a catalog writes it into the same folder.</summary>
-static class Fixture {
-    static string root;
-    public static string CatalogRoot() {
-        if (root == null) {
-            root = Path.Combine(Path.GetTempPath(), "belviren-tests-" + System.Environment.ProcessId);
-            Directory.CreateDirectory(root);
-            Global.resourcesRoot = root;
+/// <summary>Runs the game as the player does: a fresh engine and game state, a scene built by the
+/// player's builders, commands typed as a person would, the loop stepped with a set frame time.</summary>
+static class Game {
+    public const float Frame = 1f / 30f;
+    public static readonly List<string> Log = new List<string>();
+    static Player.Commands commands;
+
+    static Game() {
+        Debug.echo = false;
+        Application.logMessageReceived += (m, t, type) => { lock (Log) Log.Add(m); };
+    }
+
+    /// <summary>A new data folder, the game's static state as at its start, and the scene loaded.</summary>
+    public static string Start(string scene, Setup.LoadType input = Setup.LoadType.SelectWithTouch, string data = null) {
+        data = Fresh(data);
+        Player.Program.InputType = input;
+        Player.Scenes.Register();
+        Engine.LoadSceneNow(scene);
+        return data;
+    }
+
+    /// <summary>No objects, the game's static state as at its start, and a new data folder.</summary>
+    public static string Fresh(string data = null) {
+        ResetStatics();
+        Engine.Reset();
+        Engine.PersistentDataPath = data ??= NewFolder("data");
+        lock (Log) Log.Clear();
+        commands = new Player.Commands();
+        return data;
+    }
+
+    /// <summary>Runs one player command and lets two frames pass (a key is released in the second).</summary>
+    public static void Do(string command) {
+        Assert(commands.Do(command), "command not taken: " + command);
+        Engine.Step(Frame);
+        commands.Feed(new System.Collections.Concurrent.BlockingCollection<string>());
+        Engine.Step(Frame);
+    }
+    public static void Run(float seconds) => Engine.Run(seconds, Frame);
+    public static bool Until(Func<bool> condition, float seconds = 20) => Engine.RunUntil(condition, seconds, Frame);
+    public static bool Logged(string text) { lock (Log) return Log.Any(l => l.Contains(text)); }
+    public static GameObject Find(string name) => Player.Ui.Find(name);
+    public static string Shown() { var w = new StringWriter(); Player.Show.Scene(w); return w.ToString(); }
+
+    public static string NewFolder(string name) {
+        string dir = Path.Combine(Path.GetTempPath(), "belviren-tests-" + Environment.ProcessId, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    static void Assert(bool ok, string message) { if (!ok) throw new Exception(message); }
+
+    /// <summary>Every static field of the game's types back to its value at start (read once, before
+    /// any test ran); collections get a fresh copy of their starting contents.</summary>
+    static readonly List<(FieldInfo field, object value)> initial = typeof(Global).Assembly.GetTypes()
+        .Where(t => !t.IsGenericTypeDefinition)
+        .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+        .Where(f => !f.IsLiteral && !f.IsInitOnly).Select(f => (f, Copy(f.GetValue(null)))).ToList();
+    static object Copy(object v) {
+        switch (v) {
+            case Array a: return a.Clone();
+            case System.Collections.IDictionary d:
+                var nd = (System.Collections.IDictionary)Activator.CreateInstance(v.GetType());
+                foreach (System.Collections.DictionaryEntry e in d) nd[e.Key] = e.Value;
+                return nd;
+            case System.Collections.IList l:
+                var nl = (System.Collections.IList)Activator.CreateInstance(v.GetType());
+                foreach (object e in l) nl.Add(e);
+                return nl;
+            default: return v;
         }
-        return root;
+    }
+    static void ResetStatics() {
+        foreach (var (field, value) in initial) field.SetValue(null, Copy(value));
     }
 }
