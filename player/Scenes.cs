@@ -8,7 +8,13 @@ using static Player.Build;
 
 namespace Player {
     public static partial class Scenes {
+        /// <summary>Each part of this class registers its scenes in a static method named Register...</summary>
         public static void Register() {
+            foreach (var m in typeof(Scenes).GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic))
+                if (m.Name.StartsWith("Register")) m.Invoke(null, null);
+        }
+
+        static void RegisterLoader() {
             Engine.SceneBuilders["Setup"] = SetupScene;
         }
 

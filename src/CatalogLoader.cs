@@ -2918,7 +2918,8 @@ public class CatalogLoader : MonoBehaviour {
                 // instances.
                 res.SetActive(false);
             }
-            res.transform.parent = cache.transform;
+            // A bundle's template is the bundle's own object, taken below.
+            if (res != null) res.transform.parent = cache.transform;
 
 
 
@@ -3006,8 +3007,8 @@ public class CatalogLoader : MonoBehaviour {
             if (kd.path != null && kd.path.Length > 0) {
                 sprite = await FetchSprite(kd.path);
             }
-            // A repeated kit id makes Add throw, and nothing in this method catches it.
-            kits.Add(kd.id, sprite);
+            // kits stays cached across loads, so a second load replaces the sprites it holds.
+            kits[kd.id] = sprite;
         }
 
         // load resources

@@ -126,6 +126,8 @@ public class CatalogManager {
 		}
 	}
 	public static void Clear(bool onlyAssets = false) {
+		catalog = null;
+		order = null;
 		Setup();
 	}
 
@@ -163,7 +165,7 @@ public class CatalogManager {
 
 	public static int Load(string target = "") {
 		Setup();
-		// Clear only runs Setup, so entries from an earlier Load stay in catalog and order.
+		// Clear empties catalog and order, so a second Load in one run does not repeat the ids.
 		Clear(false);
 		CatalogLoader.errors.Clear();
 		if (!isInternal) {
