@@ -45,7 +45,18 @@ static class Game {
         Engine.Step(Frame);
     }
     public static void Run(float seconds) => Engine.Run(seconds, Frame);
-    public static bool Until(Func<bool> condition, float seconds = 20) => Engine.RunUntil(condition, seconds, Frame);
+    /// <summary>Steps frames until the condition holds, for at most that many real seconds (files,
+    /// network and the loader's own delays run on the real clock); then fails with the log's end.</summary>
+    public static bool Until(Func<bool> condition, float seconds = 20) {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition()) {
+            if (clock.Elapsed.TotalSeconds > seconds)
+                lock (Log) throw new TimeoutException("still waiting; the last log lines:\n" + string.Join("\n", Log.Skip(Math.Max(0, Log.Count - 15))));
+            Engine.Step(Frame);
+            System.Threading.Thread.Sleep(1);
+        }
+        return true;
+    }
     public static bool Logged(string text) { lock (Log) return Log.Any(l => l.Contains(text)); }
     public static GameObject Find(string name) => Player.Ui.Find(name);
     public static string Shown() { var w = new StringWriter(); Player.Show.Scene(w); return w.ToString(); }

@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.Host;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>The loader scene (Setup): its screen controls, and fetching and loading the content.</summary>
+public class LoaderTests : IDisposable {
+    ContentServer server;
+
+    /// <summary>Serves a catalog folder as the content server does, on a free local port.</summary>
+    void Serve(string folder, string date = null) {
+        server?.Stop();
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        server = new ContentServer();
+        // Started outside the loop's context, which the next Game.Start replaces.
+        var loop = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        try { server.Start(port, folder, date); } finally { SynchronizationContext.SetSynchronizationContext(loop); }
+        Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", "content.example=http://127.0.0.1:" + port);
+    }
+    public void Dispose() { server?.Stop(); Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", null); }
+
+    static string Catalog => Path.Combine(AppContext.BaseDirectory, "Resources", "Catalog");
+    static bool Ready() => Game.Find("Ready").activeInHierarchy;
+    static string Errors => Game.Find("ErrorPanel").GetComponent<Text>().text;
+
+    [Fact]
+    public void TabSettingsAndTheSecretMenuChangeTheScreen() {
+        Serve(Catalog);
+        Game.Start("Setup");
+        Assert.True(Game.Until(Ready));
+        Game.Do("key Tab");
+        Assert.True(Game.Find("Status").activeSelf);
+        Assert.False(Game.Find("Loader").activeSelf);
+        Game.Do("key Tab");
+        Assert.True(Game.Find("Loader").activeSelf);
+        Game.Do("click SettingsButton");
+        Assert.True(Game.Find("SettingsMenu").activeSelf);
+        Assert.False(Game.Find("Slogan").activeSelf);
+        Game.Do("key LeftShift+T");
+        Assert.True(Game.Find("SecretMenu").activeSelf);
+        Game.Do("key Escape");
+        Assert.True(Engine.QuitRequested);
+    }
+
+    [Fact]
+    public void EnglishRelabelsTheTouchEntryAndTheStatusLight() {
+        Serve(Catalog);
+        Game.Start("Setup");
+        Assert.True(Game.Until(Ready));
+        var light = Game.Find("StatusLight");
+        Game.Do("call Setup ChangeMode 0");
+        Assert.Equal(Color.yellow, light.GetComponent<Image>().color);
+        Assert.Equal("Não conectado", light.GetComponentInChildren<Text>().text);
+        Game.Do("click SettingsButton");
+        Game.Do("click EN");
+        Assert.Equal("Touch", Game.Find("Ports").GetComponent<Dropdown>().options[0].text);
+        Assert.Equal("Touch", Game.Find("Ports/Label").GetComponent<Text>().text);
+        Assert.Equal("Not connected", light.GetComponentInChildren<Text>().text);
+    }
+
+    [Fact]
+    public void DownloadsOnceAndAgainWhenTheServerHasNewerContent() {
+        Serve(Catalog, "2000-01-01T00:00:00Z");
+        string data = Game.Start("Setup");
+        Assert.True(Game.Until(Ready));
+        Assert.True(Game.Logged("File successfully downloaded"));
+        Assert.Equal("", Errors);
+        Assert.True(File.Exists(Path.Combine(data, "Belviren", "Resources", "catalog.xml")));
+        Assert.Equal(14, CatalogLoader.assets.Count);
+
+        Game.Start("Setup", data: data);
+        Assert.True(Game.Until(Ready));
+        Assert.False(Game.Logged("File successfully downloaded"));
+        Assert.Equal(14, CatalogLoader.assets.Count);
+
+        Serve(Catalog, DateTime.UtcNow.AddDays(1).ToString("o"));
+        Game.Start("Setup", data: data);
+        Assert.True(Game.Until(Ready));
+        Assert.True(Game.Logged("File successfully downloaded"));
+    }
+
+    [Fact]
+    public void ABouWithoutIdShowsTheCatalogsError() {
+        string broken = Game.NewFolder("broken");
+        File.WriteAllText(Path.Combine(broken, "catalog.xml"), "<Catalog><Bou kit=\"1\"><type>State</type><title>X</title><path>p</path><image>i.png</image></Bou></Catalog>");
+        Serve(broken);
+        Game.Start("Setup");
+        Assert.True(Game.Until(Ready));
+        Assert.Contains("NullReferenceException@CatalogManager.Load", Errors);
+    }
+
+    [Fact]
+    public void TheBuiltInCatalogLoadsWithoutThePortList() {
+        string empty = Game.NewFolder("empty");
+        File.WriteAllText(Path.Combine(empty, "catalog.xml"), "<Catalog/>");
+        Serve(empty);
+        Game.Start("Setup", Setup.LoadType.Internal);
+        Assert.True(Game.Until(Ready));
+        Assert.Equal(14, CatalogLoader.assets.Count);
+        Assert.False(Game.Find("Ports").activeSelf);
+    }
+
+    [Fact]
+    public void CopyBouGivesALiveFigure() {
+        Serve(Catalog);
+        Game.Start("Setup");
+        Assert.True(Game.Until(Ready));
+        BelviRen.Bou copy = Global.Catalog.copyBou(7);
+        Assert.False(copy.gameObject.activeSelf);
+        copy.gameObject.SetActive(true);
+        Game.Run(0.5f);
+        Assert.Equal("GirlForest", copy.title);
+        Assert.NotNull(copy.GetComponentInChildren<Spine.Unity.SkeletonAnimation>().Skeleton.Data.FindAnimation("walk"));
+        Assert.Null(Global.Catalog.copyBou(99));
+    }
+}
