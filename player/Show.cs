@@ -24,7 +24,7 @@ namespace Player {
         public static string Describe(GameObject go) {
             var parts = new List<string> { go.name };
             Vector3 p = go.transform.position;
-            parts.Add("(" + F(p.x) + ", " + F(p.y) + ")");
+            parts.Add("(" + F(p.x) + ", " + F(p.y) + ")" + (go.transform is RectTransform rt && go.GetComponent<Image>() != null ? " " + F(rt.rect.width) + "x" + F(rt.rect.height) : ""));
             var scripts = go.GetComponents<MonoBehaviour>().Where(m => m.GetType().Assembly.GetName().Name == "Assembly-CSharp"
                 && !(m is Graphic) && !(m is Selectable)).Select(m => m.GetType().Name).ToList();
             if (scripts.Count > 0) parts.Add("[" + string.Join(", ", scripts) + "]");
