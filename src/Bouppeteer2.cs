@@ -1501,7 +1501,7 @@ public class Bouppeteer2 : MonoBehaviour
 							versus.last = Time.time;
 							Entity starter = versus.starter.go.GetComponent<Entity>();
 							Entity match = versus.match.go.GetComponent<Entity>();
-							if (starter.health >= 1 && match.health >= 1)
+							if ((starter.health >= 1 && match.health >= 1) || versus.stage == 3)
 							{
 								if (versus.stage == 1)
 								{

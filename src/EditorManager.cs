@@ -44,7 +44,8 @@ public class EditorManager : InputNotifier
 			progressFrontBar.color = new Color(color.r, color.g, color.b, 0.5f);
 		}
 
-		// Show interface if there is a catalog.xml
+		// Show interface if there is a catalog.xml (Root first: findFile also looks in its folder)
+		string fullPath = CatalogManager.Root;
 		string catalogFile = CatalogManager.findFile("catalog.xml", /* UseOtherPaths */true);
 		// Load runs only when catalog.xml is found in one of the findFile locations.
 		if (catalogFile != null && catalogFile.Length > 0) {
@@ -52,7 +53,6 @@ public class EditorManager : InputNotifier
 		} else {
 			string text = "catalog.xml not found";
 			string config = CatalogManager.getContents("config.txt");
-			string fullPath = CatalogManager.Root;
 			// Message tells staff where the catalog was expected or where to put config.txt.
 			if (fullPath != null && fullPath.Length > 0) {
 				text = text + " at:\n" + CatalogManager.Root;

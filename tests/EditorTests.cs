@@ -1,0 +1,87 @@
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using UnityEngine;
+using UnityEngine.Host;
+using UnityEngine.UI;
+using Xunit;
+
+public class EditorTests {
+    static Dropdown Figures => Game.Find("Figures").GetComponent<Dropdown>();
+    static string[] OnStage => Game.Find("Entity").GetComponentsInChildren<BelviRen.Bou>().Select(b => b.title).ToArray();
+
+    static void Started(string data = null) {
+        Game.Start("Editor", data: data);
+        Assert.True(Game.Until(() => Figures.options.Count > 0, 120));
+    }
+
+    /// <summary>The catalog as the loader leaves it: the built-in one under data/Belviren/Resources.</summary>
+    static string Content() {
+        string data = Game.NewFolder("data"), src = Path.Combine(Engine.ResourcesPath, "Catalog");
+        foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories)) {
+            string to = Path.Combine(data, "Belviren", "Resources", Path.GetRelativePath(src, f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(f, to);
+        }
+        return data;
+    }
+
+    [Fact]
+    public void ListsEveryFigureWithIdTitleAndPictureAndTabTogglesThePanel() {
+        Started();
+        Assert.Equal(CatalogManager.list.Select(b => b.title), Figures.options.Select(o => o.text));
+        Assert.All(Figures.options, o => Assert.NotNull(o.image));
+        Game.Do("select Figures 8");
+        Assert.Equal("9", Game.Find("Id").GetComponent<InputField>().text);
+        Assert.Equal("Dog", Game.Find("Title").GetComponent<InputField>().text);
+        Assert.Equal(Figures.options[8].image, Game.Find("Put").GetComponent<Image>().sprite);
+        Assert.Equal("", Game.Find("ErrorPanel").GetComponent<Text>().text);
+        Game.Do("key Tab");
+        Assert.False(Game.Find("Panel").activeInHierarchy);
+        Assert.False(Game.Find("ScenarioArea").activeInHierarchy);
+        Game.Do("key Tab");
+        Assert.True(Game.Find("Panel").activeInHierarchy && Game.Find("ScenarioArea").activeInHierarchy);
+    }
+
+    [Fact]
+    public void PutBackspaceReturnAndClearTakeFiguresOnAndOff() {
+        Started();
+        foreach (int i in new[] { 6, 8, 10 }) { Game.Do("select Figures " + i); Game.Do("click Put"); }
+        Game.Run(1);
+        Assert.Equal(new[] { "GirlForest", "Dog", "Wolf" }, OnStage);
+        Game.Do("key Backspace");
+        Assert.True(Game.Until(() => OnStage.Length == 2, 3));
+        Assert.Equal(new[] { "GirlForest", "Dog" }, OnStage);
+        Game.Do("key Return");
+        Assert.True(Game.Until(() => OnStage.Length == 0, 3));
+        Game.Do("click Put");
+        Assert.Equal(new[] { "Wolf" }, OnStage);
+        Game.Do("click Clear");
+        Assert.True(Game.Until(() => OnStage.Length == 0, 3));
+    }
+
+    [Fact]
+    public void ReloadsTwiceWithoutErrorsAndSaveRewritesTheCatalog() {
+        string data = Content(), xml = Path.Combine(data, "Belviren", "Resources", "catalog.xml");
+        Started(data);
+        string[] titles = Figures.options.Select(o => o.text).ToArray();
+        for (int i = 0; i < 2; i++) {
+            Game.Do("click Reload");
+            Assert.True(Game.Until(() => Figures.options.Count > 0, 120));
+            Assert.Equal(titles, Figures.options.Select(o => o.text));
+            Assert.Equal("", Game.Find("ErrorPanel").GetComponent<Text>().text);
+        }
+        File.WriteAllText(xml, "<Catalog/>");
+        Game.Do("click Save");
+        Assert.Equal(titles, XElement.Load(xml).Elements("Bou").Select(b => b.Element("title").Value));
+    }
+
+    [Fact]
+    public void AFightEndsWithItsWinner() {
+        Started();
+        string log = Path.Combine(Application.persistentDataPath, "log.txt");
+        Logger.target(log);
+        foreach (int i in new[] { 6, 10 }) { Game.Do("select Figures " + i); Game.Do("click Put"); }
+        Assert.True(Game.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("won the Conflict."), 40));
+    }
+}
