@@ -1346,7 +1346,7 @@ public class Bouppeteer: MonoBehaviour {
 					Entity stBou = versus.starter.go.GetComponent<Entity>();
 					Entity veBou = versus.match.go.GetComponent<Entity>();
 
-					if (stBou.health < 1 || veBou.health < 1) {
+					if ((stBou.health < 1 || veBou.health < 1) && versus.stage != 3) {
 						continue;
 					}
 
@@ -1452,10 +1452,10 @@ public class Bouppeteer: MonoBehaviour {
 						UpdateCount();
 
 						if (stBou.health < 1) {
-							Logger.log(veBou.name + " won the Conflict.", true);
+							Logger.log(veBou.title + " won the Conflict.", true);
 							veBou.act("idle", 0, true);
 						} else if (veBou.health < 1) {
-							Logger.log(stBou.name + " won the Conflict.", true);
+							Logger.log(stBou.title + " won the Conflict.", true);
 							stBou.act("idle", 0, true);
 						}
 

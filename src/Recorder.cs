@@ -172,8 +172,8 @@ public class Recorder : MonoBehaviour
                     // start. At 48000 Hz that is 2,880,000 samples per channel.
                     asrc.clip = aclip;
                     
-                    // @ Disable Play btn;
-                    this.touchInputScript.playVoiceBtt.GetComponent<Button>().interactable = false;
+                    // @ Disable Play btn; the first program's recorder has no touch input.
+                    if (touchInputScript != null) this.touchInputScript.playVoiceBtt.GetComponent<Button>().interactable = false;
                     canRecord = false;
                     return true;
                     }
@@ -219,7 +219,7 @@ public class Recorder : MonoBehaviour
 
             Debug.Log("SABE1: new name" + name);
 
-            touchInputScript.AddVoice(aclip);
+            if (touchInputScript != null) touchInputScript.AddVoice(aclip);
             
             canRecord = true;
             // Save file as a file
@@ -235,7 +235,7 @@ public class Recorder : MonoBehaviour
             }
             
             // @ Enable Play btn;
-            this.touchInputScript.playVoiceBtt.GetComponent<Button>().interactable = true;
+            if (touchInputScript != null) this.touchInputScript.playVoiceBtt.GetComponent<Button>().interactable = true;
         }
     }
 

@@ -59,7 +59,7 @@ public class GridManager : InputNotifier
 
 
         Image image = holder.GetComponent<Image>();
-        Text text = holder.GetComponentInChildren<Text>();
+        Text text = holder.GetComponentInChildren<Text>(true);
         // Unknown ids get an invisible slot but still show their number.
         if(!sprites.ContainsKey(id) && !bouConverter.has(id))
         {
@@ -206,7 +206,9 @@ public class GridManager : InputNotifier
             notify = notifyWho;
         }
 
-        input.Enable(UpdateGrid);
+        // Listens too when the input is a serial listener (with no port name it opens
+        // Settings.portName, or tries each port in turn).
+        input.Enable(UpdateGrid, true);
     }
     public override void Disable()
     {
