@@ -107,7 +107,7 @@ namespace Player {
                 if (CatalogManager.Load("Catalog/catalog") > 0) await Global.Catalog.BuildAllCatalog();
             }
             if (CatalogLoader.assets.Count > 0) SceneManager.LoadScene(SceneManager.GetActiveScene().name);
-            else foreach (string e in CatalogLoader.errors.Concat(CatalogManager.errors)) Debug.LogError(e);
+            else foreach (string e in CatalogLoader.errors.Union(CatalogManager.errors)) Debug.LogError(e);
         }
 
         static void ProbeScene() {
