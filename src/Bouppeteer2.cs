@@ -1626,12 +1626,12 @@ public class Bouppeteer2 : MonoBehaviour
 									UpdateCount();
 									if (starter.health < 1)
 									{
-										Logger.log(match.name + " won the Conflict.");
+										Logger.log(match.title + " won the Conflict.");
 										match.act("idle", 0, true);
 									}
 									else if (match.health < 1)
 									{
-										Logger.log(starter.name + " won the Conflict.");
+										Logger.log(starter.title + " won the Conflict.");
 										starter.act("idle", 0, true);
 									}
 									EndConflict(versus);
