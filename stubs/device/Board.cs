@@ -10,16 +10,18 @@ namespace BelviRen.Device {
 /// <summary>
 /// The board: N pseudo-terminals, each linked as /dev/ttyUSB&lt;k&gt;, all reporting the same ids
 /// (shared/reference/setup-input.md §2). A frame is <c>FE N id… FF</c>; an empty board is the single
-/// byte <c>00</c>. Each open of a port gets a frame unsolicited, and each <c>0xAF</c> byte and each
-/// <c>"0xAF\n"</c> line is answered with one; other bytes are dropped.
-/// After an empty frame the host reads again without polling, so a port whose last frame was
-/// empty gets the next frame pushed when the ids change, and <c>00</c> again every second while
-/// they don't. A port whose last frame was not empty gets no push: a poll is coming, and an extra
-/// frame would leave the host, which reads one frame per poll, a frame behind for good.
+/// byte <c>00</c>. Each open of a port gets a frame unsolicited, and a <c>0xAF</c> byte or a
+/// <c>"0xAF\n"</c> line is answered with one; other bytes are dropped. A host reads one frame per
+/// poll, and some send both forms at once (DeviceProbe2, SerialListener2 probing), so polls that
+/// come together get one frame, and none while the host has not read the last one: an extra frame
+/// would leave it a frame behind for good.
+/// After an empty frame a host may read again without polling (SerialListener), so a port whose
+/// last frame was empty and has been read gets the next frame pushed when the ids change, and
+/// <c>00</c> again every two seconds (longer than a polling host waits) while they don't.
 /// </summary>
 public sealed class Board : IDisposable {
     public const string LinkPrefix = "/dev/ttyUSB";
-    const int Tick = 50, Repeat = 1000;
+    const int Tick = 50, Repeat = 2000;
 
     sealed class Port {
         public int Fd = -1, Slave = -1, Watch = -1, Sent;
@@ -135,12 +137,11 @@ public sealed class Board : IDisposable {
                 }
             }
             foreach (var p in ports) {
+                bool asked = false;
                 for (int n; (n = (int)read(p.Fd, buf, buf.Length)) > 0;) {
-                    for (int k = 0; k < n; k++) {
-                        if (Request(p, buf[k])) { Send(p, f, v, now); }
-                    }
+                    for (int k = 0; k < n; k++) { asked |= Request(p, buf[k]); }
                 }
-                if (p.Waiting && (now >= p.Due || p.Sent != v)) { Send(p, f, v, now); }
+                if ((asked || p.Waiting && (now >= p.Due || p.Sent != v)) && Unread(p) == 0) { Send(p, f, v, now); }
             }
         }
     }
@@ -160,9 +161,12 @@ public sealed class Board : IDisposable {
         p.Due = now + Repeat;
     }
 
+    /// <summary>Bytes sent that the host has not read yet.</summary>
+    static int Unread(Port p) { int n = 0; ioctl(p.Slave, FIONREAD, ref n); return n; }
+
     static IOException Error(string what) => new IOException(what + ": " + Marshal.GetLastPInvokeErrorMessage());
 
-    const int O_RDWR = 2, O_NOCTTY = 0x100, O_NONBLOCK = 0x800, O_CLOEXEC = 0x80000, TCIFLUSH = 0;
+    const int FIONREAD = 0x541B, O_RDWR = 2, O_NOCTTY = 0x100, O_NONBLOCK = 0x800, O_CLOEXEC = 0x80000, TCIFLUSH = 0;
     const short POLLIN = 1;
     const uint IN_OPEN = 0x20;
     [StructLayout(LayoutKind.Sequential)] struct PollFd { public int Fd; public short Events, Revents; }
@@ -175,6 +179,7 @@ public sealed class Board : IDisposable {
     [DllImport("libc", SetLastError = true)] static extern int tcsetattr(int fd, int when, byte[] termios);
     [DllImport("libc")] static extern void cfmakeraw(byte[] termios);
     [DllImport("libc")] static extern int tcflush(int fd, int queue);
+    [DllImport("libc")] static extern int ioctl(int fd, ulong request, ref int n);
     [DllImport("libc", SetLastError = true)] static extern int inotify_init1(int flags);
     [DllImport("libc", SetLastError = true)] static extern int inotify_add_watch(int fd, string path, uint mask);
     [DllImport("libc")] static extern int close(int fd);
