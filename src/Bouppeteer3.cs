@@ -791,6 +791,7 @@ public class Bouppeteer3 : MonoBehaviour
                         bb.go = a.gameObject;
                         bb.lastSeen = Time.time;
                         BelviRen.Bou bou = a.GetComponent<BelviRen.Bou>();
+                        show = bou.title;
 
                         int order = 0;
                         bool audibleOutput = true;

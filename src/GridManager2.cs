@@ -49,7 +49,7 @@ public class GridManager2 : InputNotifier {
 			return;
 		}
 		Image slot = tr.GetComponent<Image>();
-		Text text = tr.GetComponentInChildren<Text>();
+		Text text = tr.GetComponentInChildren<Text>(true);
 		// Hide invalids
 		if (!sprites.ContainsKey(id) && !Global.Catalog.has(id)) {
 			// Ids neither cached nor in the catalog get an empty, invisible slot.

@@ -590,7 +590,7 @@ public class Setup : MonoBehaviour
         // modes list every port name at once.
         if (inputType == LoadType.Detect || inputType == LoadType.DetectWithTouch)
         {
-            seli.Enable(SerialFound);
+            seli.Enable(SerialFound, false);
         }
         else if (inputType == LoadType.Select || inputType == LoadType.SelectWithTouch)
         {
@@ -640,7 +640,7 @@ public class Setup : MonoBehaviour
             if (statusFrame != null)
                 ShowStatus(!statusFrame.activeSelf);
         }
-        else if (readyFrame.activeSelf)
+        else if (readyFrame != null && readyFrame.activeSelf)
         {
             if (Input.GetKeyUp(KeyCode.F1))
             {

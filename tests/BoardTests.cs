@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using BelviRen.Device;
+using UnityEngine;
+using UnityEngine.Host;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>The board (the device stand-in on /dev/ttyUSB14 and 15) read by the loader, the
+/// board-test screen and the stage. The loader lists ports through .NET's GetPortNames, so the tests
+/// that list them need the links listed: run under stubs/device/with-ports.sh.</summary>
+public class BoardTests : IDisposable {
+    readonly Board board = new Board(2, 14);
+    static string content;
+
+    public void Dispose() {
+        Global._Global?.GetComponentInChildren<SerialListener2>(true)?.Close();
+        board.Stop();
+    }
+
+    /// <summary>The loader ready to play, with the sample content (downloaded from the content
+    /// stand-in by the first test, kept for the others).</summary>
+    static void Loader(Setup.LoadType input) {
+        if (content == null) {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            string catalog = Path.Combine(Engine.ResourcesPath, "Catalog");
+            // Started outside the loop's context (the next step sets it again), so that it serves
+            // whether the loop runs or not.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            new ContentServer().Start(port, catalog);
+            Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", "content.example=http://127.0.0.1:" + port);
+            content = Game.NewFolder("content");
+        }
+        Game.Start("Setup", input, content);
+        Assert.True(Game.Until(() => Game.Find("Ready").activeSelf, 600), "not ready: " + string.Join("\n", Game.Log.TakeLast(5)));
+    }
+
+    static string[] Texts(string parent) => Game.Find(parent).GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
+    static string Figures() => string.Join(" ", Game.Find("Stage/Entity").GetComponentsInChildren<BelviRen.Bou>().Select(b => b.title));
+    static string[] Listed() => Game.Find("Ports").GetComponent<Dropdown>().options.Select(o => o.text).ToArray();
+    void AreListed() => Assert.True(board.Links.All(Listed().Contains), "not listed: run the tests under stubs/device/with-ports.sh");
+
+    [Fact]
+    public void SelectListsThePortsAndPlayOpensTheStageOnTheChosenOne() {
+        Loader(Setup.LoadType.Select);
+        AreListed();
+        Game.Do("select Ports " + Array.IndexOf(Listed(), board.Links[1]));
+        Game.Do("key Return");
+        Assert.Equal("World4", Engine.ActiveScene);
+        Assert.Equal(board.Links[1], BelviRen.Settings.portName);
+        Assert.Equal(board.Links[1], Global.serialListener.port);
+    }
+
+    [Fact]
+    public void DetectListsThePortsThatAnswerTheProbe() {
+        Loader(Setup.LoadType.Detect);
+        AreListed();
+        Assert.Equal(Listed().Length + " / " + Listed().Length, Game.Find("CheckProgress").GetComponent<Text>().text);
+    }
+
+    [Fact]
+    public void FiguresComeAndGoWithTheBoard() {
+        Loader(Setup.LoadType.Select);
+        string log = Path.Combine(content, "log-" + Guid.NewGuid().ToString("N") + ".txt");
+        Logger.target(log);
+        board.SetIds(7, 11);
+        BelviRen.Settings.portName = board.Links[0];
+        Engine.LoadSceneNow("World4");
+        Assert.True(Game.Until(() => Figures() == "GirlForest Wolf", 5), Figures());
+        Assert.Contains("GirlForest added.", File.ReadAllText(log));
+        Assert.Contains("Wolf added.", File.ReadAllText(log));
+
+        board.SetIds(7);
+        float changed = Time.time;
+        Assert.True(Game.Until(() => File.ReadAllText(log).Contains("Wolf removed."), 5));
+        Assert.InRange(Time.time - changed, 1f, 3.5f);
+        board.SetIds();
+        Assert.True(Game.Until(() => Figures() == "", 5), Figures());
+
+        board.SetIds(7, 11);
+        Assert.True(Game.Until(() => Figures() == "GirlForest Wolf", 5), Figures());
+        Game.Do("key Tab");
+        Assert.Equal(new[] { "7", "11" }, Texts("SlotGrid"));
+        Assert.Equal(board.Links[0], Game.Find("PortLabel").GetComponent<Text>().text);
+        var placed = Game.Find("Stage/Entity").GetComponentsInChildren<BelviRen.Bou>();
+        Game.Do("key Return");
+        Assert.All(placed, b => Assert.True(b == null));
+        Game.Do("key Escape");
+        Assert.True(Engine.QuitRequested);
+        Assert.False(Game.Logged("MissingReferenceException") || Game.Logged("@GridManager"));
+    }
+
+    [Fact]
+    public void TheBoardTestScreenReadsTheLastPortAndPlaysOnIt() {
+        Loader(Setup.LoadType.Select);
+        AreListed();
+        board.SetIds(8, 9);
+        Game.Do("key F1");
+        Assert.Equal("Probe2", Engine.ActiveScene);
+        Assert.True(Game.Until(() => Game.Find("Update").GetComponent<Button>().interactable, 5));
+        Assert.Equal(board.Links[1], BelviRen.Settings.portName);
+        Game.Do("click Update");
+        Assert.Equal(new[] { "8", "9" }, Texts("Grid"));
+        Game.Do("key Return");
+        Assert.Equal("World2", Engine.ActiveScene);
+        Assert.True(Game.Until(() => Figures() == "BoyForest Dog", 5), Figures());
+    }
+}
