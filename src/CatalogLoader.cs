@@ -3153,10 +3153,11 @@ public class CatalogLoader : MonoBehaviour {
 
     public void UpdateProtagonistSkin(int _id, string _country)
     {
-        // Changes the template's skin name, so the change reaches copies made afterwards.
-        if (assets[_id].GetComponentInChildren<SkeletonAnimation>() != null)
+        // Changes the template's skin name, so the change reaches copies made afterwards. The
+        // templates are inactive, so inactive children are searched too.
+        if (assets[_id].GetComponentInChildren<SkeletonAnimation>(true) != null)
         {
-            assets[_id].GetComponentInChildren<SkeletonAnimation>().initialSkinName = _country;
+            assets[_id].GetComponentInChildren<SkeletonAnimation>(true).initialSkinName = _country;
         }
     }
 
@@ -3164,13 +3165,13 @@ public class CatalogLoader : MonoBehaviour {
     {
         Debug.Log(">>>>>>> " + _id + " >>>>>>>" + assets[_id] );
         // A null skin name is reported as "default".
-        if (assets[_id].GetComponentInChildren<SkeletonAnimation>().initialSkinName == null)
+        if (assets[_id].GetComponentInChildren<SkeletonAnimation>(true).initialSkinName == null)
         {
             return "default";
         }
         else
         {
-            return assets[_id].GetComponentInChildren<SkeletonAnimation>().initialSkinName;
+            return assets[_id].GetComponentInChildren<SkeletonAnimation>(true).initialSkinName;
         }
 
     }
@@ -3178,6 +3179,6 @@ public class CatalogLoader : MonoBehaviour {
     public bool ProtagonistSkinExist(int _id, string _country)
     {
         // FindSkin returns null when the skeleton has no skin with that name.
-        return assets[_id].GetComponentInChildren<SkeletonAnimation>().skeleton.data.FindSkin(_country) != null;
+        return assets[_id].GetComponentInChildren<SkeletonAnimation>(true).skeleton.data.FindSkin(_country) != null;
     }
 }
