@@ -23,7 +23,7 @@ namespace Player {
         public static bool Click(GameObject go) {
             Button b = go.GetComponent<Button>() ?? throw new ArgumentException(go.name + " is not a button");
             if (!b.isActiveAndEnabled || !b.interactable) { Console.WriteLine("? " + go.name + " cannot be clicked now"); return false; }
-            b.onClick.Invoke();
+            try { b.onClick.Invoke(); } catch (Exception ex) { Debug.LogException(ex); }
             return true;
         }
 

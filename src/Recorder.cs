@@ -278,6 +278,6 @@ public class Recorder : MonoBehaviour
         
         Debug.Log("SABE 2: " + outFile);
         
-        SavWav.Save(name, clip);
+        SavWav.Save(outFile, clip);
     }
 }

@@ -275,9 +275,9 @@ public class TouchInput : InputNotifier
 
         if (newInfo[number] != null)
         {
-            // Only files whose name contains "MBB" and ends with the recorder's emptyAudio value
-            // cause TakeOneMBB before deletion.
-            if (newInfo[number].Name.Contains("MBB") && newInfo[number].Name.EndsWith(recorderGO.GetComponent<Recorder>().emptyAudio.ToString()))
+            // Deleting the latest unnamed note ("MBB", the number before the recorder's emptyAudio,
+            // then the time it was saved) gives its number back with TakeOneMBB.
+            if (newInfo[number].Name.StartsWith("MBB" + (recorderGO.GetComponent<Recorder>().emptyAudio - 1) + "_"))
             {
                 recorderGO.GetComponent<Recorder>().TakeOneMBB();
             }
@@ -296,8 +296,9 @@ public class TouchInput : InputNotifier
         }
         else
         {
-            UpdateAudioContainer();
+            // Shown first, so that the rows it rebuilds are active when their texts are looked up.
             audioContainer.SetActive(true);
+            UpdateAudioContainer();
             
             var dir = new DirectoryInfo(Application.persistentDataPath + "/Recordings");
 
@@ -322,7 +323,8 @@ public class TouchInput : InputNotifier
 
     public void OpenRecFolder()
     {
-        System.Diagnostics.Process.Start(Application.persistentDataPath + "/Recordings");
+        // Opened by the shell (the OS file browser), as Process.Start(path) does in the engine's runtime.
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Application.persistentDataPath + "/Recordings") { UseShellExecute = true });
     }
 
     #endregion
@@ -573,7 +575,7 @@ public class TouchInput : InputNotifier
 
                 if (i < weatherKitGroup.transform.childCount)
                 {
-                    weatherKitGroup.transform.GetChild(i).GetComponent<Image>().sprite = (kit == null) ? (emptyBou) : (Global.Catalog.getSprite( kitBous[0][i].id));
+                    weatherKitGroup.transform.GetChild(i).GetComponent<Image>().sprite = (i >= kitBous[0].Count) ? (emptyBou) : (Global.Catalog.getSprite( kitBous[0][i].id));
                 }
             }
             else
@@ -672,6 +674,10 @@ public class TouchInput : InputNotifier
         {
             img = bous[which];
         }
+        else if (which < 20) // Drag from a board slot
+        {
+            img = board[which - 10];
+        }
         else // Drag from aux screen
         {
             img = weatherKitGroup.transform.GetChild(which - 20).GetComponent<Image>();
@@ -682,7 +688,7 @@ public class TouchInput : InputNotifier
             return;
         }
 
-        dragMe.sprite = img.sprite;
+        dragClone = dragMe.sprite = img.sprite;
         dragMe.transform.SetPositionAndRotation(Input.mousePosition, img.transform.rotation);
         dragMe.gameObject.SetActive(true);
 
@@ -713,7 +719,7 @@ public class TouchInput : InputNotifier
             // an occupied slot cancels the move.
             int fromWhereAux = whoIsDragging - 10; // 10,11 aux kit start at 10
 
-            if (fromWhereAux >= 0) // Drag started from a occupied slot
+            if (fromWhereAux >= 0 && fromWhereAux < 10) // Drag started from a occupied slot
             {
                 board[fromWhereAux].sprite = dragMe.sprite;
 
@@ -734,11 +740,11 @@ public class TouchInput : InputNotifier
 
         if (whoIsDragging >= 10 && whoIsDragging < 20) // Drag started from an empty slot, it's from an aux kit
         {
-            
+            return; // A board item released on an empty slot is taken off by StopDrag
         }
         else
         {
-            what = kitBous[kitSelected][whoIsDragging].id; // Still going from kit screen
+            what = (whoIsDragging >= 20 ? kitBous[0][whoIsDragging - 20] : kitBous[kitSelected][whoIsDragging]).id; // Still going from kit screen
             // IndexOf keeps the same catalog item from sitting in two slots at once.
             if (board[which].sprite != emptyBou || slots.IndexOf(what) >= 0)
             {
@@ -780,8 +786,9 @@ public class TouchInput : InputNotifier
 
     public void StopDrag()
     {
-        // temp is reset here so DropAtStoryboard can run once for this release.
-        if (screenArea.mouseIsOver)
+        // temp is reset here so DropAtStoryboard can run once for this release. A drag from a board
+        // slot is not put on the board again; it is handled below.
+        if (screenArea.mouseIsOver && (whoIsDragging < 10 || whoIsDragging >= 20))
         {
             temp = false;
             DropAtStoryboard();
@@ -1007,7 +1014,7 @@ public class TouchInput : InputNotifier
 
     public void EmptyAllSlots()
     {
-        for (int i = 0; i < slots.Count - 1; i++)
+        for (int i = 0; i < slots.Count; i++)
         {
             if (slots.Count < 1)
             {
@@ -1118,9 +1125,13 @@ public class TouchInput : InputNotifier
 
                     Entity protag = entities.transform.GetChild(j).GetComponent<Entity>();
 
-                    // The skeleton reload is skipped while the entity is in the "ko" state.
+                    // The skeleton reload is skipped while the entity is in the "ko" state. The reload
+                    // makes a new animation state, so the entity attaches its handlers to it again.
                     if (protag.doing != "ko")
+                    {
                         EditorForceReloadSkeletonDataAssetAndComponent(entities.transform.GetChild(j).GetComponentInChildren<SkeletonAnimation>());
+                        protag.Start();
+                    }
 
                     protag.drop(true);
                 }
