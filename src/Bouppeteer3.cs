@@ -926,7 +926,7 @@ public class Bouppeteer3 : MonoBehaviour
                                             // Others laugh at a new protagonist or animal only
                                             // while no antagonist is on stage.
                                             if(TotalAntas >= 1) continue;
-                                            if(!entity.GetComponent<BelviRen.Protagonist>().inGround) continue;
+                                            if(f.type == BelviRen.BouType.Protagonist && !entity.GetComponent<BelviRen.Protagonist>().inGround) continue;
                                             entity.halt();
                                             entity.lookAt(bou);
                                             entity.act("laugh", 0, true);
@@ -1400,7 +1400,8 @@ public class Bouppeteer3 : MonoBehaviour
                     if(entity.type != BelviRen.BouType.Protagonist || entity.GetComponent<BelviRen.Protagonist>().inGround) 
                     {
                         StartConflict(who, target);
-                        Logger.log(who.go.GetComponent<BelviRen.Entity>().title + " begun a Conflict with " + entity.title);
+                        // StartConflict refuses a figure of the same name, the searcher itself included.
+                        if(who.target == target) Logger.log(who.go.GetComponent<BelviRen.Entity>().title + " begun a Conflict with " + entity.title);
                     }
                     else
                     {
@@ -2097,8 +2098,8 @@ public class Bouppeteer3 : MonoBehaviour
                     else if(versus.stage == 3)
                     {
                         
-                        if(stBou.health < 1) { Logger.log(veBou.name + " won the Conflict."); veBou.act("idle", 0, true); }
-                        else if(veBou.health < 1) { Logger.log(stBou.name + " won the Conflict."); stBou.act("idle", 0, true); }
+                        if(stBou.health < 1) { Logger.log(veBou.title + " won the Conflict."); veBou.act("idle", 0, true); }
+                        else if(veBou.health < 1) { Logger.log(stBou.title + " won the Conflict."); stBou.act("idle", 0, true); }
                         // Ended as unconscious so the loser's health is not reset to 1 and it
                         // stays fainted.
                         EndConflict(versus, true);

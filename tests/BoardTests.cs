@@ -23,7 +23,7 @@ public class BoardTests : IDisposable {
 
     /// <summary>The loader ready to play, with the sample content (downloaded from the content
     /// stand-in by the first test, kept for the others).</summary>
-    static void Loader(Setup.LoadType input) {
+    internal static void Loader(Setup.LoadType input) {
         if (content == null) {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();

@@ -26,9 +26,9 @@ namespace BelviRen {
 
         //respond to an act command
         override public void act(string how, int times = 0, bool bypass = false, bool track = false, bool quiet = false, [System.Runtime.CompilerServices.CallerMemberName] string callerName = "", [System.Runtime.CompilerServices.CallerLineNumber] int number = 0) {
-            // Any command other than "sleep" clears busy when the antagonist is asleep, so a
-            // sleeping antagonist can be woken.
-            if (_doing == "sleep" && how != "sleep") {
+            // Any other command clears busy when the antagonist is asleep or cold, so it can be
+            // woken (or thawed) when the mood ends.
+            if ((_doing == "sleep" || _doing == "cold") && how != _doing) {
                 busy = false;
             }
             // While busy is true, every command is ignored, including bypassed ones.

@@ -153,7 +153,8 @@ namespace BelviRen
         protected int _touching = 0;
         public bool touching => _touching > 0;
 
-        public string action;
+        // Idle from the start, as _doing is (the constructor's act("idle") returns at once).
+        public string action = "idle";
 
         protected int mood;
         protected string previous;
@@ -616,8 +617,13 @@ namespace BelviRen
 
             this.action = "idle";
             act(this.action, 0, true);
+            // act skips an action already being done, which left an idle entity with no animation.
+            if (skan != null && skan.AnimationState.GetCurrent(0) == null)
+                Animate(doing);
 
-            if (holding != null)
+            // Only an item not yet linked to this holder is taken again: holding it again would
+            // silence a playing instrument (Instrument.hold stops it).
+            if (holding != null && holding.Holder != this)
                 holding.hold(this);
         }
 
@@ -727,6 +733,7 @@ namespace BelviRen
                 return;
 
             holding = Item;
+            Item.Holder = this;
 
             var package = Item.GetComponent<BelviRen.Object>();
             if (Item.type != BouType.Instrument)

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace BelviRen {
     /// <summary>
-    /// Fly only counts down its delay to state 1; it never calls notify and never touches
+    /// Fly counts down its delay to state 1, then notifies as the base Mood does; it never touches
     /// flyEmitter.
     /// </summary>
     public class Fly : Mood{
@@ -41,6 +41,7 @@ namespace BelviRen {
                     if(oldActive != this.active) {
                         //cloud time
                         state = 1;
+                        notify(this.gameObject, false);
                     }
                 }
             }

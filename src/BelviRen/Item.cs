@@ -21,7 +21,7 @@ namespace BelviRen {
 
         bool locked = false;
         protected Entity _holder = null;
-        public Entity Holder => _holder;
+        public Entity Holder { get => _holder; set => _holder = value; }
 
         public bool Locked => locked;
 
@@ -182,8 +182,10 @@ namespace BelviRen {
                 }
             }
 
-            // Cleared after the holder is told, because the block above needs _holder.
+            // Cleared after the holder is told, because the block above needs _holder. A dropped
+            // item is no longer in use, as when use releases it (a next holder can play it again).
             _holder = null;
+            state = false;
             show(true);
 
             if(puff){

@@ -1,5 +1,5 @@
 // Engine stand-in: the frame loop that the engine ran. It calls the scripts' messages (Awake,
-// OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy), runs coroutines, Invoke timers and
+// OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy), runs coroutines, Invoke timers and
 // async continuations on the loop's thread, destroys objects at the end of the frame and loads
 // scenes through the builders that the start program registers. The player runs it on the real
 // clock; a test steps it with a set frame time.
@@ -23,6 +23,7 @@ namespace UnityEngine.Host {
         static readonly List<GameObject> built = new List<GameObject>();
         static readonly Dictionary<string, int> userLayers = new Dictionary<string, int>();
         static bool building;
+        static float fixedTime;
         static string pendingScene;
         static LoopContext context;
 
@@ -41,7 +42,7 @@ namespace UnityEngine.Host {
         public static void Reset() {
             foreach (GameObject g in all) { g.destroyed = true; foreach (Component c in g.components) c.destroyed = true; }
             all.Clear(); roots.Clear(); behaviours.Clear(); coroutines.Clear(); invokes.Clear();
-            pendingDestroy.Clear(); built.Clear(); building = false; pendingScene = null;
+            pendingDestroy.Clear(); built.Clear(); building = false; pendingScene = null; fixedTime = 0;
             ActiveScene = ""; QuitRequested = false;
             Time.Reset(); Input.Reset();
             MainThreadId = Thread.CurrentThread.ManagedThreadId;
@@ -295,6 +296,10 @@ namespace UnityEngine.Host {
             try { BeforeUpdate?.Invoke(); } catch (Exception ex) { Debug.LogException(ex); }
             foreach (MonoBehaviour mb in behaviours.ToArray())
                 if (!mb.started && mb.awoken && mb.isActiveAndEnabled) { mb.started = true; CallMessage(mb, "Start"); }
+            // FixedUpdate once for each fixed step the frame passed.
+            for (; fixedTime + Time.fixedDeltaTime <= Time.time; fixedTime += Time.fixedDeltaTime)
+                foreach (MonoBehaviour mb in behaviours.ToArray())
+                    if (mb.started && mb.isActiveAndEnabled) CallMessage(mb, "FixedUpdate");
             foreach (MonoBehaviour mb in behaviours.ToArray())
                 if (mb.started && mb.isActiveAndEnabled) CallMessage(mb, "Update");
             RunInvokes();
