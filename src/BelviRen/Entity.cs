@@ -616,8 +616,11 @@ namespace BelviRen
                 skan.ClearState();
 
             this.action = "idle";
+            // act skips an action already being done, which left an idle entity with no animation
+            // (the state is cleared above): a holder takes its item's animation, the others idle.
+            if (holding != null && doing == this.action)
+                _doing = "";
             act(this.action, 0, true);
-            // act skips an action already being done, which left an idle entity with no animation.
             if (skan != null && skan.AnimationState.GetCurrent(0) == null)
                 Animate(doing);
 

@@ -182,10 +182,8 @@ namespace BelviRen {
                 }
             }
 
-            // Cleared after the holder is told, because the block above needs _holder. A dropped
-            // item is no longer in use, as when use releases it (a next holder can play it again).
+            // Cleared after the holder is told, because the block above needs _holder.
             _holder = null;
-            state = false;
             show(true);
 
             if(puff){
