@@ -21,7 +21,7 @@ namespace BelviRen {
 
         bool locked = false;
         protected Entity _holder = null;
-        public Entity Holder => _holder;
+        public Entity Holder { get => _holder; set => _holder = value; }
 
         public bool Locked => locked;
 
