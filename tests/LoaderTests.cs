@@ -76,12 +76,12 @@ public class LoaderTests : IDisposable {
         Assert.True(Game.Logged("File successfully downloaded"));
         Assert.Equal("", Errors);
         Assert.True(File.Exists(Path.Combine(data, "Belviren", "Resources", "catalog.xml")));
-        Assert.Equal(17, CatalogLoader.assets.Count);
+        Assert.Equal(37, CatalogLoader.assets.Count);
 
         Game.Start("Setup", data: data);
         Assert.True(Game.Until(Ready));
         Assert.False(Game.Logged("File successfully downloaded"));
-        Assert.Equal(17, CatalogLoader.assets.Count);
+        Assert.Equal(37, CatalogLoader.assets.Count);
 
         Serve(Catalog, DateTime.UtcNow.AddDays(1).ToString("o"));
         Game.Start("Setup", data: data);
@@ -106,7 +106,7 @@ public class LoaderTests : IDisposable {
         Serve(empty);
         Game.Start("Setup", Setup.LoadType.Internal);
         Assert.True(Game.Until(Ready));
-        Assert.Equal(15, CatalogLoader.assets.Count); // bundles are read from the content folder only
+        Assert.Equal(35, CatalogLoader.assets.Count); // bundles are read from the content folder only
         Assert.False(Game.Find("Ports").activeSelf);
     }
 

@@ -51,7 +51,7 @@ public class TouchTests : IDisposable {
         Assert.Equal(8, touch.kits.Count);
         Assert.Equal(Sprite(touch.kitBous[100][0].id), touch.bous[0].sprite);
         Game.Do("call Touch SetKit 2");
-        Assert.Equal(new[] { 10, 11, 12, 13, 14 }.Select(Sprite).Append(touch.emptyBou2).ToArray(), touch.bous.Take(6).Select(b => b.sprite));
+        Assert.Equal(new[] { 10, 11, 12, 13, 14, 15 }.Select(Sprite).Append(touch.emptyBou2).ToArray(), touch.bous.Take(7).Select(b => b.sprite));
         Assert.False(touch.kits[1].interactable);
         Assert.True(touch.kits[0].interactable);
         Game.Do("call Touch ShiftKit 1");
@@ -59,9 +59,11 @@ public class TouchTests : IDisposable {
         Game.Do("call Touch ShiftKit -1");
         Assert.True(touch.kits[0].interactable);
         Game.Do("click Shuffle");
-        BouDetails pick = Assert.Single(touch.kitBous[100]);
-        Assert.Contains(pick.id, new[] { 4, 10 });
-        Assert.Equal(Sprite(pick.id), touch.bous[0].sprite);
+        // The shuffled kit takes each position from a random kit, so its 4th and 5th are protagonists.
+        var picks = touch.kitBous[100];
+        Assert.Equal(5, picks.Count);
+        Assert.All(picks.Skip(3), b => Assert.Equal("Protagonist", b.type));
+        Assert.Equal(Sprite(picks[0].id), touch.bous[0].sprite);
     }
 
     [Fact]
