@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using BelviRen.Device;
 using UnityEngine;
 using UnityEngine.Host;
@@ -25,16 +23,7 @@ public class BoardTests : IDisposable {
     /// stand-in by the first test, kept for the others).</summary>
     internal static void Loader(Setup.LoadType input) {
         if (content == null) {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            string catalog = Path.Combine(Engine.ResourcesPath, "Catalog");
-            // Started outside the loop's context (the next step sets it again), so that it serves
-            // whether the loop runs or not.
-            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
-            new ContentServer().Start(port, catalog);
-            Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", "content.example=http://127.0.0.1:" + port);
+            Game.Serve();
             content = Game.NewFolder("content");
         }
         Game.Start("Setup", input, content);

@@ -61,6 +61,24 @@ static class Game {
     public static GameObject Find(string name) => Player.Ui.Find(name);
     public static string Shown() { var w = new StringWriter(); Player.Show.Scene(w); return w.ToString(); }
 
+    static ContentServer server;
+    /// <summary>The content server stand-in (the sample catalog unless a folder is given) on a free
+    /// local port, where the game's web requests go; started outside the loop's context, which the
+    /// next Start replaces.</summary>
+    public static void Serve(string folder = null, string date = null) {
+        server?.Stop();
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        server = new ContentServer();
+        var loop = System.Threading.SynchronizationContext.Current;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        try { server.Start(port, folder ?? Path.Combine(Engine.ResourcesPath, "Catalog"), date); }
+        finally { System.Threading.SynchronizationContext.SetSynchronizationContext(loop); }
+        Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", "content.example=http://127.0.0.1:" + port);
+    }
+
     public static string NewFolder(string name) {
         string dir = Path.Combine(Path.GetTempPath(), "belviren-tests-" + Environment.ProcessId, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         Directory.CreateDirectory(dir);

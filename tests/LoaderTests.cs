@@ -1,41 +1,19 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.Host;
 using UnityEngine.UI;
 using Xunit;
 
 /// <summary>The loader scene (Setup): its screen controls, and fetching and loading the content.</summary>
-public class LoaderTests : IDisposable {
-    ContentServer server;
-
-    /// <summary>Serves a catalog folder as the content server does, on a free local port.</summary>
-    void Serve(string folder, string date = null) {
-        server?.Stop();
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        server = new ContentServer();
-        // Started outside the loop's context, which the next Game.Start replaces.
-        var loop = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(null);
-        try { server.Start(port, folder, date); } finally { SynchronizationContext.SetSynchronizationContext(loop); }
-        Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", "content.example=http://127.0.0.1:" + port);
-    }
-    public void Dispose() { server?.Stop(); Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", null); }
-
-    static string Catalog => Path.Combine(AppContext.BaseDirectory, "Resources", "Catalog");
+public class LoaderTests {
     static bool Ready() => Game.Find("Ready").activeInHierarchy;
     static string Errors => Game.Find("ErrorPanel").GetComponent<Text>().text;
 
     [Fact]
     public void TabSettingsAndTheSecretMenuChangeTheScreen() {
-        Serve(Catalog);
+        Game.Serve();
         Game.Start("Setup");
         Assert.True(Game.Until(Ready));
         Game.Do("key Tab");
@@ -54,7 +32,7 @@ public class LoaderTests : IDisposable {
 
     [Fact]
     public void EnglishRelabelsTheTouchEntryAndTheStatusLight() {
-        Serve(Catalog);
+        Game.Serve();
         Game.Start("Setup");
         Assert.True(Game.Until(Ready));
         var light = Game.Find("StatusLight");
@@ -70,7 +48,7 @@ public class LoaderTests : IDisposable {
 
     [Fact]
     public void DownloadsOnceAndAgainWhenTheServerHasNewerContent() {
-        Serve(Catalog, "2000-01-01T00:00:00Z");
+        Game.Serve(null, "2000-01-01T00:00:00Z");
         string data = Game.Start("Setup");
         Assert.True(Game.Until(Ready));
         Assert.True(Game.Logged("File successfully downloaded"));
@@ -83,7 +61,7 @@ public class LoaderTests : IDisposable {
         Assert.False(Game.Logged("File successfully downloaded"));
         Assert.Equal(37, CatalogLoader.assets.Count);
 
-        Serve(Catalog, DateTime.UtcNow.AddDays(1).ToString("o"));
+        Game.Serve(null, DateTime.UtcNow.AddDays(1).ToString("o"));
         Game.Start("Setup", data: data);
         Assert.True(Game.Until(Ready));
         Assert.True(Game.Logged("File successfully downloaded"));
@@ -93,7 +71,7 @@ public class LoaderTests : IDisposable {
     public void ABouWithoutIdShowsTheCatalogsError() {
         string broken = Game.NewFolder("broken");
         File.WriteAllText(Path.Combine(broken, "catalog.xml"), "<Catalog><Bou kit=\"1\"><type>State</type><title>X</title><path>p</path><image>i.png</image></Bou></Catalog>");
-        Serve(broken);
+        Game.Serve(broken);
         Game.Start("Setup");
         Assert.True(Game.Until(Ready));
         Assert.Contains("NullReferenceException@CatalogManager.Load", Errors);
@@ -103,7 +81,7 @@ public class LoaderTests : IDisposable {
     public void TheBuiltInCatalogLoadsWithoutThePortList() {
         string empty = Game.NewFolder("empty");
         File.WriteAllText(Path.Combine(empty, "catalog.xml"), "<Catalog/>");
-        Serve(empty);
+        Game.Serve(empty);
         Game.Start("Setup", Setup.LoadType.Internal);
         Assert.True(Game.Until(Ready));
         Assert.Equal(35, CatalogLoader.assets.Count); // bundles are read from the content folder only
@@ -112,7 +90,7 @@ public class LoaderTests : IDisposable {
 
     [Fact]
     public void CopyBouGivesALiveFigure() {
-        Serve(Catalog);
+        Game.Serve();
         Game.Start("Setup");
         Assert.True(Game.Until(Ready));
         BelviRen.Bou copy = Global.Catalog.copyBou(7);

@@ -1,30 +1,19 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.Host;
 using UnityEngine.UI;
 using Xunit;
 
 /// <summary>World4 with the "Digital" input: kits, drag and drop, closet, voice notes, manual insert.</summary>
-public class TouchTests : IDisposable {
-    readonly ContentServer server = new ContentServer();
+public class TouchTests {
     TouchInput touch;
 
     /// <summary>World4 as a person reaches it: the loader fetches the sample content from the content
     /// server, "Digital" (the first entry) is chosen and Return pressed.</summary>
     public TouchTests() {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var loop = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(null);
-        try { server.Start(port, Path.Combine(AppContext.BaseDirectory, "Resources", "Catalog")); } finally { SynchronizationContext.SetSynchronizationContext(loop); }
-        Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", "content.example=http://127.0.0.1:" + port);
+        Game.Serve();
         Game.Start("Setup");
         Game.Until(() => Game.Find("Ready").activeInHierarchy);
         Game.Do("key Return");
@@ -32,7 +21,6 @@ public class TouchTests : IDisposable {
         Assert.Equal("", BelviRen.Settings.portName);
         touch = Game.Find("Touch").GetComponent<TouchInput>();
     }
-    public void Dispose() { server.Stop(); Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", null); }
 
     static string Figures() => string.Join(" ", Game.Find("Stage").GetComponentsInChildren<BelviRen.Bou>().Select(b => b.title).OrderBy(t => t));
     static bool Shows(string figures) => Game.Until(() => Figures() == figures, 5);
