@@ -63,8 +63,7 @@ static class Game {
 
     static ContentServer server;
     /// <summary>The content server stand-in (the sample catalog unless a folder is given) on a free
-    /// local port, where the game's web requests go; started outside the loop's context, which the
-    /// next Start replaces.</summary>
+    /// local port, where the game's web requests go.</summary>
     public static void Serve(string folder = null, string date = null) {
         server?.Stop();
         var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -72,10 +71,7 @@ static class Game {
         int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         server = new ContentServer();
-        var loop = System.Threading.SynchronizationContext.Current;
-        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
-        try { server.Start(port, folder ?? Path.Combine(Engine.ResourcesPath, "Catalog"), date); }
-        finally { System.Threading.SynchronizationContext.SetSynchronizationContext(loop); }
+        server.Start(port, folder ?? Path.Combine(Engine.ResourcesPath, "Catalog"), date);
         Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", "content.example=http://127.0.0.1:" + port);
     }
 

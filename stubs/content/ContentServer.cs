@@ -34,7 +34,8 @@ public class ContentServer {
         listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
-        _ = Serve(listener);
+        // Served on the thread pool, whatever context or scheduler the caller runs in.
+        _ = Task.Run(() => Serve(listener));
     }
 
     public void Stop() {
