@@ -40,7 +40,7 @@ namespace Player {
             var s = Add<Setup>("Setup");
             s.inputType = Program.InputType;
             s.seli = seli;
-            s.colors = new[] { new Color(0.2f, 0.5f, 0.8f), new Color(0.9f, 0.5f, 0.2f), new Color(0.3f, 0.7f, 0.4f) };
+            s.colors = Themes();
             s.black = Picture("Black", canvas, 960, 540, 1920, 1080);
             s.black.color = Color.black;
 

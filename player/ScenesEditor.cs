@@ -21,11 +21,8 @@ namespace Player {
             LoadingRect(canvas);
 
             var stage = Add<Stage2>("Stage");
-            foreach (string layer in new[] { "Scenario", "Entity", "Item", "SceneryFront", "Weather", "State" })
-                Go(layer, stage.transform).tag = "Layer";
+            stage.wall = LayersAndWall(stage.transform);
             stage.area = new UnityEngine.Rect(-8, -4.1f, 16, 1);
-            stage.wall = Go("Wall");
-            for (int i = 0; i < 4; i++) stage.wall.AddComponent<BoxCollider2D>();
             stage.DebugLineMaterial = new Material(Shader.Find("Sprites/Default"));
             var bpt = Add<Bouppeteer2>("Bouppeteer");
             bpt.stage = stage;

@@ -24,7 +24,7 @@ namespace Player {
             var canvas = Canvas();
             var s = Add<SetupGame>("Title");
             s.scenes = new[] { "World", "Probe", "Editor" };
-            s.colors = new[] { new Color(0.2f, 0.5f, 0.8f), new Color(0.9f, 0.5f, 0.2f), new Color(0.3f, 0.7f, 0.4f) };
+            s.colors = Themes();
             // A silent intro of a few seconds stands for the intro sound.
             Add<AudioSource>("Intro", s.transform).clip = AudioClip.Create("intro", 3 * 8000, 1, 8000, false);
             var anim = Add<SkeletonAnimation>("Anim", s.transform);
@@ -74,13 +74,10 @@ namespace Player {
             Btn("Put", mi.transform, 1100, 860, "Put", mi.Put);
 
             var stage = Add<Stage>("Stage");
-            foreach (string layer in new[] { "Scenario", "Entity", "Item", "SceneryFront", "Weather", "State" })
-                Go(layer, stage.transform).tag = "Layer";
+            stage.wall = LayersAndWall(stage.transform);
             // Rows as in the later stage: protagonists at -4.1, antagonists -3.6, animals -3.1.
             stage.area = new UnityEngine.Rect(-8, -4.1f, 16, 1);
             stage.bouppeteer = b;
-            stage.wall = Go("Wall");
-            for (int i = 0; i < 4; i++) stage.wall.AddComponent<BoxCollider2D>();
             stage.DebugLineMaterial = Resources.Load<Material>("Material/Unlit_Transparent");
 
             var rec = Add<Recorder>("Recorder");

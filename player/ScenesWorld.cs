@@ -71,11 +71,8 @@ namespace Player {
         static Stage3 World4Stage() {
             var stage = Add<Stage3>("Stage");
             stage.area = new UnityEngine.Rect(-8, -5, 16, 10);
-            foreach (string layer in new[] { "Scenario", "Entity", "Item", "SceneryFront", "Weather", "State" })
-                Go(layer, stage.transform).tag = "Layer";
-            stage.wall = Go("Wall", null);
+            stage.wall = LayersAndWall(stage.transform);
             stage.wall.transform.position = new Vector3(0, 4, 0);
-            for (int i = 0; i < 4; i++) stage.wall.AddComponent<BoxCollider2D>();
             stage.DebugLineMaterial = new Material(Shader.Find("Sprites/Default"));
             return stage;
         }
