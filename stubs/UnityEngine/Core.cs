@@ -12,14 +12,11 @@ namespace UnityEngine {
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static float smoothDeltaTime => deltaTime;
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static int frameCount { get; private set; }
-        internal static float levelLoadTime;
-        public static float timeSinceLevelLoad => time - levelLoadTime;
-        internal static void Reset() { time = deltaTime = unscaledTime = unscaledDeltaTime = levelLoadTime = 0; frameCount = 0; timeScale = 1f; }
+        internal static void Reset() { time = deltaTime = unscaledTime = unscaledDeltaTime = 0; frameCount = 0; timeScale = 1f; }
         internal static void Advance(float dt) {
             unscaledDeltaTime = dt;
             unscaledTime += dt;
@@ -52,8 +49,6 @@ namespace UnityEngine {
         public static Vector3 mousePosition { get; private set; }
         public static bool simulateMouseWithTouches { get; set; } = true;
         public static bool anyKey { get { lock (gate) return held.Count > 0; } }
-        public static bool anyKeyDown { get { lock (gate) return down.Count > 0; } }
-        public static int touchCount => 0;
         public static bool GetKey(KeyCode k) { lock (gate) return held.Contains(k); }
         public static bool GetKeyDown(KeyCode k) { lock (gate) return down.Contains(k); }
         public static bool GetKeyUp(KeyCode k) { lock (gate) return up.Contains(k); }
@@ -80,16 +75,8 @@ namespace UnityEngine {
         public static string persistentDataPath {
             get { Directory.CreateDirectory(Engine.PersistentDataPath); return Engine.PersistentDataPath; }
         }
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isMobilePlatform => false;
-        public static string version => "1.0";
-        public static string productName => "BelviRen";
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
         /// <summary>Raised for every log line (the tests read it).</summary>
         public static event Action<string, string, LogType> logMessageReceived;
         internal static void RaiseLog(string message, string trace, LogType type) => logMessageReceived?.Invoke(message, trace, type);
@@ -98,14 +85,12 @@ namespace UnityEngine {
         /// <summary>The desktop player holds every authorization.</summary>
         public static bool HasUserAuthorization(UserAuthorization mode) => true;
         public static AsyncOperation RequestUserAuthorization(UserAuthorization mode) { var op = new AsyncOperation(); op.Complete(); return op; }
-        public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
     }
 
     public static class Debug {
         static readonly object gate = new object();
         /// <summary>False keeps log lines off the console (they still reach logMessageReceived).</summary>
         public static bool echo = true;
-        public static bool isDebugBuild => true;
         static void Write(LogType type, object message) {
             string text = message is null ? "Null" : message.ToString();
             string line = type switch { LogType.Warning => "Warning: " + text, LogType.Error => "Error: " + text, LogType.Exception => "Exception: " + text, _ => text };
@@ -114,40 +99,27 @@ namespace UnityEngine {
         }
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception ex) => Write(LogType.Exception, ex.GetType().Name + ": " + ex.Message + Environment.NewLine + ex.StackTrace);
         public static void LogException(Exception ex, Object context) => LogException(ex);
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void Break() { }
     }
 
     public static class SleepTimeout { public const int NeverSleep = -1; public const int SystemSetting = -2; }
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
 
     public static class Screen {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
-        public static bool fullScreen { get; set; }
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
     }
 
     public enum CursorMode { Auto, ForceSoftware }
-    public enum CursorLockMode { None, Locked, Confined }
     public static class Cursor {
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
         /// <summary>The cursor's picture, by texture name (null for the system arrow).</summary>
         public static string current { get; private set; }
         public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode mode) => current = texture?.name;
@@ -172,13 +144,7 @@ namespace UnityEngine {
         internal static void Forget() => values = null;
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static int GetInt(string key, int def = 0) => Values.TryGetValue(key, out string v) && int.TryParse(v, out int i) ? i : def;
-        public static float GetFloat(string key, float def = 0f) => Values.TryGetValue(key, out string v) && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f) ? f : def;
-        public static string GetString(string key, string def = "") => Values.TryGetValue(key, out string v) ? v : def;
         public static void SetInt(string key, int value) { Values[key] = value.ToString(); Save(); }
-        public static void SetFloat(string key, float value) { Values[key] = value.ToString(System.Globalization.CultureInfo.InvariantCulture); Save(); }
-        public static void SetString(string key, string value) { Values[key] = value; Save(); }
-        public static void DeleteKey(string key) { Values.Remove(key); Save(); }
-        public static void DeleteAll() { Values.Clear(); Save(); }
         public static void Save() => System.IO.File.WriteAllLines(File, Values.Select(p => p.Key + "=" + p.Value));
     }
 
@@ -186,19 +152,6 @@ namespace UnityEngine {
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int minLines, int maxLines) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class MultilineAttribute : Attribute { public MultilineAttribute() { } public MultilineAttribute(int lines) { } }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } public RequireComponent(Type t, Type t2) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menuName) { } public AddComponentMenu(string menuName, int order) { } }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ContextMenu : Attribute { public ContextMenu(string itemName) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string fileName, menuName; public int order; }
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum)] public sealed class SelectionBaseAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class FormerlySerializedAsAttribute : Attribute { public FormerlySerializedAsAttribute(string oldName) { } }
 }
 
 namespace UnityEngine.SceneManagement {
@@ -206,7 +159,6 @@ namespace UnityEngine.SceneManagement {
     public struct Scene {
         public string name { get; internal set; }
         public int buildIndex { get; internal set; }
-        public bool isLoaded => true;
         public bool IsValid() => !string.IsNullOrEmpty(name);
     }
     public static class SceneManager {
@@ -215,7 +167,5 @@ namespace UnityEngine.SceneManagement {
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Engine.RequestScene(sceneName);
         public static void LoadScene(int buildIndex) { if (buildIndex >= 0 && buildIndex < Engine.SceneBuilders.Count) Engine.RequestScene(Engine.SceneBuilders.Keys.ElementAt(buildIndex)); }
         public static Scene GetActiveScene() => new Scene { name = Engine.ActiveScene, buildIndex = Engine.SceneBuilders.Keys.ToList().IndexOf(Engine.ActiveScene) };
-        public static int sceneCount => 1;
-        public static int sceneCountInBuildSettings => Engine.SceneBuilders.Count;
     }
 }

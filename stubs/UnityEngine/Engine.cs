@@ -54,7 +54,6 @@ namespace UnityEngine.Host {
 
         public static void DefineLayer(string name, int index) => userLayers[name] = index;
         internal static int UserLayer(string name) => name != null && userLayers.TryGetValue(name, out int i) ? i : -1;
-        internal static string UserLayerName(int layer) => userLayers.FirstOrDefault(p => p.Value == layer).Key ?? "";
 
         // ---- registry ----
         internal static void Register(GameObject go) {
@@ -67,7 +66,6 @@ namespace UnityEngine.Host {
         internal static void AddRoot(Transform t) { if (!t.m_GameObject.isAsset && !roots.Contains(t)) roots.Add(t); }
         internal static void RemoveRoot(Transform t) => roots.Remove(t);
         internal static void ReplaceRoot(Transform old, Transform nt) { int i = roots.IndexOf(old); if (i >= 0) roots[i] = nt; }
-        internal static int RootIndex(Transform t) => roots.IndexOf(t);
         /// <summary>The active objects with their depth, in hierarchy order (for the player's `show`).</summary>
         public static IEnumerable<(GameObject go, int depth)> Hierarchy(bool includeInactive = false) {
             foreach (Transform r in roots.ToArray())
@@ -207,7 +205,6 @@ namespace UnityEngine.Host {
             foreach (Transform r in roots.ToArray())
                 if (!r.m_GameObject.persistent) DestroyNow(r.m_GameObject);
             ActiveScene = name;
-            Time.levelLoadTime = Time.time;
             built.Clear();
             building = true;
             try { builder(); } finally { building = false; }
@@ -319,18 +316,6 @@ namespace UnityEngine.Host {
             float end = Time.time + seconds;
             while (Time.time < end - 1e-5f && !QuitRequested) { Step(dt); Thread.Sleep(0); }
         }
-        /// <summary>Steps frames of dt seconds until the condition holds, for at most maxSeconds of game time;
-        /// each frame also gives outside work (files, network) a millisecond.</summary>
-        public static bool RunUntil(Func<bool> condition, float maxSeconds = 30f, float dt = 1f / 30f) {
-            float end = Time.time + maxSeconds;
-            while (!condition()) {
-                if (Time.time >= end || QuitRequested) return condition();
-                Step(dt);
-                Thread.Sleep(1);
-            }
-            return true;
-        }
-
         /// <summary>Runs posted continuations on the loop's thread, as the engine's context does.</summary>
         sealed class LoopContext : SynchronizationContext {
             readonly ConcurrentQueue<(SendOrPostCallback, object)> queue = new ConcurrentQueue<(SendOrPostCallback, object)>();

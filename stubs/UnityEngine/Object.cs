@@ -175,7 +175,6 @@ namespace UnityEngine {
             foreach (Component c in components) if (!c.destroyed && c.GetType().Name == type) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
         public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -205,19 +204,6 @@ namespace UnityEngine {
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) {
-            var res = new List<T>();
-            for (Transform t = m_Transform; t != null; t = t.parentInternal)
-                if (includeInactive || t.gameObject.activeInHierarchy) res.AddRange(t.gameObject.GetComponents<T>());
-            return res.ToArray();
-        }
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) {
-            foreach (Component c in components.ToArray()) if (c is MonoBehaviour mb) Engine.CallMessage(mb, methodName, value);
-        }
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) {
-            foreach (GameObject go in m_Transform.SelfAndDescendants().ToArray()) if (go.activeInHierarchy) go.SendMessage(methodName, parameter, options);
-        }
 
         /// <summary>By name, or by a path of names from a root ("a/b"); active objects only.</summary>
         public static GameObject Find(string name) {
@@ -235,12 +221,8 @@ namespace UnityEngine {
             foreach (GameObject go in Engine.SceneObjects()) if (go.name == name && go.activeInHierarchy) return go;
             return null;
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag) => Engine.SceneObjects().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.SceneObjects().Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
     }
 
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Component : Object {
         [NonSerialized] internal GameObject m_GameObject;
@@ -256,7 +238,6 @@ namespace UnityEngine {
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public Component GetComponent(string type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
@@ -265,9 +246,6 @@ namespace UnityEngine {
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.BroadcastMessage(methodName, parameter, options);
     }
 
     public enum Space { World, Self }
@@ -287,7 +265,6 @@ namespace UnityEngine {
         public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
         public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value; hasChanged = true; } }
         public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position {
             get => parentInternal == null ? m_LocalPosition : parentInternal.TransformPoint(m_LocalPosition);
@@ -299,9 +276,6 @@ namespace UnityEngine {
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentInternal == null ? m_LocalScale : Vector3.Scale(parentInternal.lossyScale, m_LocalScale);
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.identity; }
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
@@ -310,26 +284,13 @@ namespace UnityEngine {
             Vector3 q = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(s.x == 0 ? 0 : q.x / s.x, s.y == 0 ? 0 : q.y / s.y, s.z == 0 ? 0 : q.z / s.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self) {
-            position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        }
-        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) {
             Quaternion q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
             else rotation = q * rotation;
         }
-        public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
-            else rotation = q * rotation;
-        }
-
         public Transform parent { get => parentInternal; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.parentInternal != null) t = t.parentInternal; return t; } }
         public int childCount => children.Count;
@@ -361,18 +322,7 @@ namespace UnityEngine {
             foreach (string part in n.Split('/')) { t = t.FindDirect(part); if (t == null) return null; }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
         public void DetachChildren() { foreach (Transform c in children.ToArray()) c.SetParent(null); }
-        public int GetSiblingIndex() => parentInternal != null ? parentInternal.children.IndexOf(this) : Engine.RootIndex(this);
-        public void SetSiblingIndex(int index) {
-            if (parentInternal == null) return;
-            parentInternal.children.Remove(this);
-            parentInternal.children.Insert(Math.Max(0, Math.Min(index, parentInternal.children.Count)), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parentInternal) if (t == p) return true; return false; }
-        public void LookAt(Transform target) { }
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         internal IEnumerable<GameObject> SelfAndDescendants() {
