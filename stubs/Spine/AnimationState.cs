@@ -129,7 +129,6 @@ namespace Spine {
                 return Math.Min(TrackTime, d);
             }
         }
-        public bool IsComplete => TrackTime >= Animation.Duration;
 
         internal TrackEntry(int trackIndex, Animation animation, bool loop) { TrackIndex = trackIndex; Animation = animation; Loop = loop; }
         internal void OnStart() => Start?.Invoke(this);

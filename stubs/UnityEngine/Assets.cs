@@ -4,33 +4,23 @@ using System;
 using System.IO;
 
 namespace UnityEngine {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
     public class Texture : Object {
         [SerializeField] internal int m_Width, m_Height;
         public virtual int width { get => m_Width; set => m_Width = value; }
         public virtual int height { get => m_Height; set => m_Height = value; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
     }
 
     public class Texture2D : Texture {
-        internal byte[] m_Data;
         public Texture2D(int width, int height) { m_Width = width; m_Height = height; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
-        public TextureFormat format => TextureFormat.RGBA32;
-        /// <summary>Reads the size from a PNG (or JPEG) header and keeps the bytes; false for other data.</summary>
-        public bool LoadImage(byte[] data) => LoadImage(data, false);
-        public bool LoadImage(byte[] data, bool markNonReadable) {
+        /// <summary>Reads the size from a PNG (or JPEG) header; false for other data.</summary>
+        public bool LoadImage(byte[] data) {
             if (!ImageSize(data, out int w, out int h)) { m_Width = m_Height = 8; return false; }
-            m_Width = w; m_Height = h; m_Data = data;
+            m_Width = w; m_Height = h;
             return true;
         }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public byte[] EncodeToPNG() => m_Data;
         internal static bool ImageSize(byte[] d, out int w, out int h) {
             w = h = 0;
             if (d == null || d.Length < 24) return false;
@@ -52,7 +42,6 @@ namespace UnityEngine {
         }
     }
 
-    public enum SpriteMeshType { FullRect, Tight }
 
     public sealed class Sprite : Object {
         Texture2D m_Texture;
@@ -63,11 +52,8 @@ namespace UnityEngine {
         /// <summary>pivot is relative to the rect (0..1), as the engine takes it.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
             new Sprite { m_Texture = texture, m_Rect = rect, m_Pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), m_PixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit);
         public Texture2D texture => m_Texture;
         public Rect rect => m_Rect;
-        public Rect textureRect => m_Rect;
         /// <summary>In pixels from the rect's corner, as the engine reports it.</summary>
         public Vector2 pivot => m_Pivot;
         public float pixelsPerUnit => m_PixelsPerUnit;
@@ -107,13 +93,7 @@ namespace UnityEngine {
         public Shader shader { get => m_Shader; set => m_Shader = value; }
         public Texture mainTexture { get => m_MainTexture; set => m_MainTexture = value; }
         public Color color { get => m_Color; set => m_Color = value; }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
-        public Vector2 mainTextureOffset { get; set; }
-        public void SetColor(string name, Color c) { if (name == "_Color") m_Color = c; }
-        public Color GetColor(string name) => m_Color;
-        public void SetTexture(string name, Texture t) { if (name == "_MainTex") m_MainTexture = t; }
         public Texture GetTexture(string name) => m_MainTexture;
-        public void SetFloat(string name, float v) { }
     }
 
     public sealed class Font : Object {

@@ -26,12 +26,6 @@ namespace UnityEngine {
             Array.Copy(m_Data, start, data, 0, Math.Min(data.Length, m_Data.Length - start));
             return true;
         }
-        public bool SetData(float[] data, int offsetSamples) {
-            int start = offsetSamples * m_Channels;
-            if (data == null || start < 0 || start > m_Data.Length) return false;
-            Array.Copy(data, 0, m_Data, start, Math.Min(data.Length, m_Data.Length - start));
-            return true;
-        }
 
         /// <summary>Reads a RIFF WAVE file (PCM 8/16/24/32-bit, 32-bit float, any channel count);
         /// null for data it cannot read.</summary>
@@ -133,7 +127,6 @@ namespace UnityEngine {
             startTime = Time.time;
             return recording;
         }
-        public static bool IsRecording(string deviceName) => recording != null && (looping || Position() < recording.samples);
         public static int GetPosition(string deviceName) => recording == null ? 0 : looping ? Position() % Math.Max(1, recording.samples) : Math.Min(Position(), recording.samples);
         public static void End(string deviceName) => recording = null;
         static int Position() => (int)((Time.time - startTime) * recording.frequency);
@@ -148,7 +141,6 @@ namespace UnityEngine.Android {
     /// <summary>The desktop player holds every permission.</summary>
     public struct Permission {
         public const string Microphone = "android.permission.RECORD_AUDIO";
-        public static bool HasUserAuthorizedPermission(string permission) => true;
         public static void RequestUserPermission(string permission) { }
     }
 }

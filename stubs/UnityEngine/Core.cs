@@ -48,14 +48,12 @@ namespace UnityEngine {
         static readonly object gate = new object();
         public static Vector3 mousePosition { get; private set; }
         public static bool simulateMouseWithTouches { get; set; } = true;
-        public static bool anyKey { get { lock (gate) return held.Count > 0; } }
         public static bool GetKey(KeyCode k) { lock (gate) return held.Contains(k); }
         public static bool GetKeyDown(KeyCode k) { lock (gate) return down.Contains(k); }
         public static bool GetKeyUp(KeyCode k) { lock (gate) return up.Contains(k); }
         public static bool GetKey(string name) => GetKey(Parse(name));
         public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
         public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
-        public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
         static KeyCode Parse(string name) => Enum.TryParse(name, true, out KeyCode k) ? k : KeyCode.None;
@@ -159,7 +157,6 @@ namespace UnityEngine.SceneManagement {
     public struct Scene {
         public string name { get; internal set; }
         public int buildIndex { get; internal set; }
-        public bool IsValid() => !string.IsNullOrEmpty(name);
     }
     public static class SceneManager {
         /// <summary>At the end of the frame, as the engine does.</summary>

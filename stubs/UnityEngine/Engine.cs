@@ -382,7 +382,6 @@ namespace UnityEngine {
     public class AsyncOperation : YieldInstruction {
         bool m_Done;
         Action<AsyncOperation> m_Completed;
-        public bool allowSceneActivation = true;
         public int priority;
         public virtual float progress => m_Done ? 1f : 0f;
         public bool isDone => m_Done;

@@ -21,7 +21,6 @@ namespace UnityEngine.EventSystems {
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
         /// <summary>-1 for the left mouse button, as the engine numbers it.</summary>
-        public int pointerId { get; set; } = -1;
         public InputButton button { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
         public GameObject pointerPress { get; set; }
@@ -46,7 +45,6 @@ namespace UnityEngine.EventSystems {
                 return null;
             }
         }
-        public GameObject currentSelectedGameObject => m_Selected;
         public void SetSelectedGameObject(GameObject selected) => m_Selected = selected;
 
         /// <summary>Every active graphic that takes raycasts and whose rect holds the point, topmost

@@ -347,7 +347,6 @@ namespace UnityEngine {
 
     public class MonoBehaviour : Behaviour {
         [NonSerialized] internal bool awoken, started, enabledCalled;
-        public bool useGUILayout = true;
 
         public static void print(object message) => Debug.Log(message);
 

@@ -76,23 +76,20 @@ namespace UnityEngine.UI {
         }
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
 
-        [SerializeField] Text m_CaptionText, m_ItemText;
-        [SerializeField] Image m_CaptionImage, m_ItemImage;
+        [SerializeField] Text m_CaptionText;
+        [SerializeField] Image m_CaptionImage;
         [SerializeField] List<OptionData> m_Options = new List<OptionData>();
         [SerializeField] int m_Value;
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
 
         public Text captionText { get => m_CaptionText; set => m_CaptionText = value; }
         public Image captionImage { get => m_CaptionImage; set => m_CaptionImage = value; }
-        public Text itemText { get => m_ItemText; set => m_ItemText = value; }
-        public Image itemImage { get => m_ItemImage; set => m_ItemImage = value; }
         public List<OptionData> options { get => m_Options; set { m_Options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
         /// <summary>The selected index. Setting it clamps to the options, shows the option and, if the
         /// index changed, fires onValueChanged.</summary>
         public int value { get => m_Value; set => Set(value, true); }
-        public void SetValueWithoutNotify(int input) => Set(input, false);
         void Set(int v, bool notify) {
             if (m_Options.Count == 0) return;
             v = Mathf.Clamp(v, 0, m_Options.Count - 1);
