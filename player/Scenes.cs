@@ -23,7 +23,9 @@ namespace Player {
         static SerialListener2 GlobalObject() {
             if (Global._Global != null) return Global._Global.GetComponentInChildren<SerialListener2>(true);
             var g = Add<Global>("Global");
-            return Add<SerialListener2>("SerialListener", g.transform);
+            var seli = Add<SerialListener2>("SerialListener", g.transform);
+            seli.timeout = 100; // ms a read waits, so a port that never answers does not hold the frame
+            return seli;
         }
 
         /// <summary>The object every CatalogLoader looks up when it wakes: child 0 holds a Slider.</summary>

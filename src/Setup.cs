@@ -779,11 +779,14 @@ public class Setup : MonoBehaviour
     public void ChangeLanguage(bool isPT)
     {
         isPt = isPT;
+        bool touchFirst = inputType == LoadType.Touch || inputType == LoadType.SelectWithTouch || inputType == LoadType.DetectWithTouch;
         if (isPT)
         {
             buttonBorder.transform.position = buttons[0].transform.position;
-            // Assumes option 0 is the touch entry (interfaceTexts[2]) and renames it.
-            ports.options[0].text = interfaceTexts[2].ptText;
+            // Option 0 is the touch entry (interfaceTexts[2]) only in the modes whose list starts
+            // with it; in the others it is a port name and stays.
+            if (touchFirst)
+                ports.options[0].text = interfaceTexts[2].ptText;
             // The caption is relabelled only when it currently shows the touch entry, so a
             // selected port name stays unchanged.
             if (ports.transform.GetChild(0).GetComponent<Text>().text == interfaceTexts[2].ukText || ports.transform.GetChild(0).GetComponent<Text>().text == interfaceTexts[2].ptText)
@@ -794,7 +797,8 @@ public class Setup : MonoBehaviour
         else
         {
             buttonBorder.transform.position = buttons[1].transform.position;
-            ports.options[0].text = interfaceTexts[2].ukText;
+            if (touchFirst)
+                ports.options[0].text = interfaceTexts[2].ukText;
             if (ports.transform.GetChild(0).GetComponent<Text>().text == interfaceTexts[2].ukText || ports.transform.GetChild(0).GetComponent<Text>().text == interfaceTexts[2].ptText)
             {
                 ports.transform.GetChild(0).GetComponent<Text>().text = interfaceTexts[2].ukText;

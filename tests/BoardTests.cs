@@ -7,7 +7,7 @@ using UnityEngine.Host;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>The board (the device stand-in on /dev/ttyUSB14 and 15) read by the loader, the
+/// <summary>The board (the device stand-in on /dev/ttyUSB14 and 15, and a silent port on 10) read by the loader, the
 /// board-test screen and the stage. The loader lists ports through .NET's GetPortNames, so the tests
 /// that list them need the links listed: run under stubs/device/with-ports.sh.</summary>
 public class BoardTests : IDisposable {
@@ -38,6 +38,8 @@ public class BoardTests : IDisposable {
     [Fact]
     public void SelectListsThePortsAndPlayOpensTheStageOnTheChosenOne() {
         Loader(Setup.LoadType.Select);
+        Game.Do("click SettingsButton");
+        Game.Do("click EN"); // renames the touch entry only, and this list has none
         AreListed();
         Game.Do("select Ports " + Array.IndexOf(Listed(), board.Links[1]));
         Game.Do("key Return");
@@ -47,10 +49,17 @@ public class BoardTests : IDisposable {
     }
 
     [Fact]
-    public void DetectListsThePortsThatAnswerTheProbe() {
-        Loader(Setup.LoadType.Detect);
+    public void DetectListsThePortsThatAnswerTheProbeAndPassesOverASilentOne() {
+        const string silent = "/dev/ttyUSB10"; // a new pseudo-terminal's master side: it opens, and nobody answers on it
+        File.Delete(silent);
+        File.CreateSymbolicLink(silent, "/dev/ptmx");
+        try {
+            Loader(Setup.LoadType.Detect);
+        } finally {
+            File.Delete(silent);
+        }
         AreListed();
-        Assert.Equal(Listed().Length + " / " + Listed().Length, Game.Find("CheckProgress").GetComponent<Text>().text);
+        Assert.DoesNotContain(silent, Listed());
     }
 
     [Fact]

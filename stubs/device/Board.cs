@@ -75,19 +75,20 @@ public sealed class Board : IDisposable {
         lock (gate) { ids = (int[])newIds.Clone(); frame = f; version++; }
     }
 
-    /// <summary>Stops serving, closes the ports and removes the links.</summary>
+    /// <summary>Stops serving, closes the ports and removes the links; a second caller returns once
+    /// the first is done (a signal's handler must not let the program end before the links go).</summary>
     public void Stop() {
         lock (ports) {
             if (stopped) { return; }
             stopped = stopping = true;
-        }
-        if (thread != null && thread != Thread.CurrentThread) { thread.Join(); }
-        if (watch >= 0) { close(watch); }
-        foreach (var p in ports) {
-            if (p == null) { continue; }
-            if (p.Link != null && new FileInfo(p.Link).LinkTarget == p.Pts) { File.Delete(p.Link); }
-            if (p.Slave >= 0) { close(p.Slave); }
-            if (p.Fd >= 0) { close(p.Fd); }
+            if (thread != null && thread != Thread.CurrentThread) { thread.Join(); }
+            if (watch >= 0) { close(watch); }
+            foreach (var p in ports) {
+                if (p == null) { continue; }
+                if (p.Link != null && new FileInfo(p.Link).LinkTarget == p.Pts) { File.Delete(p.Link); }
+                if (p.Slave >= 0) { close(p.Slave); }
+                if (p.Fd >= 0) { close(p.Fd); }
+            }
         }
     }
 

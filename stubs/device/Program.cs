@@ -24,10 +24,11 @@ static class Program {
             Console.Error.WriteLine(e.Message);
             return 1;
         }
-        using var _ = board;
         using var onInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, _ => board.Stop());
         using var onTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, _ => board.Stop());
         using var onHup = PosixSignalRegistration.Create(PosixSignal.SIGHUP, _ => board.Stop());
+        // Declared after the handlers, so that it stops the board while they still hold a signal.
+        using var _ = board;
         for (int i = 0; i < count; i++) { Console.WriteLine($"{board.Links[i]} {board.PtsPaths[i]}"); }
         for (string line; (line = Console.ReadLine()?.Trim()) != null && line != "quit";) {
             try {
