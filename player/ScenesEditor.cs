@@ -27,6 +27,7 @@ namespace Player {
             var bpt = Add<Bouppeteer2>("Bouppeteer");
             bpt.stage = stage;
             bpt.mainCamera = cam;
+            bpt.wait = 0; // EditorManager reports once per key, so a figure taken off leaves at the next report
             stage.bouppeteer = bpt;
 
             var em = Rect("Editor", canvas, 960, 540, 1920, 1080).gameObject.AddComponent<EditorManager>();

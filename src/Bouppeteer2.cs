@@ -395,6 +395,7 @@ public class Bouppeteer2 : MonoBehaviour
                         bb.lastSeen = Time.time;
 
                         Bou b = newObject.GetComponent<Bou>();
+                        name = b.title;
 		
 						int type = 0;
 						bool doReact = true;

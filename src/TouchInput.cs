@@ -685,6 +685,8 @@ public class TouchInput : InputNotifier
 
         if (img.sprite == emptyBou)
         {
+            // Nothing to drag, so the release acts on no earlier drag either.
+            whoIsDragging = -1;
             return;
         }
 
@@ -787,8 +789,8 @@ public class TouchInput : InputNotifier
     public void StopDrag()
     {
         // temp is reset here so DropAtStoryboard can run once for this release. A drag from a board
-        // slot is not put on the board again; it is handled below.
-        if (screenArea.mouseIsOver && (whoIsDragging < 10 || whoIsDragging >= 20))
+        // slot is not put on the board again; it is handled below, and no drag (-1) does nothing.
+        if (screenArea.mouseIsOver && ((whoIsDragging >= 0 && whoIsDragging < 10) || whoIsDragging >= 20))
         {
             temp = false;
             DropAtStoryboard();
@@ -996,8 +998,8 @@ public class TouchInput : InputNotifier
         }
 
         kitBous.Add(100, randomKit);
-        // SetKit adds group*kitsPerGroup, so this selects kit 100 only while group is 0.
-        SetKit(100);
+        // SetKit adds group*kitsPerGroup, so the page offset is taken off to select kit 100 on any page.
+        SetKit(100 - group * kitsPerGroup);
     }
 
     public void WeatherKit()

@@ -46,12 +46,17 @@ public class EditorTests {
     [Fact]
     public void PutBackspaceReturnAndClearTakeFiguresOnAndOff() {
         Started();
+        string log = Path.Combine(Application.persistentDataPath, "log.txt");
+        Logger.target(log);
         foreach (int i in new[] { 6, 8, 10 }) { Game.Do("select Figures " + i); Game.Do("click Put"); }
         Game.Run(1);
         Assert.Equal(new[] { "GirlForest", "Dog", "Wolf" }, OnStage);
+        Assert.Equal(new[] { "GirlForest added.", "Dog added.", "Wolf added." }, File.ReadLines(log).Where(l => l.EndsWith(" added.")).Select(l => l.Split(" : ")[1]));
         Game.Do("key Backspace");
-        Assert.True(Game.Until(() => OnStage.Length == 2, 3));
-        Assert.Equal(new[] { "GirlForest", "Dog" }, OnStage);
+        Game.Run(0.3f);
+        Game.Do("key Backspace");
+        Assert.True(Game.Until(() => OnStage.Length == 1, 3));
+        Assert.Equal(new[] { "GirlForest" }, OnStage);
         Game.Do("key Return");
         Assert.True(Game.Until(() => OnStage.Length == 0, 3));
         Game.Do("click Put");

@@ -46,12 +46,31 @@ public class TouchTests {
         Assert.All(touch.kits, k => Assert.False(k.interactable));
         Game.Do("call Touch ShiftKit -1");
         Assert.True(touch.kits[0].interactable);
+        Game.Do("call Touch ShiftKit 1");
         Game.Do("click Shuffle");
         // The shuffled kit takes each position from a random kit, so its 4th and 5th are protagonists.
         var picks = touch.kitBous[100];
         Assert.Equal(5, picks.Count);
         Assert.All(picks.Skip(3), b => Assert.Equal("Protagonist", b.type));
-        Assert.Equal(Sprite(picks[0].id), touch.bous[0].sprite);
+        Assert.Equal(picks.Select(b => Sprite(b.id)), touch.bous.Take(5).Select(b => b.sprite));
+    }
+
+    [Fact]
+    public void ADragFromAnEmptySlotChangesNothing() {
+        Drag(13, "900 600");
+        Game.Do("call Touch SetKit 1");
+        Drag(3, "460 160", 1);
+        Assert.True(Shows("GirlForest"));
+        Game.Do("call Touch SetKit 2");
+        Drag(13, "900 600"); // after a drop from the kit
+        Game.Do("mouse 460 160");
+        Drag(11, "460 160"); // a tap on slot 1
+        Drag(13, "900 600"); // after a tap
+        Game.Run(0.5f);
+        Assert.Equal("GirlForest", Figures());
+        Assert.Equal(new[] { touch.emptyBou, Sprite(7) }, Board().Take(2));
+        Assert.All(Board().Skip(2), s => Assert.Equal(touch.emptyBou, s));
+        Assert.False(Game.Logged("Exception"));
     }
 
     [Fact]
