@@ -27,6 +27,10 @@ namespace Player {
 
             Engine.Reset();
             Scenes.Register();
+            if ((scene == "World4" || scene == "World2") && CatalogManager.count < 1) {
+                Console.Error.WriteLine(scene + " needs the catalog the loader loads: start Setup and press Return (World4), or F1 and then Return (World2)");
+                return 1;
+            }
             Engine.LoadSceneNow(scene);
             Run(new Commands());
             return 0;

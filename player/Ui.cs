@@ -44,7 +44,7 @@ namespace Player {
         /// <summary>Calls a handler that the scene wired to an event of this object's UI.</summary>
         public static bool Call(GameObject go, string method, string arg) {
             foreach (Component c in go.GetComponents<Component>()) {
-                MethodInfo m = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                MethodInfo m = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
                     .Where(x => x.Name == method && x.GetParameters().Length <= 1).OrderBy(x => x.GetParameters().Length == (arg == null ? 0 : 1) ? 0 : 1).FirstOrDefault();
                 if (m == null) continue;
                 var ps = m.GetParameters();

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using System.Reflection;
+using System.Linq;
 using BelviRen;
 using BelviRen.Device;
 using UnityEngine;
@@ -47,7 +47,7 @@ public class FirstTests {
     /// switches to manual input.</summary>
     [Fact]
     public void BoardIdsMakeFiguresComeChangeMoodAndLeave() {
-        using var board = new Board(1, 20);
+        using var board = new Board(1, 11);
         board.SetIds(7, 9);
         Game.Fresh();
         Settings.portName = board.Links[0]; // as Probe's Play leaves it
@@ -103,11 +103,12 @@ public class FirstTests {
 
     [Fact]
     public void ProbeConnectsShowsTheBoardsIdsClosesAndPlaysWorldOnThatPort() {
-        using var board = new Board(1, 21);
+        using var board = new Board(1, 12);
         board.SetIds(3, 7);
         Game.Start("Probe");
-        // .NET lists ports from /sys/class/tty, where the board's link is not (with-ports.sh does that for runs).
-        typeof(DeviceProbe).GetField("portNames", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new[] { board.Links[0] });
+        var listed = Game.Find("Port").GetComponent<UnityEngine.UI.Dropdown>().options.Select(o => o.text).ToList();
+        Assert.Contains(board.Links[0], listed); // listed only under stubs/device/with-ports.sh
+        Game.Do("select Port " + listed.IndexOf(board.Links[0]));
         Game.Do("click Connect");
         Assert.True(Game.Until(() => { Game.Do("click Update"); return Game.Shown().Contains("\"7\""); }, 5));
         Game.Do("click Close");
