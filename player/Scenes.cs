@@ -23,8 +23,14 @@ namespace Player {
         static SerialListener2 GlobalObject() {
             if (Global._Global != null) return Global._Global.GetComponentInChildren<SerialListener2>(true);
             var g = Add<Global>("Global");
-            var seli = Add<SerialListener2>("SerialListener", g.transform);
-            seli.timeout = 100; // ms a read waits, so a port that never answers does not hold the frame
+            return Listener("SerialListener", g.transform);
+        }
+
+        /// <summary>A serial listener as the scenes set it: a read waits 100 ms, so a port that never
+        /// answers does not hold the frame.</summary>
+        static SerialListener2 Listener(string name, Transform parent = null) {
+            var seli = Add<SerialListener2>(name, parent);
+            seli.timeout = 100;
             return seli;
         }
 

@@ -51,8 +51,7 @@ namespace Player {
             var canvas = Canvas();
             KeptGlobal(canvas);
             var stage = World4Stage();
-            var seli = Add<SerialListener2>("Serial");
-            seli.timeout = 100;
+            var seli = Listener("Serial");
             var grid = World4Grid(canvas);
             var touch = World4Touch(canvas, cam, stage);
             var screen = Picture("Screen", canvas, 960, 540, 1920, 1080, false, "screen").gameObject;
