@@ -22,7 +22,9 @@ public class GridManager2 : InputNotifier {
 		}
 		input = newInput;
 		label.text =  newInput == null ? "..." : newInput.port;
-		input.Enable(this.UpdateGrid);
+		if (input != null) {
+			input.Enable(this.UpdateGrid);
+		}
 	}
 
 	private List<int> inputIDs = new List<int>();

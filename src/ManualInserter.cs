@@ -40,8 +40,7 @@ public class ManualInserter : InputNotifier
 
         foreach(BouConverter.BouToBeyBou pair in bouConverter.pairs)
         {
-            // Pairs without a bou are skipped, so option indices can fall out of step with pairs
-            // indices.
+            // Pairs without a bou are skipped; Put skips them too, so option i is the i-th pair with a bou.
             if (pair.bou == null) continue;
             options.Add( new Dropdown.OptionData(pair.bou.title, pair.bou.sprite));
         }
@@ -68,8 +67,9 @@ public class ManualInserter : InputNotifier
     {
         try
         {
-            // Looks up pairs by dropdown index; an out-of-range index is caught and logged.
-            slots.Add(bouConverter.pairs[dropdown.value].id);
+            // Looks up the pairs with a bou, as the options were built, by dropdown index; an
+            // out-of-range index is caught and logged.
+            slots.Add(bouConverter.pairs.FindAll(p => p.bou != null)[dropdown.value].id);
             notify(slots.Count, slots.ToArray());
         }
         catch(Exception e)

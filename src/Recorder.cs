@@ -79,9 +79,10 @@ public class Recorder : MonoBehaviour
     {
         if (!active)
         {
+            // No microphone, or a playing source: nothing is recorded, so nothing shows it.
+            if (!this.Begin()) return;
             micGO.GetComponent<Image>().sprite = micRec;
             touchInputScript.ShowRec();
-            this.Begin();
             StartCoroutine(touchInputScript.FadeImage(false));
             active = true;
             return;

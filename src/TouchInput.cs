@@ -878,6 +878,9 @@ public class TouchInput : InputNotifier
                 slots[i] = 0;
             }
         }
+
+        // One item was taken off, so the last slot is empty after the shift (or was the one emptied).
+        slots[slots.Count - 1] = 0;
     }
 
     /// <summary>
@@ -1008,7 +1011,8 @@ public class TouchInput : InputNotifier
 
     public void AddNightToKits()
     {
-        for (int i = 1; i < kitBous.Count; i++)
+        // Every kit but the weather kit 0, by its key: the keys need not be contiguous (the shuffled kit is 100).
+        foreach (int i in kitBous.Keys.Where(k => k != 0))
         {
             kitBous[i].Insert(0, kitBous[0][0]);
         }

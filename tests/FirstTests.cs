@@ -76,6 +76,7 @@ public class FirstTests {
         Game.Do("key Alpha1");
         Game.Do("key Space");
         Assert.True(Game.Until(WorldBuilt, 120));
+        UnityEngine.Object.FindObjectOfType<BouConverter>().pairs.Insert(0, new BouConverter.BouToBeyBou()); // a pair without a figure
         Game.Do("key Tab");
         Game.Run(0.1f);
         Assert.True(Active("Details") && Active("ScenarioArea") && Active("ManualInserter"));

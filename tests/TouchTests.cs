@@ -85,6 +85,10 @@ public class TouchTests {
         Assert.True(Shows("Butterflies GirlForest"));
         Assert.Equal(Sprite(3), touch.board[1].sprite);
         Drag(20, "460 160", 1); // refused: slot 1 is taken
+        Drag(0, "1660 160", 7); // the park on the last slot, and off again
+        Assert.True(Shows("Butterflies GirlForest Park"));
+        Game.Do("click Slot7/Remove");
+        Assert.True(Shows("Butterflies GirlForest"));
         Drag(11, "860 160", 3); // dragged off the board, onto an empty slot
         Assert.True(Shows("GirlForest"));
         Assert.Equal(touch.emptyBou, touch.board[3].sprite);
