@@ -158,6 +158,7 @@ public class CatalogLoader : MonoBehaviour {
 
         if (CatalogManager.isInternal) {
             Texture2D tex = Resources.Load(path, typeof(Texture2D)) as Texture2D;
+            if (tex == null) return null;
             // Without a pivot the sprite is anchored at its bottom-left corner (Vector2.zero).
             res = Sprite.Create(tex, new Rect(0f, 0f, tex.width, tex.height), pivot.HasValue ? pivot.Value : Vector2.zero);
             res.name = Path.GetFileNameWithoutExtension(path);
@@ -702,8 +703,9 @@ public class CatalogLoader : MonoBehaviour {
     }
 
     /// <summary>
-    /// Destroys the group children whose names match the groups' "state" attributes and clears
-    /// every track slot. The array keeps its length. Destroy takes effect at the end of the frame.
+    /// Destroys the group children whose names match the groups' "state" attributes ("a" for a
+    /// group without one, as LoadScenarioData names it) and clears every track slot. The array
+    /// keeps its length. Destroy takes effect at the end of the frame.
     /// </summary>
     public void UnloadScenarioData(int id) {
         BouDetails bdCur = new BouDetails();
@@ -731,7 +733,7 @@ public class CatalogLoader : MonoBehaviour {
                 XAttribute alt = null;
                 if(group.HasAttributes) alt = group.Attribute("state");
                 foreach(Transform go in templatw.transform){
-                    if(go.gameObject.name == alt.Value){
+                    if(go.gameObject.name == (alt == null ? "a" : alt.Value)){
                         Destroy(go.gameObject);
                     }
                 }
@@ -3036,7 +3038,7 @@ public class CatalogLoader : MonoBehaviour {
         float totalProgress = builders.Count;
         float step = 1f / totalProgress;
         int comCount = 0;
-        Task<GameObject>[] buildersArray = builders.ToArray();
+        Task<GameObject>[] buildersArray = builders.ToArray(), allBuilders = buildersArray;
         while(builders.Count > 0) {
             // Removes each build as it finishes and reports the count done. For example, 4 builds
             // report 0.25, 0.5, 0.75 and 1.
@@ -3047,7 +3049,7 @@ public class CatalogLoader : MonoBehaviour {
         }
 
         // wait for all assets to load
-        return await Task.WhenAll(builders);
+        return await Task.WhenAll(allBuilders);
     }
 
     /// <summary>

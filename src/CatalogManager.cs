@@ -253,7 +253,7 @@ public class CatalogManager {
 		if (path.Length < 1) {
 			path = "catalog.xml";
 		}
-		string fullPath = Path.Combine(root, path);
+		string fullPath = Path.Combine(Root, path);
 
 		Debug.Log("CatalogManager.Save: " + fullPath);
 		FileStream output = null;

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,5 +21,17 @@ public class CatalogTests {
         Assert.Equal(1, CatalogManager.getOrder("Dog"));
         Assert.Equal("Boy", CatalogManager.get(10, "title").Single().Value);
         Assert.Equal("Forest", CatalogManager.kitList.Single().name);
+    }
+
+    [Fact]
+    public void SavesTheCatalogWhenTheRootNamesTheCatalogFile() {
+        Game.Fresh();
+        string xml = Path.Combine(Game.NewFolder("catalog"), "catalog.xml");
+        Global.resourcesRoot = xml;
+        File.WriteAllText(xml, "<Catalog><Bou id=\"1\"><type>State</type><title>Sun</title><path>sun</path><image>icon.png</image></Bou></Catalog>");
+        Assert.Equal(1, CatalogManager.Load());
+        File.WriteAllText(xml, "<Catalog/>");
+        Assert.True(CatalogManager.Save());
+        Assert.Equal("Sun", XElement.Load(xml).Element("Bou").Element("title").Value);
     }
 }

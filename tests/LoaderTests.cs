@@ -89,6 +89,25 @@ public class LoaderTests {
     }
 
     [Fact]
+    public void TheBuiltInCatalogLoadsWhenAKitsPictureIsMissing() {
+        string builtIn = Engine.ResourcesPath, copy = Game.NewFolder("resources");
+        foreach (string f in Directory.GetFiles(builtIn, "*", SearchOption.AllDirectories)) {
+            string to = Path.Combine(copy, Path.GetRelativePath(builtIn, f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(f, to);
+        }
+        string xml = Path.Combine(copy, "Catalog", "catalog.xml");
+        File.WriteAllText(xml, File.ReadAllText(xml).Replace("name=\"Sea\">bous/icon.png", "name=\"Sea\">bous/none.png"));
+        Game.Serve();
+        Engine.ResourcesPath = copy;
+        try {
+            Game.Start("Setup", Setup.LoadType.Internal);
+            Assert.True(Game.Until(Ready));
+            Assert.Equal(35, CatalogLoader.assets.Count);
+        } finally { Engine.ResourcesPath = builtIn; }
+    }
+
+    [Fact]
     public void CopyBouGivesALiveFigure() {
         Game.Serve();
         Game.Start("Setup");
