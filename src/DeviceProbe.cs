@@ -269,9 +269,8 @@ public class DeviceProbe : MonoBehaviour
             sp.Parity = Parity.None;
             sp.DataBits = 8;
             sp.StopBits = StopBits.One;
-            // SerialPort timeouts are in milliseconds. An interval of 0.1 gives 0.05, rounded up
-            // to 1 ms, so reads give up almost immediately.
-            int span = Mathf.CeilToInt(interval / 2);
+            // SerialPort timeouts are in milliseconds: half the interval, 50 ms for 0.1 s.
+            int span = Mathf.CeilToInt(interval * 1000 / 2);
             sp.WriteTimeout = span;
             sp.ReadTimeout = span;
         }

@@ -184,8 +184,8 @@ public class SerialListener : InputNotifier
                         count = newSP.ReadByte();
                         if (count == 0)
                         {
-                            // A zero count retries; continue skips the attempt increment, so a
-                            // port that keeps answering zero never stops.
+                            // A zero count retries, as one more attempt.
+                            atemptCount++;
                             continue;
                         }
 
@@ -196,9 +196,9 @@ public class SerialListener : InputNotifier
                             notify(count);
                             portsVerified.Add(newSP);
                         }
-                        // The port is closed but the loop keeps polling; the next pass reopens it
-                        // and can add it again.
+                        // The port is closed and the probe ends.
                         newSP.Close();
+                        break;
                     }
                     else
                     {
@@ -206,6 +206,7 @@ public class SerialListener : InputNotifier
                         count = message;
                         if (count == 0)
                         {
+                            atemptCount++;
                             continue;
                         }
 
@@ -215,6 +216,7 @@ public class SerialListener : InputNotifier
                             portsVerified.Add(newSP);
                         }
                         newSP.Close();
+                        break;
                     }
 
                 }
@@ -223,9 +225,8 @@ public class SerialListener : InputNotifier
                     // timeout, so we increase initialization time
                     // there are certain issues arising from weird
                     // baud rates that can only be fixed with an increased wait time
-                    timeout *= 2;
-                    newSP.ReadTimeout = timeout;
-                    newSP.WriteTimeout = timeout;
+                    newSP.ReadTimeout *= 2;
+                    newSP.WriteTimeout *= 2;
 
                 }
                 catch (Exception e)
@@ -256,6 +257,8 @@ public class SerialListener : InputNotifier
 
             }
         }
+        // A port still open when the attempts run out is closed, as no list holds it.
+        newSP.Close();
     }
 
     /// <summary>
@@ -418,7 +421,11 @@ public class SerialListener : InputNotifier
                     // After more than atemptLimit timeouts in a row the port is closed, so the
                     // next pass picks a port again.
                     if (atemptCount > this.atemptLimit)
+                    {
+                        atemptCount = 0;
                         sp.Close();
+                        continue;
+                    }
                 }
                 catch (UnexpectedException e)
                 {
@@ -535,15 +542,20 @@ public class SerialListener : InputNotifier
                         Logger.log(m);
                         sp.Close();
                         valid = false;
-                        continue;
                     }
                 }
                 else // manual portname definition
                 {
-                    sp.Open();
-                    // A port that keeps failing to open throws out of the coroutine, ending it
-                    // with checking still true.
-                    continue;
+                    try
+                    {
+                        sp.Open();
+                    }
+                    catch (Exception e)
+                    {
+                        string m = string.Format("{0}@SerialListener: {1}", e.GetType().Name, e.Message);
+                        Debug.LogWarning(m);
+                        Logger.log(m);
+                    }
                 }
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using BelviRen;
 using BelviRen.Device;
 using UnityEngine;
@@ -68,6 +69,37 @@ public class FirstTests {
         Game.Do("key Pause");
         Assert.False(Active("SerialListener"));
         Assert.Contains("\"Manual\"", Game.Shown());
+    }
+
+    /// <summary>A chosen port that will not open (unplugged) is tried again each second while the
+    /// stage goes on, and read once the board is there.</summary>
+    [Fact]
+    public void AnUnpluggedPortIsTriedAgainWhileTheStageGoesOn() {
+        Game.Fresh();
+        Settings.portName = "/dev/ttyUSB11"; // as Probe's Play leaves it
+        Player.Scenes.Register();
+        Engine.LoadSceneNow("World");
+        // On another thread, so that a loop that never yields fails the test instead of hanging it.
+        Assert.True(Task.Run(() => Game.Until(() => WorldBuilt() && Game.Logged("@SerialListener"), 60)).Wait(90000), "the frame loop froze");
+        using var board = new Board(1, 11);
+        board.SetIds(7);
+        Assert.True(Game.Until(() => Game.Shown().Contains("GirlForest(Clone)"), 30));
+    }
+
+    /// <summary>With no port chosen the stage tries the ports in turn, and leaves one that opens
+    /// but never answers after its timeouts.</summary>
+    [Fact]
+    public void ASilentPortIsLeftForTheNextOne() {
+        using var board = new Board(1, 10);
+        board.SetIds(7);
+        const string silent = "/dev/ttyUSB11"; // tried first; a new pseudo-terminal's master side, as in BoardTests
+        File.CreateSymbolicLink(silent, "/dev/ptmx");
+        try {
+            Game.Start("World");
+            Assert.True(Game.Until(() => Game.Shown().Contains("GirlForest(Clone)"), 120));
+        } finally {
+            File.Delete(silent);
+        }
     }
 
     [Fact]
