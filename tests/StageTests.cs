@@ -211,4 +211,28 @@ public class StageTests : IDisposable {
         Game.Do("mouse 0 0");
         Assert.Equal(1f, sprite.GetComponent<SpriteRenderer>().color.a);
     }
+
+    [Fact]
+    public void AHeldItemMirrorsOnlyTheXOfItsHeldOffsetWhenItsHolderFacesLeft() {
+        Play(7, 6);
+        var drum = Figure<Instrument>("Drum");
+        Assert.True(Until(() => drum.Holder != null, 5));
+        var girl = drum.Holder;
+        girl.Turn(true);
+        drum.FollowHolder();
+        // held offset (0.3, 0.5) and the girl's offset for the drum (0.2, 0.4)
+        Assert.Equal(girl.x - 0.5f, drum.x, 3);
+        Assert.Equal(girl.y + 0.9f, drum.y, 3);
+    }
+
+    [Fact]
+    public void AWalkEndsInTheActionSetToFollowIt() {
+        Play(7);
+        var girl = Figure<Entity>("GirlForest");
+        Assert.True(Until(() => !girl.occupied && !girl.isWalking, 10));
+        girl.nextAction = "laugh";
+        girl.walkX(girl.x < 0 ? girl.x + 1 : girl.x - 1);
+        Assert.True(girl.isWalking && Until(() => !girl.isWalking, 5));
+        Assert.Equal("laugh", Anim("GirlForest"));
+    }
 }

@@ -10,18 +10,18 @@ namespace BelviRen {
 
         //Particle entity when animal attack for example
         public ParticleSystem effect;
-        Transform initEffectTrans;
+        Vector3? initEffectAngles;
 
         public override void Turn(bool left) {
-            // The effect's transform is stored once, on the first Turn that finds an effect.
-            if (effect != null && initEffectTrans == null) { initEffectTrans = effect.transform; }
+            // The effect's angles are stored once, on the first Turn that finds an effect.
+            if (effect != null && initEffectAngles == null) { initEffectAngles = effect.transform.eulerAngles; }
 
             base.Turn(left);
 
             if (effect != null) {
                 // The effect's Y rotation gets an extra 180 when facing is true, so it mirrors the
                 // way the animal faces.
-                effect.transform.SetPositionAndRotation(initEffectTrans.position, Quaternion.Euler(initEffectTrans.rotation.x, initEffectTrans.rotation.y + (facing ? 180 : 0), initEffectTrans.rotation.z));
+                effect.transform.SetPositionAndRotation(effect.transform.position, Quaternion.Euler(initEffectAngles.Value.x, initEffectAngles.Value.y + (facing ? 180 : 0), initEffectAngles.Value.z));
             }
         }
 
@@ -45,7 +45,7 @@ namespace BelviRen {
                     if (effect != null) { effect.Stop(); }
                 } else if (how == "walk") {
                     // Walking and being afraid loop their animation.
-                    skan.loop = true;
+                    if (skan != null) { skan.loop = true; }
                     occupied = true;
                     if (effect != null) { effect.Stop(); }
                 } else if (how == "attack") {
@@ -53,7 +53,7 @@ namespace BelviRen {
                 } else if (how == "spook") {
                     if (effect != null) { effect.Stop(); }
                 } else if (how == "afraid") {
-                    skan.loop = true;
+                    if (skan != null) { skan.loop = true; }
                 } else if (how == "faint") {
                     if (effect != null) { effect.Stop(); }
                     // Faint plays "faint" then "ko" and returns early, so the Animate call at the

@@ -11,16 +11,16 @@ namespace BelviRen {
 
         //Particle entity when auto attacks for example
         public ParticleSystem effect;
-        Transform initEffectTrans;
+        Vector3? initEffectAngles;
 
         public override void Turn(bool left) {
-            // The effect's transform is stored once, on the first Turn that finds an effect.
-            if (effect != null && initEffectTrans == null) { initEffectTrans = effect.transform; }
+            // The effect's angles are stored once, on the first Turn that finds an effect.
+            if (effect != null && initEffectAngles == null) { initEffectAngles = effect.transform.eulerAngles; }
 
             base.Turn(left);
 
             if (effect != null) {
-                effect.transform.SetPositionAndRotation(initEffectTrans.position, Quaternion.Euler(initEffectTrans.rotation.x, initEffectTrans.rotation.y + (facing ? 180 : 0), initEffectTrans.rotation.z));
+                effect.transform.SetPositionAndRotation(effect.transform.position, Quaternion.Euler(initEffectAngles.Value.x, initEffectAngles.Value.y + (facing ? 180 : 0), initEffectAngles.Value.z));
             }
         }
 

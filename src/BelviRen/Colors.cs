@@ -20,7 +20,7 @@ namespace BelviRen {
         public void Awake() {
             // Only the first Awake sets self.
             if (self == null) {
-                self = new Colors();
+                self = this;
                 GameObject.DontDestroyOnLoad(self);
             }
         }

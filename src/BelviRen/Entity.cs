@@ -76,7 +76,7 @@ namespace BelviRen
         public bool isOccupied => occupied;
         public bool hasReacted
         {
-            get => occupied;
+            get => reacted;
             set => reacted = value;
         }
         public bool Busy => busy;
@@ -573,10 +573,10 @@ namespace BelviRen
                 yield return null;
             }
 
-            // Arriving frees the entity and runs any pending nextAction; the final act("idle")
-            // stops this coroutine through StopAllCoroutines.
+            // Arriving frees the entity and runs any pending nextAction, or else goes idle.
             occupied = false;
-            if (nextAction.Length > 0)
+            var next = nextAction.Length > 0;
+            if (next)
             {
                 act(nextAction);
                 nextAction = "";
@@ -588,7 +588,8 @@ namespace BelviRen
                 holding.FollowHolder();
 
             walking = false;
-            act("idle");
+            if (!next)
+                act("idle");
 
             yield return null;
         }
@@ -649,10 +650,12 @@ namespace BelviRen
 
             if (speed > 0)
             {
-                skan.loop = true;
-                // act("walk") calls StopAllCoroutines, so it must come before WalkTo is started.
+                if (skan != null)
+                    skan.loop = true;
+                // act("walk") stops WalkTo, so it must come before WalkTo is started.
                 act("walk");
-                skan.loop = true;
+                if (skan != null)
+                    skan.loop = true;
             }
 
             if (speed == 0)
@@ -789,6 +792,8 @@ namespace BelviRen
             }
 
             animating = false;
+            // A new action ends the busy that AnimateInSequence set for the sequence before it.
+            busy = false;
 
             if (track)
                 trackAnimation = true;
@@ -923,9 +928,11 @@ namespace BelviRen
             if (!bypass && _doing == how)
                 return;
 
-            // Stops every coroutine on this entity, including WalkTo, the FutureActor queue
-            // runner, Dance, LaughAgain and SpriteReactionEnd.
-            StopAllCoroutines();
+            // Stops WalkTo, Dance and SpriteReactionEnd; the FutureActor queue runner and
+            // LaughAgain keep going.
+            StopCoroutine("WalkTo");
+            StopCoroutine("Dance");
+            StopCoroutine("SpriteReactionEnd");
 
             preact(how, times, track);
 
@@ -944,7 +951,7 @@ namespace BelviRen
                 if (how == "walk")
                     occupied = true;
 
-                if (how == "dance" && dancing)
+                if (how == "dance")
                     dance(true);
 
                 if (how == "ObjectDown")

@@ -94,9 +94,7 @@ namespace BelviRen {
             if(_holder == who || locked) {
                 return;
             }
-            // getOffset is called on who before any null check, so a null who fails here even
-            // though later lines test for it.
-            Vector2 offset = who.getOffset(title);
+            Vector2 offset = who == null ? Vector2.zero : who.getOffset(title);
             Vector3 part2Position = who == null ? Vector3.zero : new Vector3(offset.x, offset.y, 0);
             Quaternion part2Rotation = Quaternion.identity;
             Vector3 part2Scale = Vector3.one;
@@ -136,12 +134,13 @@ namespace BelviRen {
                         it.holding = this;
                     }
                 }
-                part2Position += new Vector3(who.position.x, who.position.y, 0);
+                part2Position += new Vector3(it.position.x, it.position.y, 0);
             }
             // Only the scale is applied here; position and rotation are set later by FollowHolder
             // each frame.
             transform.localScale = part2Scale;
-            who.halt("use");
+            if (who != null)
+                who.halt("use");
         }
 
         /// <summary>
@@ -217,12 +216,13 @@ namespace BelviRen {
             if(_holder.knows(animationName)) {
                 show(false);
             }
-            Vector3 part2Position = transform.position;
+            Vector3 part2Position = Vector3.zero;
             Quaternion part2Rotation = Quaternion.identity;
             Vector3 part2Scale = Vector3.one;
             int flip = _holder.facing ? -1 : 1;
             if(stateTransform != null && stateTransform.Length > 1 && stateTransform[1] != null) {
-                part2Position = flip * stateTransform[1].position;
+                part2Position = stateTransform[1].position;
+                part2Position.x *= flip;
                 part2Rotation = stateTransform[1].rotation;
                 part2Scale = stateTransform[1].scale;
             }

@@ -78,6 +78,7 @@ namespace BelviRen {
         }
 
         public void Clear() {
+            StopCoroutine("Fade");
             SetAlpha(0);
             notify = null;
             active = false;

@@ -132,7 +132,7 @@ namespace BelviRen {
             yield return new WaitForSeconds(3);
             while (this.gameObject.transform.position.y > -7.7f)
             {
-                Debug.Log(skad.GetSkeletonData(false).FindBone("root").y);
+                Debug.Log(skad.GetSkeletonData(false).FindBone("root").Y);
                 this.gameObject.transform.position = Vector3.Lerp(this.gameObject.transform.position, new Vector2(this.gameObject.transform.position.x, -7.7f), 3f);
 
                 yield return null;

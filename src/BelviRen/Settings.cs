@@ -11,7 +11,7 @@ namespace BelviRen {
 
         public void Awake() {
             if (self == null) {
-                self = new Settings();
+                self = this;
                 DontDestroyOnLoad(self);
             }
         }
