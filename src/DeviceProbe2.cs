@@ -420,6 +420,9 @@ public class DeviceProbe2 : MonoBehaviour
                 outputError.text = "Open";
                 Debug.Log("Open");
                 BelviRen.Settings.portName = sp.PortName;
+                // Connected: the search stops, so it neither renames the open port nor opens it again
+                // once the user closes it.
+                CancelInvoke("FindConnection");
             }
             else
             {

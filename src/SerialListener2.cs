@@ -180,7 +180,6 @@ public class SerialListener2 : BelviRen.InputNotifier {
     public async void Explore(int timeout = -1, int atempts = -1) {
         if (CatalogManager.isInternal) { return; }
 
-        abortExploration = false;
         // Only positive arguments replace the stored timeout and attempt limit; -1 keeps them.
         if (timeout > 0) { this.timeout = timeout; }
         if (atempts > 0) { atemptLimit = atempts; }
@@ -199,6 +198,8 @@ public class SerialListener2 : BelviRen.InputNotifier {
         } else {
             Abort();
         }
+        // Reset after the Abort above, which sets it, so that this exploration probes its ports.
+        abortExploration = false;
 
         foreach (string portName in portNames) {
             if (abortExploration) { break; }
@@ -276,9 +277,8 @@ public class SerialListener2 : BelviRen.InputNotifier {
                 sp.ReadTimeout = timeout;
             }
         }
-        // This Open is outside any try. If it throws, the coroutine ends with checking still true,
-        // and Listen will not start it again.
-        if (!sp.IsOpen) { sp.Open(); }
+        // A port that does not open here is left closed, and the loop below opens it again.
+        try { if (!sp.IsOpen) { sp.Open(); } } catch (System.Exception) { }
         while (checking) {
             if (sp.IsOpen) {
                 try {
@@ -331,9 +331,10 @@ public class SerialListener2 : BelviRen.InputNotifier {
                 } catch (System.TimeoutException) {
                     atemptCount++;
                     // The port closes only after more than atemptLimit timeouts in a row; any byte
-                    // read resets the count.
+                    // read resets the count. The else branch below then opens it again.
                     if (atemptCount > atemptLimit) {
                         sp.Close();
+                        continue;
                     }
                 } catch (UnexpectedException ex) {
                     string message = $"{ex.GetType().Name}@SerialListener2.Check: {ex.Message}";
@@ -425,11 +426,11 @@ public class SerialListener2 : BelviRen.InputNotifier {
 
                         sp.Close();
                         valid = false;
-                        continue;
                     }
                 } else {
                     try {
                         sp.Open();
+                        continue;
                     } catch (System.Exception ex) {
                         string message = $"{ex.GetType().Name}@SerialListener2.Check: {ex.Message}";
                         UnityEngine.Debug.LogWarning(message);
@@ -437,9 +438,9 @@ public class SerialListener2 : BelviRen.InputNotifier {
 
                         sp.Close();
                     }
-                    continue;
                 }
             }
+            // A port that failed to open waits here too, and is tried again an interval later.
             yield return new UnityEngine.WaitForSeconds(interval);
         }
         checking = false;

@@ -119,9 +119,6 @@ public class Setup : MonoBehaviour
 
     void Awake()
     {
-        // Keeps this object alive across scene loads, so SwitchScene can still reach seli after
-        // loading a new scene.
-        DontDestroyOnLoad(gameObject);
     }
 
     void Start()
@@ -143,7 +140,17 @@ public class Setup : MonoBehaviour
         // catalog is already loaded and the ready area is shown at once.
         if (CatalogManager.count < 1)
         {
-            DownloadFile();
+            // A failure while checking, fetching or unpacking the content is shown in the error
+            // panel, as loading errors are.
+            DownloadFile().ContinueWith(t =>
+            {
+                if (t.IsFaulted)
+                {
+                    Exception e = t.Exception.InnerException;
+                    errorPanel.text = $"{e.GetType().Name}@Setup.DownloadFile: {e.Message}";
+                    status.GetComponentInChildren<Text>().color = Color.red;
+                }
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
         else
         {

@@ -36,15 +36,17 @@ public class SetupGame : MonoBehaviour
 
     /// <summary>
     /// Progress follows audio playback time, so the bar is full when the clip ends, then nextScene
-    /// loads.
+    /// loads. Once the clip has stopped (its time goes back to 0), or with no audio source, it
+    /// follows the time since the start instead.
     /// </summary>
     IEnumerator RenderLoadProgress()
     {
+        float started = Time.time;
         while (progressValue < 1f)
         {
             progress.color = progressColorLoading;
             // With a 7 s clip, 3.5 s gives 0.5 and a bar half of progressMax wide.
-            progressValue = audSource.time / animDuration;
+            progressValue = (audSource != null && audSource.isPlaying ? audSource.time : Time.time - started) / animDuration;
             progressRect.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0, progressValue * progressMax);
             yield return new WaitForSeconds(0.01f);
         }
@@ -62,8 +64,7 @@ public class SetupGame : MonoBehaviour
         {
             skan = GetComponentInChildren<SkeletonAnimation>();
             audSource = GetComponentInChildren<AudioSource>();
-            // With no animation or no audio source the length falls back to 7 seconds; with none
-            // at all, reading audSource.time then throws in the coroutine.
+            // With no animation or no audio source the length falls back to 7 seconds.
             if (skan != null && audSource != null)
                 animDuration = audSource.clip.length;
             else

@@ -8,8 +8,8 @@ public class SwitchScene : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        // GetKey fires every frame the key is held, so loading may be requested repeatedly.
-        if (Input.GetKey(this.key))
+        // GetKeyDown fires once per press, so a held key requests one load.
+        if (Input.GetKeyDown(this.key))
         {
             // An empty scene name means quit instead of loading.
             if (scene == null || scene.Length < 1)

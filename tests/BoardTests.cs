@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using BelviRen.Device;
 using UnityEngine;
 using UnityEngine.Host;
@@ -94,6 +96,47 @@ public class BoardTests : IDisposable {
         Assert.False(Game.Logged("MissingReferenceException") || Game.Logged("@GridManager"));
     }
 
+    static int Tries() { lock (Game.Log) return Game.Log.Count(l => l.Contains("Trying opening again")); }
+    /// <summary>Plugs a board with these ids in as /dev/ttyUSB10 once the stage has tried to open it
+    /// that many times; from another thread, as a person does, so that it also ends tries that
+    /// never let a frame pass.</summary>
+    static Task<Board> PlugAfter(int tries, params int[] ids) => Task.Run(() => {
+        for (var clock = System.Diagnostics.Stopwatch.StartNew(); Tries() < tries && clock.Elapsed.TotalSeconds < 40;) Thread.Sleep(10);
+        var b = new Board(1, 10);
+        b.SetIds(ids);
+        return b;
+    });
+
+    /// <summary>The stage's port is not there yet; then the board is unplugged and the port opens
+    /// but never answers, until it is gone too: each failed open is tried again a second later, and
+    /// the board is read each time it is plugged in.</summary>
+    [Fact]
+    public void TheStageTriesItsPortAgainEachSecondUntilABoardIsPluggedIn() {
+        const string port = "/dev/ttyUSB10";
+        File.Delete(port);
+        Loader(Setup.LoadType.Select);
+        BelviRen.Settings.portName = port;
+        float start = Time.time;
+        Task<Board> first = PlugAfter(3, 7), second = null;
+        try {
+            Engine.LoadSceneNow("World4");
+            Assert.True(Game.Until(() => Figures() == "GirlForest", 40), Figures());
+            File.Delete(port);
+            File.CreateSymbolicLink(port, "/dev/ptmx");
+            first.Result.Stop();
+            int tries = Tries();
+            Game.Until(() => Tries() > tries);
+            File.Delete(port);
+            second = PlugAfter(tries + 2, 11);
+            Assert.True(Game.Until(() => Figures() == "Wolf", 40), Figures());
+            Assert.True(Tries() <= Time.time - start + 2, Tries() + " tries in " + (Time.time - start) + " s");
+        } finally {
+            first.Result.Stop();
+            second?.Result.Stop();
+            File.Delete(port);
+        }
+    }
+
     [Fact]
     public void TheBoardTestScreenReadsTheLastPortAndPlaysOnIt() {
         Loader(Setup.LoadType.Select);
@@ -105,6 +148,11 @@ public class BoardTests : IDisposable {
         Assert.Equal(board.Links[1], BelviRen.Settings.portName);
         Game.Do("click Update");
         Assert.Equal(new[] { "8", "9" }, Texts("Grid"));
+        Game.Run(3); // the search for a connection leaves the open port alone
+        Assert.Equal("Open", Game.Find("Error").GetComponent<Text>().text);
+        Game.Do("click Close");
+        Game.Run(3); // and does not open it again
+        Assert.False(Game.Find("Update").GetComponent<Button>().interactable);
         Game.Do("key Return");
         Assert.Equal("World2", Engine.ActiveScene);
         Assert.True(Game.Until(() => Figures() == "BoyForest Dog", 5), Figures());

@@ -26,6 +26,9 @@ public class LoaderTests {
         Assert.False(Game.Find("Slogan").activeSelf);
         Game.Do("key LeftShift+T");
         Assert.True(Game.Find("SecretMenu").activeSelf);
+        Game.Do("key Return");
+        Game.Do("key LeftShift+T"); // the loader is gone from the stage
+        Assert.False(Game.Logged("MissingReferenceException"));
         Game.Do("key Escape");
         Assert.True(Engine.QuitRequested);
     }
@@ -65,6 +68,16 @@ public class LoaderTests {
         Game.Start("Setup", data: data);
         Assert.True(Game.Until(Ready));
         Assert.True(Game.Logged("File successfully downloaded"));
+    }
+
+    [Fact]
+    public void OfflineACorruptZipLeftFromBeforeShowsItsError() {
+        string data = Game.NewFolder("data");
+        Directory.CreateDirectory(Path.Combine(data, "Belviren"));
+        File.WriteAllText(Path.Combine(data, "Belviren", "Resources.zip"), "not a zip");
+        Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", "content.example=http://127.0.0.1:9"); // nothing answers there
+        Game.Start("Setup", data: data);
+        Assert.True(Game.Until(() => Errors.Contains("@Setup.DownloadFile")));
     }
 
     [Fact]
