@@ -119,6 +119,9 @@ public class Setup : MonoBehaviour
 
     void Awake()
     {
+        // Keeps this object alive across scene loads until SwitchScene, which destroys it with
+        // its scene, so its Update and wheel do not go on in the next scene.
+        DontDestroyOnLoad(gameObject);
     }
 
     void Start()
@@ -729,6 +732,7 @@ public class Setup : MonoBehaviour
         }
 
         SceneManager.LoadScene(scene);
+        Destroy(gameObject);
     }
     void KeyManager()
     {
