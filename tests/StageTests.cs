@@ -229,10 +229,13 @@ public class StageTests : IDisposable {
     public void AWalkEndsInTheActionSetToFollowIt() {
         Play(7);
         var girl = Figure<Entity>("GirlForest");
-        Assert.True(Until(() => !girl.occupied && !girl.isWalking, 10));
-        girl.nextAction = "laugh";
+        // Once she has walked on her own (the stage's reactions have begun) and faces the centre,
+        // nothing turns or halts her on this short walk; "angry" does not occupy her, so an idle
+        // after it would replace it.
+        Assert.True(Until(() => Seen("GirlForest", "walk") && !girl.occupied && !girl.isWalking && girl.facing == girl.x > 0, 20));
+        girl.nextAction = "angry";
         girl.walkX(girl.x < 0 ? girl.x + 1 : girl.x - 1);
         Assert.True(girl.isWalking && Until(() => !girl.isWalking, 5));
-        Assert.Equal("laugh", Anim("GirlForest"));
+        Assert.Equal("angry", Anim("GirlForest"));
     }
 }
