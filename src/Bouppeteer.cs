@@ -66,11 +66,11 @@ public class Bouppeteer: MonoBehaviour {
 	private GridLayoutGroup slotGrid = null;
    
 	/// <summary>
-	/// With no argument, a fresh Mood is added to this object and becomes the active mood.
+	/// With no argument, a fresh Mood on a new object becomes the active mood.
 	/// </summary>
 	public void ApplyMood(GameObject moo = null) {
 		if (moo == null) {
-			moo = gameObject;
+			moo = new GameObject("mood");
 			moo.AddComponent<Mood>();
 		}
 
@@ -302,6 +302,7 @@ public class Bouppeteer: MonoBehaviour {
 			foreach (BeyBou b in bbs) {
 				if (b != null && b.id != 0) {
 					if (b.go != null) {
+						EndConflict(b);
 						stage.took(b.go);
 						b.go = null;
 					}
@@ -310,6 +311,8 @@ public class Bouppeteer: MonoBehaviour {
 					b.lastSeen = 0f;
 				}
 			}
+			Instruments.Clear();
+			WhoIsPlaying = null;
 
 			slots = new int[0];
 			return;
@@ -326,9 +329,9 @@ public class Bouppeteer: MonoBehaviour {
 				bbsAlive++;
 			}
 		}
-		// Grows bbs so at least count entries exist beyond the live ones; e.g. 2 alive and 5 slots
-		// adds 3 empty entries.
-		if (bbsAlive < count) {
+		// Grows bbs when it has fewer entries than slots; e.g. 2 alive and 5 slots adds 3 empty
+		// entries.
+		if (bbs.Count < count) {
 			for (int i = bbsAlive; i < count; i++) {
 				BeyBou b = new BeyBou();
 				b.id = 0;
@@ -403,7 +406,7 @@ public class Bouppeteer: MonoBehaviour {
 								if (inst != null) {
 									Instruments.Remove(inst);
 									
-									if (b.go == WhoIsPlaying) {
+									if (ent == WhoIsPlaying) {
 										if (Instruments.Count == 0) {
 											WhatIsPlaying = -1;
 										} else {
@@ -697,6 +700,8 @@ public class Bouppeteer: MonoBehaviour {
 	public void Reset() {
 		EndAllConflicts();
 		conflicts.Clear();
+		Instruments.Clear();
+		WhoIsPlaying = null;
 
 		foreach (BeyBou b in bbs) {
 			if (b != null && b.id != 0) {
@@ -1010,7 +1015,7 @@ public class Bouppeteer: MonoBehaviour {
 			} else if (m.mood == 3) {
 				e.stopAllActions();
 				if (e.holding == null) {
-					e.act("idle", 0, true);
+					e.act("float", 0, true);
 				}
 			}
 

@@ -193,6 +193,7 @@ public class Bouppeteer2 : MonoBehaviour
               {
                    if (bb.go != null)
                   {
+                       EndConflict(bb);
                        stage.took(bb.go);
                        bb.go = null;
                    }
@@ -200,6 +201,8 @@ public class Bouppeteer2 : MonoBehaviour
                    bb.lastSeen = 0;
                }
            }
+           Instruments.Clear();
+           WhoIsPlaying = null;
            slots = new int[0];
            return;
         }
@@ -220,7 +223,7 @@ public class Bouppeteer2 : MonoBehaviour
             }
         }
         
-        if (i2 < count)
+        if (bbs.Count < count)
         {
             for (int i = i2; i < count; i++)
             {
@@ -237,8 +240,8 @@ public class Bouppeteer2 : MonoBehaviour
 		List<int> freeIds = new List<int>(slots);
 		string name = string.Empty;
 		int initialBBsLength = bbs.Count;
-		// Counts slots with a live object; new records are appended until there is one per
-		// reported id, e.g. 2 occupied and count 5 adds 3.
+		// Counts slots with a live object; new records are appended while the list is shorter than
+		// the report, e.g. 2 occupied and count 5 adds 3.
 		for (int i = 0; i < bbs.Count; i++)
 		{
 			BeyBou bb = bbs[i];
@@ -320,7 +323,7 @@ public class Bouppeteer2 : MonoBehaviour
 												// If the departing figure was the player, a new
 												// instrument index is drawn, or -1 when none remain,
 												// so WhatIsPlaying never points past the list.
-												if (bb.go == WhoIsPlaying)
+												if (e == WhoIsPlaying)
 												{
 													int c = Instruments.Count;
 													WhatIsPlaying = (c == 0) ? -1 : UnityEngine.Random.Range(0, c);
@@ -693,8 +696,8 @@ public class Bouppeteer2 : MonoBehaviour
 		TotalGood = 0;
         stage.Clear();
 		bbs.Clear();
-		// With no arguments, UpdateSlots takes its empty-report path and only clears the now empty
-		// list.
+		// With no arguments, UpdateSlots takes its empty-report path, which clears the now empty
+		// list and lets go of the instruments.
 		UpdateSlots();
 	}
 

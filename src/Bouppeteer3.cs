@@ -317,10 +317,10 @@ public class Bouppeteer3 : MonoBehaviour
             
             MonoBehaviour.print("Ending conflict: " + s + " x " + against.ToString());
 
-            // Only conflicts involving the given type are removed, or all of them for None, but
-            // every starter still searches for a new target.
+            // Only conflicts involving the given type are removed, or all of them for None; with
+            // findNewTargets a freed starter searches for a new target (again below if it found none).
             if(against == BelviRen.BouType.None || s.type == against || m.type == against) { c.starter.target = null; c.match.target = null; this.conflicts.Remove(c); }    
-            SearchAndEngage(c.starter);
+            if(findNewTargets && c.starter.target == null) SearchAndEngage(c.starter);
             
             if(findNewTargets && c.starter.target == null) 
             {
@@ -501,9 +501,8 @@ public class Bouppeteer3 : MonoBehaviour
                                     if(instr != null)
                                     {
                                         this.Instruments.Remove(instr);
-                                        // Compares the slot's object with the player Entity
-                                        // reference.
-                                        if(bb.go == WhoIsPlaying) 
+                                        // The departing player's turn goes to another instrument.
+                                        if(ent == WhoIsPlaying) 
                                         { 
                                             int n = this.Instruments.Count;
                                             this.WhatIsPlaying = n == 0 ? -1 : UnityEngine.Random.Range(0, n); 
@@ -593,6 +592,7 @@ public class Bouppeteer3 : MonoBehaviour
                         bb.lastSeen = 0; 
                     }
                 }
+                this.Instruments.Clear(); this.WhoIsPlaying = null;
                 slots = new int[0];
                 return;
             }
@@ -697,7 +697,7 @@ public class Bouppeteer3 : MonoBehaviour
                                     if(instr != null)
                                     {
                                         this.Instruments.Remove(instr);
-                                        if(bb.go == WhoIsPlaying) 
+                                        if(ent == WhoIsPlaying) 
                                         { 
                                             int remaining = this.Instruments.Count;
                                             this.WhatIsPlaying = remaining == 0 ? -1 : UnityEngine.Random.Range(0, remaining); 
@@ -1923,7 +1923,7 @@ public class Bouppeteer3 : MonoBehaviour
                     if(versus.stage == 1)
                     {
                         // check distance.. if close start fight
-                        float dist = versus.position > 0 ? stBou.x - versus.position : stBou.x + versus.position;
+                        float dist = Mathf.Abs(stBou.x - versus.position);
                         if(stBou.doing != "walk" && dist <= 0.1f)
                         {
                             

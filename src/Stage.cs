@@ -436,6 +436,10 @@ public class Stage : MonoBehaviour
                     e1.Show(state);
                     CurrentScenario = e1;
                 }
+                else
+                {
+                    CurrentScenario = null;
+                }
                 BelviRen.Scenario e = block.GetComponent<BelviRen.Scenario>();
                 e.Remove();
             }

@@ -422,13 +422,17 @@ public class Stage2 : MonoBehaviour
             if (bob == CurrentScenario)
             {
                 // The fallback scenario is shown before the taken one is removed. If none remains,
-                // CurrentScenario still points to the removed scenario.
+                // there is no current scenario.
                 GameObject bobb = GetLastAfter(bb);
                 if (bobb != null)
                 {
                     Scenario bb_scenario = bobb.GetComponent<Scenario>();
                     bb_scenario.Show(state, true);
                     CurrentScenario = bb_scenario;
+                }
+                else
+                {
+                    CurrentScenario = null;
                 }
 
                 bob.GetComponent<Scenario>().Remove(true);

@@ -457,6 +457,7 @@ public class Stage3 : MonoBehaviour
                     s.Show(state, true);
                     CurrentScenario = s;
                 }
+                else CurrentScenario = null;
 
                 if (FindObjectOfType<State>() != null)
                 {

@@ -63,6 +63,18 @@ public class EditorTests {
         Assert.Equal(new[] { "Wolf" }, OnStage);
         Game.Do("click Clear");
         Assert.True(Game.Until(() => OnStage.Length == 0, 3));
+
+        // Return while a drum plays leaves no player behind to halt the next figure at each
+        // reaction: it walks from one side to the other.
+        foreach (int i in new[] { 6, 5 }) { Game.Do("select Figures " + i); Game.Do("click Put"); }
+        Assert.True(Game.Until(() => UnityEngine.Object.FindObjectOfType<BelviRen.Instrument>().isPlaying, 5));
+        Game.Do("key Return");
+        Assert.True(Game.Until(() => UnityEngine.Object.FindObjectOfType<BelviRen.Bou>() == null, 3));
+        Game.Do("select Figures 6");
+        Game.Do("click Put");
+        var girl = UnityEngine.Object.FindObjectOfType<BelviRen.Entity>();
+        float min = girl.x, max = girl.x;
+        Assert.True(Game.Until(() => (min = System.Math.Min(min, girl.x)) <= -3.5f & (max = System.Math.Max(max, girl.x)) >= 3.5f, 30));
     }
 
     [Fact]
@@ -86,7 +98,13 @@ public class EditorTests {
         Started();
         string log = Path.Combine(Application.persistentDataPath, "log.txt");
         Logger.target(log);
+        int Begun() => File.Exists(log) ? File.ReadLines(log).Count(l => l.EndsWith("Wolf begun a Conflict with GirlForest")) : 0;
         foreach (int i in new[] { 6, 10 }) { Game.Do("select Figures " + i); Game.Do("click Put"); }
-        Assert.True(Game.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("won the Conflict."), 40));
+        Assert.True(Game.Until(() => Begun() == 1, 10));
+        // Clear ends the fight: the next two begin their own.
+        Game.Do("click Clear");
+        foreach (int i in new[] { 6, 10 }) { Game.Do("select Figures " + i); Game.Do("click Put"); }
+        Assert.True(Game.Until(() => Begun() == 2, 10));
+        Assert.True(Game.Until(() => File.ReadAllText(log).Contains("won the Conflict."), 40));
     }
 }

@@ -62,6 +62,23 @@ public class FirstTests {
         Assert.True(Game.Until(() => Game.Shown().Contains("anim=sleep"), 60));
         board.SetIds(7);
         Assert.True(Game.Until(() => !Game.Shown().Contains("Dog(Clone)") && !Game.Shown().Contains("Night(Clone)"), 10));
+        // the rain's float mood holds at each reaction
+        board.SetIds(7, 1);
+        Assert.True(Game.Until(() => Game.Shown().Contains("anim=float"), 60));
+        Game.Run(3);
+        Assert.Contains("anim=float", Game.Shown());
+        board.SetIds(7);
+        Assert.True(Game.Until(() => !Game.Shown().Contains("Rain(Clone)"), 10));
+        // an empty board ends the fights: the next two figures begin their own
+        string log = Path.Combine(Game.NewFolder("first"), "log.txt");
+        Logger.target(log);
+        int Begun() => File.Exists(log) ? File.ReadLines(log).Count(l => l.Contains("Wolf begun a Conflict")) : 0;
+        board.SetIds(7, 11);
+        Assert.True(Game.Until(() => Begun() == 1, 10));
+        board.SetIds();
+        Assert.True(Game.Until(() => !Game.Shown().Contains("GirlForest(Clone)"), 10));
+        board.SetIds(7, 11);
+        Assert.True(Game.Until(() => Begun() == 2, 10));
         board.SetIds();
         Assert.True(Game.Until(() => !Game.Shown().Contains("GirlForest(Clone)"), 10));
         Assert.False(Game.Logged("@GridManager.UpdateGrid"));

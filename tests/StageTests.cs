@@ -86,6 +86,11 @@ public class StageTests : IDisposable {
     [Fact]
     public void AnAntagonistWalksUpAttacksTheOtherFlinchesAndOneFaints() {
         Play(7, 11);
+        // stopped on its way from afar, the wolf does not attack from there
+        Entity girl = Figure<Entity>("GirlForest"), wolf = Figure<Entity>("Wolf");
+        girl.transform.position = new Vector3(4, girl.y);
+        wolf.transform.position = new Vector3(-4, wolf.y);
+        Assert.False(Until(() => { if (wolf.isWalking) wolf.halt(); return Logged("Wolf attacked GirlForest"); }, 5));
         Assert.True(Until(() => Logged("Wolf won the Conflict."), 60));
         Assert.True(Logged("Wolf begun a Conflict with GirlForest") && Logged("Wolf attacked GirlForest"));
         Assert.Superset(new HashSet<string> { "walk", "attack" }, shown["Wolf"]);
@@ -138,6 +143,15 @@ public class StageTests : IDisposable {
         int next = drum.Holder.title == "GirlForest" ? 8 : 7;
         Board(next, 6);
         Assert.True(Until(() => drum.isPlaying && drum.Holder != null && drum.Holder.title == Title(next) && Anim(Title(next)) == "play", 10));
+
+        // emptied while the drum plays, the board leaves no player behind to halt a figure at each
+        // reaction: the next one walks from one side to the other
+        board.SetIds(ids = new int[0]);
+        Assert.True(Until(() => Figure<Bou>(Title(next)) == null && Figure<Bou>("Drum") == null, 5));
+        Board(7);
+        var girl = Figure<Entity>("GirlForest");
+        float min = girl.x, max = girl.x;
+        Assert.True(Until(() => (min = Math.Min(min, girl.x)) <= -3.5f & (max = Math.Max(max, girl.x)) >= 3.5f, 40));
     }
 
     [Fact]
@@ -164,8 +178,11 @@ public class StageTests : IDisposable {
             Board(7, 9);
             Assert.True(Until(() => Anim("GirlForest") != mood && Anim("Dog") != mood, 5), Title(id));
         }
+        int from = Log.Length;
         Board(7, 9, 11, 2);
         Assert.True(Until(() => Anim("Wolf") == "cold", 10));
+        // the mood ends the wolf's fight without beginning another
+        Assert.True(Log.Skip(from).Count(l => l.Contains("begun a Conflict")) <= 1);
         Board(7, 9, 11);
         Assert.True(Until(() => Anim("Wolf") != "cold", 5));
     }
