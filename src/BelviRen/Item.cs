@@ -95,16 +95,16 @@ namespace BelviRen {
                 return;
             }
             Vector2 offset = who == null ? Vector2.zero : who.getOffset(title);
-            Vector3 part2Position = who == null ? Vector3.zero : new Vector3(offset.x, offset.y, 0);
-            Quaternion part2Rotation = Quaternion.identity;
-            Vector3 part2Scale = Vector3.one;
+            Vector3 heldPosition = who == null ? Vector3.zero : new Vector3(offset.x, offset.y, 0);
+            Quaternion heldRotation = Quaternion.identity;
+            Vector3 heldScale = Vector3.one;
             if(stateSprite != null && stateSprite.Length > 1) {
                 image.sprite = stateSprite[1];
             }
             if(stateTransform != null && stateTransform.Length > 1 && stateTransform[1] != null) {
-                part2Position = (who == null ? Vector3.zero : new Vector3(offset.x, offset.y, 0)) + stateTransform[1].position;
-                part2Rotation = stateTransform[1].rotation;
-                part2Scale = stateTransform[1].scale;
+                heldPosition = (who == null ? Vector3.zero : new Vector3(offset.x, offset.y, 0)) + stateTransform[1].position;
+                heldRotation = stateTransform[1].rotation;
+                heldScale = stateTransform[1].scale;
             }
             Entity it = null;
             // An existing holder keeps the item; only a free item is taken by who.
@@ -134,11 +134,11 @@ namespace BelviRen {
                         it.holding = this;
                     }
                 }
-                part2Position += new Vector3(it.position.x, it.position.y, 0);
+                heldPosition += new Vector3(it.position.x, it.position.y, 0);
             }
             // Only the scale is applied here; position and rotation are set later by FollowHolder
             // each frame.
-            transform.localScale = part2Scale;
+            transform.localScale = heldScale;
             if (who != null)
                 who.halt("use");
         }
@@ -161,10 +161,10 @@ namespace BelviRen {
             }
             AudioSource audioSource;
             if (_holder != null){
-                Entity Piese = _holder.GetComponent<Entity>();
+                Entity holderEntity = _holder.GetComponent<Entity>();
                 Vector3 drop_position = new Vector3(position.x, position.y);
-                holder_position.x += Piese.x;
-                holder_position.y += Piese.y;
+                holder_position.x += holderEntity.x;
+                holder_position.y += holderEntity.y;
                 transform.localScale = holder_scale;
 
                 Entity holder = _holder.GetComponent<Entity>();
@@ -216,20 +216,20 @@ namespace BelviRen {
             if(_holder.knows(animationName)) {
                 show(false);
             }
-            Vector3 part2Position = Vector3.zero;
-            Quaternion part2Rotation = Quaternion.identity;
-            Vector3 part2Scale = Vector3.one;
+            Vector3 heldPosition = Vector3.zero;
+            Quaternion heldRotation = Quaternion.identity;
+            Vector3 heldScale = Vector3.one;
             int flip = _holder.facing ? -1 : 1;
             if(stateTransform != null && stateTransform.Length > 1 && stateTransform[1] != null) {
-                part2Position = stateTransform[1].position;
-                part2Position.x *= flip;
-                part2Rotation = stateTransform[1].rotation;
-                part2Scale = stateTransform[1].scale;
+                heldPosition = stateTransform[1].position;
+                heldPosition.x *= flip;
+                heldRotation = stateTransform[1].rotation;
+                heldScale = stateTransform[1].scale;
             }
-            transform.localScale = part2Scale;
+            transform.localScale = heldScale;
             Vector2 offset = _holder.getOffset(title);
-            part2Position += new Vector3(_holder.position.x + flip * offset.x, _holder.position.y + offset.y, 0);
-            transform.SetPositionAndRotation(part2Position, part2Rotation);
+            heldPosition += new Vector3(_holder.position.x + flip * offset.x, _holder.position.y + offset.y, 0);
+            transform.SetPositionAndRotation(heldPosition, heldRotation);
             Turn(_holder.facing);
         }
 
@@ -238,14 +238,14 @@ namespace BelviRen {
         /// scale are applied.
         /// </summary>
         public void Place(Vector3 where) {
-            Vector3 part2Position = where;
-            Quaternion part2Rotation = Quaternion.identity;
+            Vector3 placedPosition = where;
+            Quaternion placedRotation = Quaternion.identity;
             if(stateTransform != null && stateTransform.Length > 0 && stateTransform[0] != null) {
-                part2Position += stateTransform[0].position;
-                part2Rotation = stateTransform[0].rotation;
+                placedPosition += stateTransform[0].position;
+                placedRotation = stateTransform[0].rotation;
                 transform.localScale = stateTransform[0].scale;
             }
-            transform.SetPositionAndRotation(part2Position, part2Rotation);
+            transform.SetPositionAndRotation(placedPosition, placedRotation);
         }
     }
 }

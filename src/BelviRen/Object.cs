@@ -19,7 +19,7 @@ namespace BelviRen {
         public Transform initEffectTrans;
         public string powerAnimation = "";
         public Vector3 rootTransform = new Vector3();
-        Vector3 posO;
+        Vector3 rootPosition;
         Vector3 currentPos;
         Bone root;
         public bool goDown = false, 
@@ -55,18 +55,18 @@ namespace BelviRen {
                 return;
             }
             if (effect != null) {
-                Vector3 part2Position_ = initEffectTrans.position;
-                Quaternion part2Rotation_ = initEffectTrans.rotation;
-                float faceOrientation_ = facing ? -1 : 1;
-                Vector3 sd_ = new Vector3(_holder.position.x + faceOrientation_ * part2Position_.x, _holder.position.y + part2Position_.y);
+                Vector3 effectPosition = initEffectTrans.position;
+                Quaternion effectRotation = initEffectTrans.rotation;
+                float faceOrientation = facing ? -1 : 1;
+                Vector3 effectPlace = new Vector3(_holder.position.x + faceOrientation * effectPosition.x, _holder.position.y + effectPosition.y);
             }
             if (powerAnim != null)
             {
                 Debug.Log("AAAAAAAAAAAA");
-                Vector3 part2Position_ = initPowerTrans.position;
-                Quaternion part2Rotation_ = initPowerTrans.rotation;
-                float faceOrientation_ = facing ? -1 : 1;
-                Vector3 sd_ = new Vector3(_holder.position.x + faceOrientation_ * part2Position_.x, part2Position_.y);
+                Vector3 powerPosition = initPowerTrans.position;
+                Quaternion powerRotation = initPowerTrans.rotation;
+                float faceOrientation = facing ? -1 : 1;
+                Vector3 powerPlace = new Vector3(_holder.position.x + faceOrientation * powerPosition.x, powerPosition.y);
             }
             gameObject.SetActive(true);
         }
@@ -92,16 +92,16 @@ namespace BelviRen {
         public override void FixedUpdate() {
             if(goUp){ 
                 if(powerAnim != null){
-                    Vector3 part2Position = gameObject.GetComponentInChildren<SkeletonAnimation>().transform.position;
+                    Vector3 skeletonPosition = gameObject.GetComponentInChildren<SkeletonAnimation>().transform.position;
                     float faceOrientation = facing == true ? -1 : 1;
-                    Vector3 part2PositionPower = new Vector3(_holder.position.x + faceOrientation * part2Position.x, powerAnim.transform.position.y);
+                    Vector3 powerPosition = new Vector3(_holder.position.x + faceOrientation * skeletonPosition.x, powerAnim.transform.position.y);
                 }
             }
             if(root != null &&_holder != null) {
-                posO = root.GetWorldPosition(_holder.GetComponentInChildren<SkeletonAnimation>().transform);
+                rootPosition = root.GetWorldPosition(_holder.GetComponentInChildren<SkeletonAnimation>().transform);
                 float faceOrientation = facing == true ? -1 : 1;
                 Vector2 offset = _holder.getOffset(title);
-                Vector3 part2PositionPower = new Vector3((_holder.position.x * faceOrientation) + 5, posO.y);
+                Vector3 powerPosition = new Vector3((_holder.position.x * faceOrientation) + 5, rootPosition.y);
                 // The item's yaw follows the holder's "Mesh" child: 180 when that child is turned,
                 // 0 otherwise.
                 if (_holder.transform.Find("Mesh").eulerAngles.y == 180f)
@@ -119,10 +119,10 @@ namespace BelviRen {
         private IEnumerator UpAndDown()
         {
             gameObject.SetActive(true);
-            var skad = _holder.GetComponentInChildren<SkeletonAnimation>().skeletonDataAsset;
+            var skeletonDataAsset = _holder.GetComponentInChildren<SkeletonAnimation>().skeletonDataAsset;
             while (this.gameObject.transform.position.y < 0)
             {
-                Debug.Log(skad.GetSkeletonData(false).FindBone("root").Y);
+                Debug.Log(skeletonDataAsset.GetSkeletonData(false).FindBone("root").Y);
 
                 // A factor of 3 in Lerp is clamped to 1, so each step jumps straight to the
                 // target.
@@ -132,7 +132,7 @@ namespace BelviRen {
             yield return new WaitForSeconds(3);
             while (this.gameObject.transform.position.y > -7.7f)
             {
-                Debug.Log(skad.GetSkeletonData(false).FindBone("root").Y);
+                Debug.Log(skeletonDataAsset.GetSkeletonData(false).FindBone("root").Y);
                 this.gameObject.transform.position = Vector3.Lerp(this.gameObject.transform.position, new Vector2(this.gameObject.transform.position.x, -7.7f), 3f);
 
                 yield return null;
