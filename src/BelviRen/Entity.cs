@@ -107,11 +107,11 @@ namespace BelviRen
             {
                 _health = value;
 
-                var cols = value > 0;
+                var alive = value > 0;
                 foreach (var col in colliders)
                 {
                     if (col != null)
-                        col.enabled = cols;
+                        col.enabled = alive;
                 }
             }
         }
@@ -357,16 +357,16 @@ namespace BelviRen
             // entity ends on that animation and keeps it.
             skan.state.SetAnimation(0, Actions[sequence[0]].animation, false);
 
-            for (var a = 1; a < sequence.Length; a++)
+            for (var i = 1; i < sequence.Length; i++)
             {
                 // An unknown name throws KeyNotFoundException here and is skipped, so the rest of
                 // the sequence still queues.
                 try
                 {
                     skan.loop = true;
-                    skan.state.AddAnimation(0, Actions[sequence[a]].animation, a == sequence.Length - 1, 0f);
+                    skan.state.AddAnimation(0, Actions[sequence[i]].animation, i == sequence.Length - 1, 0f);
 
-                    Debug.Log($"{gameObject.name} --- {Actions[sequence[a]].name}");
+                    Debug.Log($"{gameObject.name} --- {Actions[sequence[i]].name}");
                     busy = true;
                 }
                 catch
@@ -733,16 +733,16 @@ namespace BelviRen
         /// <summary>
         /// Only one item can be held; instruments do not set holdIt.
         /// </summary>
-        public void hold(Item Item)
+        public void hold(Item item)
         {
-            if (Item == null || holding != null)
+            if (item == null || holding != null)
                 return;
 
-            holding = Item;
-            Item.Holder = this;
+            holding = item;
+            item.Holder = this;
 
-            var package = Item.GetComponent<BelviRen.Object>();
-            if (Item.type != BouType.Instrument)
+            var package = item.GetComponent<BelviRen.Object>();
+            if (item.type != BouType.Instrument)
                 holdIt = true;
         }
 

@@ -75,10 +75,10 @@ namespace BelviRen {
             }
         }
 
-        public void ChangeCursor(bool defaul) {
+        public void ChangeCursor(bool toDefault) {
             // While blockDrag is set, the cursor is never changed, in either direction.
             if (blockDrag == false) {
-                if (defaul) {
+                if (toDefault) {
                     Cursor.SetCursor(null, hotSpot, cursorMode);
                 } else {
                     // The hover cursor is only set when an object named "Touch" exists.

@@ -71,16 +71,16 @@ namespace BelviRen {
                     }
                     else if (how == "use") {
                         occupied = true;
-                        Object hold = holding.GetComponent<Object>();
-                        if (hold != null) {
+                        Object heldObject = holding.GetComponent<Object>();
+                        if (heldObject != null) {
                             if (doing != holding_action) {
-                                hold.use(this);
-                                this.hold(hold);
+                                heldObject.use(this);
+                                this.hold(heldObject);
                                 action = holding_action; how = holding_action;
                             }
                             // A "float" power with a positive x stores that amount in lift and
                             // sets goUp. FixedUpdate then moves the character.
-                            foreach (Object.Power power in hold.powers)
+                            foreach (Object.Power power in heldObject.powers)
                             {
                                 if (power.name == "float")
                                 {
@@ -213,8 +213,8 @@ namespace BelviRen {
             if (holding != null) {
                 occupied = false;
                 if (holding.type == BouType.Object) {
-                    Object hold = holding.GetComponent<Object>();
-                    foreach (Object.Power power in hold.powers)
+                    Object heldObject = holding.GetComponent<Object>();
+                    foreach (Object.Power power in heldObject.powers)
                     {
                         if (power.name == "float")
                         {
