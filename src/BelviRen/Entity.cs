@@ -41,9 +41,9 @@ namespace BelviRen
 
 
         //  List of animations for this entity
-        public List<Entity.EntityAction> actions = new List<Entity.EntityAction>();
+        public List<EntityAction> actions = new List<EntityAction>();
         //  Alternative setting of actions
-        public Dictionary<string, Entity.EntityAction> Actions = new Dictionary<string, EntityAction>();
+        public Dictionary<string, EntityAction> Actions = new Dictionary<string, EntityAction>();
 
         // Entity can produce a sound
         protected AudioSource voice;
@@ -643,10 +643,7 @@ namespace BelviRen
             if (occupied || busy)
                 return;
 
-            Vector3 pos;
-            pos = new Vector3();
-
-            pos = transform.position;
+            Vector3 pos = transform.position;
 
             if (speed > 0)
             {
@@ -741,7 +738,6 @@ namespace BelviRen
             holding = item;
             item.Holder = this;
 
-            var package = item.GetComponent<BelviRen.Object>();
             if (item.type != BouType.Instrument)
                 holdIt = true;
         }

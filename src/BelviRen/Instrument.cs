@@ -50,7 +50,7 @@ namespace BelviRen
         /// <summary>
         /// The clip is set to loop, so this waits until it is stopped before calling afterPlayback.
         /// </summary>
-        protected System.Collections.IEnumerator WaitForAudioToComplete()
+        protected IEnumerator WaitForAudioToComplete()
         {
             // удерживаем выполнение, пока воспроизводится аудио
             yield return new WaitWhile(() => sound.isPlaying);
