@@ -912,10 +912,10 @@ public class CatalogLoader : MonoBehaviour {
                                 // <internalCatalog>/<path>/<mesh>/<title>. External ones load a
                                 // Spine folder at <path>/<mesh>.
                                 if (CatalogManager.isInternal) {
-                                    GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
+                                    GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
                                         + "/" + mesh.Value + "/" + bd.title, typeof(GameObject)) as GameObject;
-                                    if (magoA != null) {
-                                        GameObject go = Instantiate(magoA);
+                                    if (meshPrefab != null) {
+                                        GameObject go = Instantiate(meshPrefab);
                                         go.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
                                             Quaternion.Euler(parseVector(mesh.Attribute("rotation"))));
                                         go.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
@@ -1110,10 +1110,10 @@ public class CatalogLoader : MonoBehaviour {
                     altCount++;
                 }
 
-                AudioClip souns = null;
+                AudioClip sound = null;
                 List<XElement> soundE = new List<XElement>(act.Elements("sound"));
                 if (soundE != null && soundE.Count > 0 && soundE[0].Value.Length > 0) {
-                    souns = await FetchAudio(Path.Combine(bd.path, soundE[0].Value));
+                    sound = await FetchAudio(Path.Combine(bd.path, soundE[0].Value));
                 }
 
                 foreach (string nm in actName) {
@@ -1123,7 +1123,7 @@ public class CatalogLoader : MonoBehaviour {
                     // own name.
                     enac.animation = (anima == null) ? nm : anima;
                     enac.sprite = sprit;
-                    enac.sound = souns;
+                    enac.sound = sound;
                     enac.volume = volum;
                     enac.interval = interv;
                     enacs.Add(enac);
@@ -1181,10 +1181,10 @@ public class CatalogLoader : MonoBehaviour {
             childGO.transform.parent = templatw.transform;
         } else {
             if (CatalogManager.isInternal) {
-                GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bdCur.path 
+                GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bdCur.path 
                     + "/" + mesh.Value + "/" + bdCur.title, typeof(GameObject)) as GameObject;
-                if (magoA != null) {
-                    childGO = Instantiate(magoA);
+                if (meshPrefab != null) {
+                    childGO = Instantiate(meshPrefab);
                     childGO.name = "Mesh";
                     childGO.transform.parent = templatw.transform;
                     childGO.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
@@ -1192,8 +1192,8 @@ public class CatalogLoader : MonoBehaviour {
                     childGO.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
                 }
             } else {
-                string dewd = Path.Combine(bdCur.path, mesh.Value);
-                SkeletonAnimation sa = await LoadSkeletonAnimation(bdCur.title, dewd);
+                string meshPath = Path.Combine(bdCur.path, mesh.Value);
+                SkeletonAnimation sa = await LoadSkeletonAnimation(bdCur.title, meshPath);
                 
                 if (sa == null) {
                     lock (errors) { errors.Add("Warning@LoadProtagonist(" + bdCur.title + "): Invalid mesh found!"); }
@@ -1355,10 +1355,10 @@ public class CatalogLoader : MonoBehaviour {
             childGO.transform.parent = template.transform;
         } else {
             if (CatalogManager.isInternal) {
-                GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
+                GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
                     + "/" + mesh.Value + "/" + bd.title, typeof(GameObject)) as GameObject;
-                if (magoA != null) {
-                    childGO = Instantiate(magoA);
+                if (meshPrefab != null) {
+                    childGO = Instantiate(meshPrefab);
                     childGO.name = "Mesh";
                     childGO.transform.parent = template.transform;
                     childGO.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
@@ -1366,8 +1366,8 @@ public class CatalogLoader : MonoBehaviour {
                     childGO.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
                 }
             } else {
-                string dewd = Path.Combine(bd.path, mesh.Value);
-                SkeletonAnimation sa = await LoadSkeletonAnimation(bd.title, dewd);
+                string meshPath = Path.Combine(bd.path, mesh.Value);
+                SkeletonAnimation sa = await LoadSkeletonAnimation(bd.title, meshPath);
                 
                 if (sa == null) {
                     lock (errors) { errors.Add("Warning@LoadProtagonist(" + bd.title + "): Invalid mesh found!"); }
@@ -1528,10 +1528,10 @@ public class CatalogLoader : MonoBehaviour {
                     altCount++;
                 }
 
-                AudioClip souns = null;
+                AudioClip sound = null;
                 List<XElement> soundE = new List<XElement>(act.Elements("sound"));
                 if (soundE != null && soundE.Count > 0 && soundE[0].Value.Length > 0) {
-                    souns = await FetchAudio(Path.Combine(bdCur.path, soundE[0].Value));
+                    sound = await FetchAudio(Path.Combine(bdCur.path, soundE[0].Value));
                 }
 
                 foreach (string nm in actName) {
@@ -1539,7 +1539,7 @@ public class CatalogLoader : MonoBehaviour {
                     enac.name = nm;
                     enac.animation = (anima == null) ? nm : anima;
                     enac.sprite = sprit;
-                    enac.sound = souns;
+                    enac.sound = sound;
                     enac.volume = volum;
                     enac.interval = interv;
                     enacs.Add(enac);
@@ -1558,10 +1558,10 @@ public class CatalogLoader : MonoBehaviour {
             childGO.transform.parent = templatw.transform;
         } else {
             if (CatalogManager.isInternal) {
-                GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bdCur.path 
+                GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bdCur.path 
                     + "/" + mesh.Value + "/" + bdCur.title, typeof(GameObject)) as GameObject;
-                if (magoA != null) {
-                    childGO = Instantiate(magoA);
+                if (meshPrefab != null) {
+                    childGO = Instantiate(meshPrefab);
                     childGO.name = "Mesh";
                     childGO.transform.parent = templatw.transform;
                     childGO.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
@@ -1569,8 +1569,8 @@ public class CatalogLoader : MonoBehaviour {
                     childGO.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
                 }
             } else {
-                string dewd = Path.Combine(bdCur.path, mesh.Value);
-                SkeletonAnimation sa = await LoadSkeletonAnimation(bdCur.title, dewd);
+                string meshPath = Path.Combine(bdCur.path, mesh.Value);
+                SkeletonAnimation sa = await LoadSkeletonAnimation(bdCur.title, meshPath);
                 
                 if (sa == null) {
                     childGO = new GameObject("Mesh");
@@ -1741,10 +1741,10 @@ public class CatalogLoader : MonoBehaviour {
                     altCount++;
                 }
 
-                AudioClip souns = null;
+                AudioClip sound = null;
                 List<XElement> soundE = new List<XElement>(act.Elements("sound"));
                 if (soundE != null && soundE.Count > 0 && soundE[0].Value.Length > 0) {
-                    souns = await FetchAudio(Path.Combine(bd.path, soundE[0].Value));
+                    sound = await FetchAudio(Path.Combine(bd.path, soundE[0].Value));
                 }
 
                 foreach (string nm in actName) {
@@ -1752,7 +1752,7 @@ public class CatalogLoader : MonoBehaviour {
                     enac.name = nm;
                     enac.animation = (anima == null) ? nm : anima;
                     enac.sprite = sprit;
-                    enac.sound = souns;
+                    enac.sound = sound;
                     enac.volume = volum;
                     enac.interval = interv;
                     enacs.Add(enac);
@@ -1771,10 +1771,10 @@ public class CatalogLoader : MonoBehaviour {
             childGO.transform.parent = template.transform;
         } else {
             if (CatalogManager.isInternal) {
-                GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
+                GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
                     + "/" + mesh.Value + "/" + bd.title, typeof(GameObject)) as GameObject;
-                if (magoA != null) {
-                    childGO = Instantiate(magoA);
+                if (meshPrefab != null) {
+                    childGO = Instantiate(meshPrefab);
                     childGO.name = "Mesh";
                     childGO.transform.parent = template.transform;
                     childGO.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
@@ -1782,8 +1782,8 @@ public class CatalogLoader : MonoBehaviour {
                     childGO.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
                 }
             } else {
-                string dewd = Path.Combine(bd.path, mesh.Value);
-                SkeletonAnimation sa = await LoadSkeletonAnimation(bd.title, dewd);
+                string meshPath = Path.Combine(bd.path, mesh.Value);
+                SkeletonAnimation sa = await LoadSkeletonAnimation(bd.title, meshPath);
                 
                 if (sa == null) {
                     childGO = new GameObject("Mesh");
@@ -1948,10 +1948,10 @@ public class CatalogLoader : MonoBehaviour {
                     altCount++;
                 }
 
-                AudioClip souns = null;
+                AudioClip sound = null;
                 List<XElement> soundE = new List<XElement>(act.Elements("sound"));
                 if (soundE != null && soundE.Count > 0 && soundE[0].Value.Length > 0) {
-                    souns = await FetchAudio(Path.Combine(bdCur.path, soundE[0].Value));
+                    sound = await FetchAudio(Path.Combine(bdCur.path, soundE[0].Value));
                 }
 
                 foreach (string nm in actName) {
@@ -1959,7 +1959,7 @@ public class CatalogLoader : MonoBehaviour {
                     enac.name = nm;
                     enac.animation = (anima == null) ? nm : anima;
                     enac.sprite = sprit;
-                    enac.sound = souns;
+                    enac.sound = sound;
                     enac.volume = volum;
                     enac.interval = interv;
                     enacs.Add(enac);
@@ -1980,10 +1980,10 @@ public class CatalogLoader : MonoBehaviour {
                 childGO = new GameObject("Mesh");
                 childGO.transform.parent = templatw.transform;
             } else if (CatalogManager.isInternal) {
-                GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bdCur.path 
+                GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bdCur.path 
                     + "/" + mesh.Value + "/" + bdCur.title, typeof(GameObject)) as GameObject;
-                if (magoA != null) {
-                    childGO = Instantiate(magoA);
+                if (meshPrefab != null) {
+                    childGO = Instantiate(meshPrefab);
                     childGO.name = "Mesh";
                     childGO.transform.parent = templatw.transform;
                     childGO.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
@@ -1991,8 +1991,8 @@ public class CatalogLoader : MonoBehaviour {
                     childGO.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
                 }
             } else {
-                string dewd = Path.Combine(bdCur.path, mesh.Value);
-                SkeletonAnimation sa = await LoadSkeletonAnimation(bdCur.title, dewd);
+                string meshPath = Path.Combine(bdCur.path, mesh.Value);
+                SkeletonAnimation sa = await LoadSkeletonAnimation(bdCur.title, meshPath);
                 
                 if (sa == null) {
                     childGO = new GameObject("Mesh");
@@ -2160,10 +2160,10 @@ public class CatalogLoader : MonoBehaviour {
                     altCount++;
                 }
 
-                AudioClip souns = null;
+                AudioClip sound = null;
                 List<XElement> soundE = new List<XElement>(act.Elements("sound"));
                 if (soundE != null && soundE.Count > 0 && soundE[0].Value.Length > 0) {
-                    souns = await FetchAudio(Path.Combine(bd.path, soundE[0].Value));
+                    sound = await FetchAudio(Path.Combine(bd.path, soundE[0].Value));
                 }
 
                 foreach (string nm in actName) {
@@ -2171,7 +2171,7 @@ public class CatalogLoader : MonoBehaviour {
                     enac.name = nm;
                     enac.animation = (anima == null) ? nm : anima;
                     enac.sprite = sprit;
-                    enac.sound = souns;
+                    enac.sound = sound;
                     enac.volume = volum;
                     enac.interval = interv;
                     enacs.Add(enac);
@@ -2190,10 +2190,10 @@ public class CatalogLoader : MonoBehaviour {
                 childGO = new GameObject("Mesh");
                 childGO.transform.parent = template.transform;
             } else if (CatalogManager.isInternal) {
-                GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
+                GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
                     + "/" + mesh.Value + "/" + bd.title, typeof(GameObject)) as GameObject;
-                if (magoA != null) {
-                    childGO = Instantiate(magoA);
+                if (meshPrefab != null) {
+                    childGO = Instantiate(meshPrefab);
                     childGO.name = "Mesh";
                     childGO.transform.parent = template.transform;
                     childGO.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
@@ -2201,8 +2201,8 @@ public class CatalogLoader : MonoBehaviour {
                     childGO.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
                 }
             } else {
-                string dewd = Path.Combine(bd.path, mesh.Value);
-                SkeletonAnimation sa = await LoadSkeletonAnimation(bd.title, dewd);
+                string meshPath = Path.Combine(bd.path, mesh.Value);
+                SkeletonAnimation sa = await LoadSkeletonAnimation(bd.title, meshPath);
                 
                 if (sa == null) {
                     childGO = new GameObject("Mesh");
