@@ -51,7 +51,7 @@ public class CatalogLoader : MonoBehaviour {
 
     GameObject cache;
     public GameObject templatw;
-    private float p;
+    private float buildsStarted;
     /// <summary>
     /// Strips spaces, tabs and line breaks from a path. XML text often carries layout whitespace
     /// around file names.
@@ -3020,11 +3020,11 @@ public class CatalogLoader : MonoBehaviour {
                 // don't load the same Bou twice
                 builders.Add(BuildTemplate(bd));
 
-                // p keeps counting across calls while the divisor counts every entry, including
+                // buildsStarted keeps counting across calls while the divisor counts every entry, including
                 // ones skipped because they were cached. For example, 4 new entries move the
                 // slider 0.25 each.
-                p += 1.0f;
-                value = p/CatalogManager.list.Count;
+                buildsStarted += 1.0f;
+                value = buildsStarted/CatalogManager.list.Count;
                 loadProg.GetComponent<Slider>().value=value;
                 if(value>=1f){
                     loadProg.SetActive(false);
