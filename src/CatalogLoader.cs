@@ -1612,13 +1612,13 @@ public class CatalogLoader : MonoBehaviour {
 
         element = CatalogManager.getFirst(bdCur.id, "attack");
         if (element != null) {
-            XElement elem2 = element.Element("distance");
-            XElement elem3 = element.Element("duration");
-            if (elem2 != null) {
-                newAnimal.attackDistance = (float)double.Parse(elem2.Value, CultureInfo.InvariantCulture);
+            XElement distance = element.Element("distance");
+            XElement duration = element.Element("duration");
+            if (distance != null) {
+                newAnimal.attackDistance = (float)double.Parse(distance.Value, CultureInfo.InvariantCulture);
             }
-            if (elem3 != null) {
-                newAnimal.attackDuration = (float)double.Parse(elem3.Value, CultureInfo.InvariantCulture);
+            if (duration != null) {
+                newAnimal.attackDuration = (float)double.Parse(duration.Value, CultureInfo.InvariantCulture);
             }
 
             XElement elem = element.Element("effect");
@@ -1825,13 +1825,13 @@ public class CatalogLoader : MonoBehaviour {
 
         element = CatalogManager.getFirst(bd.id, "attack");
         if (element != null) {
-            XElement elem2 = element.Element("distance");
-            XElement elem3 = element.Element("duration");
-            if (elem2 != null) {
-                newAnimal.attackDistance = (float)double.Parse(elem2.Value, CultureInfo.InvariantCulture);
+            XElement distance = element.Element("distance");
+            XElement duration = element.Element("duration");
+            if (distance != null) {
+                newAnimal.attackDistance = (float)double.Parse(distance.Value, CultureInfo.InvariantCulture);
             }
-            if (elem3 != null) {
-                newAnimal.attackDuration = (float)double.Parse(elem3.Value, CultureInfo.InvariantCulture);
+            if (duration != null) {
+                newAnimal.attackDuration = (float)double.Parse(duration.Value, CultureInfo.InvariantCulture);
             }
 
             XElement elem = element.Element("effect");
@@ -2035,13 +2035,13 @@ public class CatalogLoader : MonoBehaviour {
 
         element = CatalogManager.getFirst(bdCur.id, "attack");
         if (element != null) {
-            XElement elem2 = element.Element("distance");
-            XElement elem3 = element.Element("duration");
-            if (elem2 != null) {
-                newAntagonist.attackDistance = (float)double.Parse(elem2.Value, CultureInfo.InvariantCulture);
+            XElement distance = element.Element("distance");
+            XElement duration = element.Element("duration");
+            if (distance != null) {
+                newAntagonist.attackDistance = (float)double.Parse(distance.Value, CultureInfo.InvariantCulture);
             }
-            if (elem3 != null) {
-                newAntagonist.attackDuration = (float)double.Parse(elem3.Value, CultureInfo.InvariantCulture);
+            if (duration != null) {
+                newAntagonist.attackDuration = (float)double.Parse(duration.Value, CultureInfo.InvariantCulture);
             }
 
             XElement elem = element.Element("effect");
@@ -2246,13 +2246,13 @@ public class CatalogLoader : MonoBehaviour {
 
         element = CatalogManager.getFirst(bd.id, "attack");
         if (element != null) {
-            XElement elem2 = element.Element("distance");
-            XElement elem3 = element.Element("duration");
-            if (elem2 != null) {
-                newAntagonist.attackDistance = (float)double.Parse(elem2.Value, CultureInfo.InvariantCulture);
+            XElement distance = element.Element("distance");
+            XElement duration = element.Element("duration");
+            if (distance != null) {
+                newAntagonist.attackDistance = (float)double.Parse(distance.Value, CultureInfo.InvariantCulture);
             }
-            if (elem3 != null) {
-                newAntagonist.attackDuration = (float)double.Parse(elem3.Value, CultureInfo.InvariantCulture);
+            if (duration != null) {
+                newAntagonist.attackDuration = (float)double.Parse(duration.Value, CultureInfo.InvariantCulture);
             }
 
             XElement elem = element.Element("effect");
@@ -2647,13 +2647,13 @@ public class CatalogLoader : MonoBehaviour {
 
             elem = power.Element("wall");
             if (elem != null) {
-                XElement elem2 = elem.Element("mesh");
-                if (elem2 != null) {
-                    SkeletonAnimation sa = await LoadSkeletonAnimation(elem2.Value, Path.Combine(bdCur.path, elem2.Value));
+                XElement mesh = elem.Element("mesh");
+                if (mesh != null) {
+                    SkeletonAnimation sa = await LoadSkeletonAnimation(mesh.Value, Path.Combine(bdCur.path, mesh.Value));
                     if (sa != null) {
-                        sa.transform.SetPositionAndRotation(parseVector(elem2.Attribute("position")), Quaternion.Euler(parseVector(elem2.Attribute("rotation"))));
-                        sa.transform.localScale = parseVector(elem2.Attribute("scale"), 1f);
-                        attr = elem2.Attribute("animation");
+                        sa.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")), Quaternion.Euler(parseVector(mesh.Attribute("rotation"))));
+                        sa.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
+                        attr = mesh.Attribute("animation");
                         if (attr != null) {
                             newObject.powerAnimation = attr.Value;
                         }
@@ -2801,13 +2801,13 @@ public class CatalogLoader : MonoBehaviour {
 
             elem = power.Element("wall");
             if (elem != null) {
-                XElement elem2 = elem.Element("mesh");
-                if (elem2 != null) {
-                    SkeletonAnimation sa = await LoadSkeletonAnimation(elem2.Value, Path.Combine(bd.path, elem2.Value));
+                XElement mesh = elem.Element("mesh");
+                if (mesh != null) {
+                    SkeletonAnimation sa = await LoadSkeletonAnimation(mesh.Value, Path.Combine(bd.path, mesh.Value));
                     if (sa != null) {
-                        sa.transform.SetPositionAndRotation(parseVector(elem2.Attribute("position")), Quaternion.Euler(parseVector(elem2.Attribute("rotation"))));
-                        sa.transform.localScale = parseVector(elem2.Attribute("scale"), 1f);
-                        attr = elem2.Attribute("animation");
+                        sa.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")), Quaternion.Euler(parseVector(mesh.Attribute("rotation"))));
+                        sa.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
+                        attr = mesh.Attribute("animation");
                         if (attr != null) {
                             newObject.powerAnimation = attr.Value;
                         }
