@@ -1286,10 +1286,8 @@ public class CatalogLoader : MonoBehaviour {
                 _collider.isTrigger = true;
             }
 
-            XElement elem = coll.Element("offset");
-            _collider.offset = parseVector(elem);
-            XElement elem2 = coll.Element("size");
-            _collider.size = parseVector(elem2);
+            _collider.offset = parseVector(coll.Element("offset"));
+            _collider.size = parseVector(coll.Element("size"));
         }
         if (collisionElements.Count > 0) {
             // A single CollisionListener serves all the colliders added above.
@@ -1452,10 +1450,8 @@ public class CatalogLoader : MonoBehaviour {
                 _collider.isTrigger = true;
             }
 
-            XElement elem = coll.Element("offset");
-            _collider.offset = parseVector(elem);
-            XElement elem2 = coll.Element("size");
-            _collider.size = parseVector(elem2);
+            _collider.offset = parseVector(coll.Element("offset"));
+            _collider.size = parseVector(coll.Element("size"));
         }
         if (collisionElements.Count > 0) {
             childGO.AddComponent<CollisionListener>();
@@ -1660,10 +1656,8 @@ public class CatalogLoader : MonoBehaviour {
                 _collider.isTrigger = true;
             }
 
-            XElement elem = coll.Element("offset");
-            _collider.offset = parseVector(elem);
-            XElement elem2 = coll.Element("size");
-            _collider.size = parseVector(elem2);
+            _collider.offset = parseVector(coll.Element("offset"));
+            _collider.size = parseVector(coll.Element("size"));
         }
         if (collisionElements.Count > 0) {
             childGO.AddComponent<CollisionListener>();
@@ -1871,10 +1865,8 @@ public class CatalogLoader : MonoBehaviour {
                 _collider.isTrigger = true;
             }
 
-            XElement elem = coll.Element("offset");
-            _collider.offset = parseVector(elem);
-            XElement elem2 = coll.Element("size");
-            _collider.size = parseVector(elem2);
+            _collider.offset = parseVector(coll.Element("offset"));
+            _collider.size = parseVector(coll.Element("size"));
         }
         if (collisionElements.Count > 0) {
             childGO.AddComponent<CollisionListener>();
@@ -2081,10 +2073,8 @@ public class CatalogLoader : MonoBehaviour {
                 _collider.isTrigger = true;
             }
 
-            XElement elem = coll.Element("offset");
-            _collider.offset = parseVector(elem);
-            XElement elem2 = coll.Element("size");
-            _collider.size = parseVector(elem2);
+            _collider.offset = parseVector(coll.Element("offset"));
+            _collider.size = parseVector(coll.Element("size"));
         }
         if (collisionElements.Count > 0) {
             childGO.AddComponent<CollisionListener>();
@@ -2292,10 +2282,8 @@ public class CatalogLoader : MonoBehaviour {
                 _collider.isTrigger = true;
             }
 
-            XElement elem = coll.Element("offset");
-            _collider.offset = parseVector(elem);
-            XElement elem2 = coll.Element("size");
-            _collider.size = parseVector(elem2);
+            _collider.offset = parseVector(coll.Element("offset"));
+            _collider.size = parseVector(coll.Element("size"));
         }
         if (collisionElements.Count > 0) {
             childGO.AddComponent<CollisionListener>();
