@@ -309,11 +309,11 @@ public class CatalogManager {
 
 	public static int getID(string title) {
 		try {
-			foreach (var kv in catalog.Collection) {
-				if (kv.title == title) {
+			foreach (var bd in catalog.Collection) {
+				if (bd.title == title) {
 					// First match wins when titles repeat; -1 when none matches or catalog is
 					// null.
-					return kv.id;
+					return bd.id;
 				}
 			}
 		} catch  {
@@ -323,9 +323,9 @@ public class CatalogManager {
 
 	public static int getKIT(string title) {
 		try {
-			foreach (var kv in catalog.Collection) {
-				if (kv.title == title) {
-					return kv.kit;
+			foreach (var bd in catalog.Collection) {
+				if (bd.title == title) {
+					return bd.kit;
 				}
 			}
 		} catch {
