@@ -51,7 +51,7 @@ public class CatalogLoader : MonoBehaviour {
 
     GameObject cache;
     public GameObject templatw;
-    private float p;
+    private float buildsStarted;
     /// <summary>
     /// Strips spaces, tabs and line breaks from a path. XML text often carries layout whitespace
     /// around file names.
@@ -912,10 +912,10 @@ public class CatalogLoader : MonoBehaviour {
                                 // <internalCatalog>/<path>/<mesh>/<title>. External ones load a
                                 // Spine folder at <path>/<mesh>.
                                 if (CatalogManager.isInternal) {
-                                    GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
+                                    GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
                                         + "/" + mesh.Value + "/" + bd.title, typeof(GameObject)) as GameObject;
-                                    if (magoA != null) {
-                                        GameObject go = Instantiate(magoA);
+                                    if (meshPrefab != null) {
+                                        GameObject go = Instantiate(meshPrefab);
                                         go.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
                                             Quaternion.Euler(parseVector(mesh.Attribute("rotation"))));
                                         go.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
@@ -1110,10 +1110,10 @@ public class CatalogLoader : MonoBehaviour {
                     altCount++;
                 }
 
-                AudioClip souns = null;
+                AudioClip sound = null;
                 List<XElement> soundE = new List<XElement>(act.Elements("sound"));
                 if (soundE != null && soundE.Count > 0 && soundE[0].Value.Length > 0) {
-                    souns = await FetchAudio(Path.Combine(bd.path, soundE[0].Value));
+                    sound = await FetchAudio(Path.Combine(bd.path, soundE[0].Value));
                 }
 
                 foreach (string nm in actName) {
@@ -1123,7 +1123,7 @@ public class CatalogLoader : MonoBehaviour {
                     // own name.
                     enac.animation = (anima == null) ? nm : anima;
                     enac.sprite = sprit;
-                    enac.sound = souns;
+                    enac.sound = sound;
                     enac.volume = volum;
                     enac.interval = interv;
                     enacs.Add(enac);
@@ -1181,10 +1181,10 @@ public class CatalogLoader : MonoBehaviour {
             childGO.transform.parent = templatw.transform;
         } else {
             if (CatalogManager.isInternal) {
-                GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bdCur.path 
+                GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bdCur.path 
                     + "/" + mesh.Value + "/" + bdCur.title, typeof(GameObject)) as GameObject;
-                if (magoA != null) {
-                    childGO = Instantiate(magoA);
+                if (meshPrefab != null) {
+                    childGO = Instantiate(meshPrefab);
                     childGO.name = "Mesh";
                     childGO.transform.parent = templatw.transform;
                     childGO.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
@@ -1192,8 +1192,8 @@ public class CatalogLoader : MonoBehaviour {
                     childGO.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
                 }
             } else {
-                string dewd = Path.Combine(bdCur.path, mesh.Value);
-                SkeletonAnimation sa = await LoadSkeletonAnimation(bdCur.title, dewd);
+                string meshPath = Path.Combine(bdCur.path, mesh.Value);
+                SkeletonAnimation sa = await LoadSkeletonAnimation(bdCur.title, meshPath);
                 
                 if (sa == null) {
                     lock (errors) { errors.Add("Warning@LoadProtagonist(" + bdCur.title + "): Invalid mesh found!"); }
@@ -1286,10 +1286,8 @@ public class CatalogLoader : MonoBehaviour {
                 _collider.isTrigger = true;
             }
 
-            XElement elem = coll.Element("offset");
-            _collider.offset = parseVector(elem);
-            XElement elem2 = coll.Element("size");
-            _collider.size = parseVector(elem2);
+            _collider.offset = parseVector(coll.Element("offset"));
+            _collider.size = parseVector(coll.Element("size"));
         }
         if (collisionElements.Count > 0) {
             // A single CollisionListener serves all the colliders added above.
@@ -1355,10 +1353,10 @@ public class CatalogLoader : MonoBehaviour {
             childGO.transform.parent = template.transform;
         } else {
             if (CatalogManager.isInternal) {
-                GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
+                GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
                     + "/" + mesh.Value + "/" + bd.title, typeof(GameObject)) as GameObject;
-                if (magoA != null) {
-                    childGO = Instantiate(magoA);
+                if (meshPrefab != null) {
+                    childGO = Instantiate(meshPrefab);
                     childGO.name = "Mesh";
                     childGO.transform.parent = template.transform;
                     childGO.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
@@ -1366,8 +1364,8 @@ public class CatalogLoader : MonoBehaviour {
                     childGO.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
                 }
             } else {
-                string dewd = Path.Combine(bd.path, mesh.Value);
-                SkeletonAnimation sa = await LoadSkeletonAnimation(bd.title, dewd);
+                string meshPath = Path.Combine(bd.path, mesh.Value);
+                SkeletonAnimation sa = await LoadSkeletonAnimation(bd.title, meshPath);
                 
                 if (sa == null) {
                     lock (errors) { errors.Add("Warning@LoadProtagonist(" + bd.title + "): Invalid mesh found!"); }
@@ -1452,10 +1450,8 @@ public class CatalogLoader : MonoBehaviour {
                 _collider.isTrigger = true;
             }
 
-            XElement elem = coll.Element("offset");
-            _collider.offset = parseVector(elem);
-            XElement elem2 = coll.Element("size");
-            _collider.size = parseVector(elem2);
+            _collider.offset = parseVector(coll.Element("offset"));
+            _collider.size = parseVector(coll.Element("size"));
         }
         if (collisionElements.Count > 0) {
             childGO.AddComponent<CollisionListener>();
@@ -1528,10 +1524,10 @@ public class CatalogLoader : MonoBehaviour {
                     altCount++;
                 }
 
-                AudioClip souns = null;
+                AudioClip sound = null;
                 List<XElement> soundE = new List<XElement>(act.Elements("sound"));
                 if (soundE != null && soundE.Count > 0 && soundE[0].Value.Length > 0) {
-                    souns = await FetchAudio(Path.Combine(bdCur.path, soundE[0].Value));
+                    sound = await FetchAudio(Path.Combine(bdCur.path, soundE[0].Value));
                 }
 
                 foreach (string nm in actName) {
@@ -1539,7 +1535,7 @@ public class CatalogLoader : MonoBehaviour {
                     enac.name = nm;
                     enac.animation = (anima == null) ? nm : anima;
                     enac.sprite = sprit;
-                    enac.sound = souns;
+                    enac.sound = sound;
                     enac.volume = volum;
                     enac.interval = interv;
                     enacs.Add(enac);
@@ -1558,10 +1554,10 @@ public class CatalogLoader : MonoBehaviour {
             childGO.transform.parent = templatw.transform;
         } else {
             if (CatalogManager.isInternal) {
-                GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bdCur.path 
+                GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bdCur.path 
                     + "/" + mesh.Value + "/" + bdCur.title, typeof(GameObject)) as GameObject;
-                if (magoA != null) {
-                    childGO = Instantiate(magoA);
+                if (meshPrefab != null) {
+                    childGO = Instantiate(meshPrefab);
                     childGO.name = "Mesh";
                     childGO.transform.parent = templatw.transform;
                     childGO.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
@@ -1569,8 +1565,8 @@ public class CatalogLoader : MonoBehaviour {
                     childGO.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
                 }
             } else {
-                string dewd = Path.Combine(bdCur.path, mesh.Value);
-                SkeletonAnimation sa = await LoadSkeletonAnimation(bdCur.title, dewd);
+                string meshPath = Path.Combine(bdCur.path, mesh.Value);
+                SkeletonAnimation sa = await LoadSkeletonAnimation(bdCur.title, meshPath);
                 
                 if (sa == null) {
                     childGO = new GameObject("Mesh");
@@ -1612,13 +1608,13 @@ public class CatalogLoader : MonoBehaviour {
 
         element = CatalogManager.getFirst(bdCur.id, "attack");
         if (element != null) {
-            XElement elem2 = element.Element("distance");
-            XElement elem3 = element.Element("duration");
-            if (elem2 != null) {
-                newAnimal.attackDistance = (float)double.Parse(elem2.Value, CultureInfo.InvariantCulture);
+            XElement distance = element.Element("distance");
+            XElement duration = element.Element("duration");
+            if (distance != null) {
+                newAnimal.attackDistance = (float)double.Parse(distance.Value, CultureInfo.InvariantCulture);
             }
-            if (elem3 != null) {
-                newAnimal.attackDuration = (float)double.Parse(elem3.Value, CultureInfo.InvariantCulture);
+            if (duration != null) {
+                newAnimal.attackDuration = (float)double.Parse(duration.Value, CultureInfo.InvariantCulture);
             }
 
             XElement elem = element.Element("effect");
@@ -1660,10 +1656,8 @@ public class CatalogLoader : MonoBehaviour {
                 _collider.isTrigger = true;
             }
 
-            XElement elem = coll.Element("offset");
-            _collider.offset = parseVector(elem);
-            XElement elem2 = coll.Element("size");
-            _collider.size = parseVector(elem2);
+            _collider.offset = parseVector(coll.Element("offset"));
+            _collider.size = parseVector(coll.Element("size"));
         }
         if (collisionElements.Count > 0) {
             childGO.AddComponent<CollisionListener>();
@@ -1741,10 +1735,10 @@ public class CatalogLoader : MonoBehaviour {
                     altCount++;
                 }
 
-                AudioClip souns = null;
+                AudioClip sound = null;
                 List<XElement> soundE = new List<XElement>(act.Elements("sound"));
                 if (soundE != null && soundE.Count > 0 && soundE[0].Value.Length > 0) {
-                    souns = await FetchAudio(Path.Combine(bd.path, soundE[0].Value));
+                    sound = await FetchAudio(Path.Combine(bd.path, soundE[0].Value));
                 }
 
                 foreach (string nm in actName) {
@@ -1752,7 +1746,7 @@ public class CatalogLoader : MonoBehaviour {
                     enac.name = nm;
                     enac.animation = (anima == null) ? nm : anima;
                     enac.sprite = sprit;
-                    enac.sound = souns;
+                    enac.sound = sound;
                     enac.volume = volum;
                     enac.interval = interv;
                     enacs.Add(enac);
@@ -1771,10 +1765,10 @@ public class CatalogLoader : MonoBehaviour {
             childGO.transform.parent = template.transform;
         } else {
             if (CatalogManager.isInternal) {
-                GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
+                GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
                     + "/" + mesh.Value + "/" + bd.title, typeof(GameObject)) as GameObject;
-                if (magoA != null) {
-                    childGO = Instantiate(magoA);
+                if (meshPrefab != null) {
+                    childGO = Instantiate(meshPrefab);
                     childGO.name = "Mesh";
                     childGO.transform.parent = template.transform;
                     childGO.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
@@ -1782,8 +1776,8 @@ public class CatalogLoader : MonoBehaviour {
                     childGO.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
                 }
             } else {
-                string dewd = Path.Combine(bd.path, mesh.Value);
-                SkeletonAnimation sa = await LoadSkeletonAnimation(bd.title, dewd);
+                string meshPath = Path.Combine(bd.path, mesh.Value);
+                SkeletonAnimation sa = await LoadSkeletonAnimation(bd.title, meshPath);
                 
                 if (sa == null) {
                     childGO = new GameObject("Mesh");
@@ -1825,13 +1819,13 @@ public class CatalogLoader : MonoBehaviour {
 
         element = CatalogManager.getFirst(bd.id, "attack");
         if (element != null) {
-            XElement elem2 = element.Element("distance");
-            XElement elem3 = element.Element("duration");
-            if (elem2 != null) {
-                newAnimal.attackDistance = (float)double.Parse(elem2.Value, CultureInfo.InvariantCulture);
+            XElement distance = element.Element("distance");
+            XElement duration = element.Element("duration");
+            if (distance != null) {
+                newAnimal.attackDistance = (float)double.Parse(distance.Value, CultureInfo.InvariantCulture);
             }
-            if (elem3 != null) {
-                newAnimal.attackDuration = (float)double.Parse(elem3.Value, CultureInfo.InvariantCulture);
+            if (duration != null) {
+                newAnimal.attackDuration = (float)double.Parse(duration.Value, CultureInfo.InvariantCulture);
             }
 
             XElement elem = element.Element("effect");
@@ -1871,10 +1865,8 @@ public class CatalogLoader : MonoBehaviour {
                 _collider.isTrigger = true;
             }
 
-            XElement elem = coll.Element("offset");
-            _collider.offset = parseVector(elem);
-            XElement elem2 = coll.Element("size");
-            _collider.size = parseVector(elem2);
+            _collider.offset = parseVector(coll.Element("offset"));
+            _collider.size = parseVector(coll.Element("size"));
         }
         if (collisionElements.Count > 0) {
             childGO.AddComponent<CollisionListener>();
@@ -1948,10 +1940,10 @@ public class CatalogLoader : MonoBehaviour {
                     altCount++;
                 }
 
-                AudioClip souns = null;
+                AudioClip sound = null;
                 List<XElement> soundE = new List<XElement>(act.Elements("sound"));
                 if (soundE != null && soundE.Count > 0 && soundE[0].Value.Length > 0) {
-                    souns = await FetchAudio(Path.Combine(bdCur.path, soundE[0].Value));
+                    sound = await FetchAudio(Path.Combine(bdCur.path, soundE[0].Value));
                 }
 
                 foreach (string nm in actName) {
@@ -1959,7 +1951,7 @@ public class CatalogLoader : MonoBehaviour {
                     enac.name = nm;
                     enac.animation = (anima == null) ? nm : anima;
                     enac.sprite = sprit;
-                    enac.sound = souns;
+                    enac.sound = sound;
                     enac.volume = volum;
                     enac.interval = interv;
                     enacs.Add(enac);
@@ -1980,10 +1972,10 @@ public class CatalogLoader : MonoBehaviour {
                 childGO = new GameObject("Mesh");
                 childGO.transform.parent = templatw.transform;
             } else if (CatalogManager.isInternal) {
-                GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bdCur.path 
+                GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bdCur.path 
                     + "/" + mesh.Value + "/" + bdCur.title, typeof(GameObject)) as GameObject;
-                if (magoA != null) {
-                    childGO = Instantiate(magoA);
+                if (meshPrefab != null) {
+                    childGO = Instantiate(meshPrefab);
                     childGO.name = "Mesh";
                     childGO.transform.parent = templatw.transform;
                     childGO.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
@@ -1991,8 +1983,8 @@ public class CatalogLoader : MonoBehaviour {
                     childGO.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
                 }
             } else {
-                string dewd = Path.Combine(bdCur.path, mesh.Value);
-                SkeletonAnimation sa = await LoadSkeletonAnimation(bdCur.title, dewd);
+                string meshPath = Path.Combine(bdCur.path, mesh.Value);
+                SkeletonAnimation sa = await LoadSkeletonAnimation(bdCur.title, meshPath);
                 
                 if (sa == null) {
                     childGO = new GameObject("Mesh");
@@ -2035,13 +2027,13 @@ public class CatalogLoader : MonoBehaviour {
 
         element = CatalogManager.getFirst(bdCur.id, "attack");
         if (element != null) {
-            XElement elem2 = element.Element("distance");
-            XElement elem3 = element.Element("duration");
-            if (elem2 != null) {
-                newAntagonist.attackDistance = (float)double.Parse(elem2.Value, CultureInfo.InvariantCulture);
+            XElement distance = element.Element("distance");
+            XElement duration = element.Element("duration");
+            if (distance != null) {
+                newAntagonist.attackDistance = (float)double.Parse(distance.Value, CultureInfo.InvariantCulture);
             }
-            if (elem3 != null) {
-                newAntagonist.attackDuration = (float)double.Parse(elem3.Value, CultureInfo.InvariantCulture);
+            if (duration != null) {
+                newAntagonist.attackDuration = (float)double.Parse(duration.Value, CultureInfo.InvariantCulture);
             }
 
             XElement elem = element.Element("effect");
@@ -2081,10 +2073,8 @@ public class CatalogLoader : MonoBehaviour {
                 _collider.isTrigger = true;
             }
 
-            XElement elem = coll.Element("offset");
-            _collider.offset = parseVector(elem);
-            XElement elem2 = coll.Element("size");
-            _collider.size = parseVector(elem2);
+            _collider.offset = parseVector(coll.Element("offset"));
+            _collider.size = parseVector(coll.Element("size"));
         }
         if (collisionElements.Count > 0) {
             childGO.AddComponent<CollisionListener>();
@@ -2160,10 +2150,10 @@ public class CatalogLoader : MonoBehaviour {
                     altCount++;
                 }
 
-                AudioClip souns = null;
+                AudioClip sound = null;
                 List<XElement> soundE = new List<XElement>(act.Elements("sound"));
                 if (soundE != null && soundE.Count > 0 && soundE[0].Value.Length > 0) {
-                    souns = await FetchAudio(Path.Combine(bd.path, soundE[0].Value));
+                    sound = await FetchAudio(Path.Combine(bd.path, soundE[0].Value));
                 }
 
                 foreach (string nm in actName) {
@@ -2171,7 +2161,7 @@ public class CatalogLoader : MonoBehaviour {
                     enac.name = nm;
                     enac.animation = (anima == null) ? nm : anima;
                     enac.sprite = sprit;
-                    enac.sound = souns;
+                    enac.sound = sound;
                     enac.volume = volum;
                     enac.interval = interv;
                     enacs.Add(enac);
@@ -2190,10 +2180,10 @@ public class CatalogLoader : MonoBehaviour {
                 childGO = new GameObject("Mesh");
                 childGO.transform.parent = template.transform;
             } else if (CatalogManager.isInternal) {
-                GameObject magoA = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
+                GameObject meshPrefab = Resources.Load(CatalogManager.internalCatalog + "/" + bd.path 
                     + "/" + mesh.Value + "/" + bd.title, typeof(GameObject)) as GameObject;
-                if (magoA != null) {
-                    childGO = Instantiate(magoA);
+                if (meshPrefab != null) {
+                    childGO = Instantiate(meshPrefab);
                     childGO.name = "Mesh";
                     childGO.transform.parent = template.transform;
                     childGO.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")),
@@ -2201,8 +2191,8 @@ public class CatalogLoader : MonoBehaviour {
                     childGO.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
                 }
             } else {
-                string dewd = Path.Combine(bd.path, mesh.Value);
-                SkeletonAnimation sa = await LoadSkeletonAnimation(bd.title, dewd);
+                string meshPath = Path.Combine(bd.path, mesh.Value);
+                SkeletonAnimation sa = await LoadSkeletonAnimation(bd.title, meshPath);
                 
                 if (sa == null) {
                     childGO = new GameObject("Mesh");
@@ -2246,13 +2236,13 @@ public class CatalogLoader : MonoBehaviour {
 
         element = CatalogManager.getFirst(bd.id, "attack");
         if (element != null) {
-            XElement elem2 = element.Element("distance");
-            XElement elem3 = element.Element("duration");
-            if (elem2 != null) {
-                newAntagonist.attackDistance = (float)double.Parse(elem2.Value, CultureInfo.InvariantCulture);
+            XElement distance = element.Element("distance");
+            XElement duration = element.Element("duration");
+            if (distance != null) {
+                newAntagonist.attackDistance = (float)double.Parse(distance.Value, CultureInfo.InvariantCulture);
             }
-            if (elem3 != null) {
-                newAntagonist.attackDuration = (float)double.Parse(elem3.Value, CultureInfo.InvariantCulture);
+            if (duration != null) {
+                newAntagonist.attackDuration = (float)double.Parse(duration.Value, CultureInfo.InvariantCulture);
             }
 
             XElement elem = element.Element("effect");
@@ -2292,10 +2282,8 @@ public class CatalogLoader : MonoBehaviour {
                 _collider.isTrigger = true;
             }
 
-            XElement elem = coll.Element("offset");
-            _collider.offset = parseVector(elem);
-            XElement elem2 = coll.Element("size");
-            _collider.size = parseVector(elem2);
+            _collider.offset = parseVector(coll.Element("offset"));
+            _collider.size = parseVector(coll.Element("size"));
         }
         if (collisionElements.Count > 0) {
             childGO.AddComponent<CollisionListener>();
@@ -2647,13 +2635,13 @@ public class CatalogLoader : MonoBehaviour {
 
             elem = power.Element("wall");
             if (elem != null) {
-                XElement elem2 = elem.Element("mesh");
-                if (elem2 != null) {
-                    SkeletonAnimation sa = await LoadSkeletonAnimation(elem2.Value, Path.Combine(bdCur.path, elem2.Value));
+                XElement mesh = elem.Element("mesh");
+                if (mesh != null) {
+                    SkeletonAnimation sa = await LoadSkeletonAnimation(mesh.Value, Path.Combine(bdCur.path, mesh.Value));
                     if (sa != null) {
-                        sa.transform.SetPositionAndRotation(parseVector(elem2.Attribute("position")), Quaternion.Euler(parseVector(elem2.Attribute("rotation"))));
-                        sa.transform.localScale = parseVector(elem2.Attribute("scale"), 1f);
-                        attr = elem2.Attribute("animation");
+                        sa.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")), Quaternion.Euler(parseVector(mesh.Attribute("rotation"))));
+                        sa.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
+                        attr = mesh.Attribute("animation");
                         if (attr != null) {
                             newObject.powerAnimation = attr.Value;
                         }
@@ -2801,13 +2789,13 @@ public class CatalogLoader : MonoBehaviour {
 
             elem = power.Element("wall");
             if (elem != null) {
-                XElement elem2 = elem.Element("mesh");
-                if (elem2 != null) {
-                    SkeletonAnimation sa = await LoadSkeletonAnimation(elem2.Value, Path.Combine(bd.path, elem2.Value));
+                XElement mesh = elem.Element("mesh");
+                if (mesh != null) {
+                    SkeletonAnimation sa = await LoadSkeletonAnimation(mesh.Value, Path.Combine(bd.path, mesh.Value));
                     if (sa != null) {
-                        sa.transform.SetPositionAndRotation(parseVector(elem2.Attribute("position")), Quaternion.Euler(parseVector(elem2.Attribute("rotation"))));
-                        sa.transform.localScale = parseVector(elem2.Attribute("scale"), 1f);
-                        attr = elem2.Attribute("animation");
+                        sa.transform.SetPositionAndRotation(parseVector(mesh.Attribute("position")), Quaternion.Euler(parseVector(mesh.Attribute("rotation"))));
+                        sa.transform.localScale = parseVector(mesh.Attribute("scale"), 1f);
+                        attr = mesh.Attribute("animation");
                         if (attr != null) {
                             newObject.powerAnimation = attr.Value;
                         }
@@ -3020,11 +3008,11 @@ public class CatalogLoader : MonoBehaviour {
                 // don't load the same Bou twice
                 builders.Add(BuildTemplate(bd));
 
-                // p keeps counting across calls while the divisor counts every entry, including
+                // buildsStarted keeps counting across calls while the divisor counts every entry, including
                 // ones skipped because they were cached. For example, 4 new entries move the
                 // slider 0.25 each.
-                p += 1.0f;
-                value = p/CatalogManager.list.Count;
+                buildsStarted += 1.0f;
+                value = buildsStarted/CatalogManager.list.Count;
                 loadProg.GetComponent<Slider>().value=value;
                 if(value>=1f){
                     loadProg.SetActive(false);
