@@ -80,7 +80,7 @@ public class TouchInput : InputNotifier
 
     int audioCount = -1;
 
-    private bool temp;
+    private bool droppedAtStoryboard;
 
     public GameObject panel;
     public GameObject audioContainer;
@@ -788,11 +788,11 @@ public class TouchInput : InputNotifier
 
     public void StopDrag()
     {
-        // temp is reset here so DropAtStoryboard can run once for this release. A drag from a board
+        // droppedAtStoryboard is reset here so DropAtStoryboard can run once for this release. A drag from a board
         // slot is not put on the board again; it is handled below, and no drag (-1) does nothing.
         if (screenArea.mouseIsOver && ((whoIsDragging >= 0 && whoIsDragging < 10) || whoIsDragging >= 20))
         {
-            temp = false;
+            droppedAtStoryboard = false;
             DropAtStoryboard();
         }
        
@@ -890,7 +890,7 @@ public class TouchInput : InputNotifier
     public async void DropAtStoryboard() // Dropa na área do storyboard, para poder usar as coisas sem precisar colocar nas imagens da tela cheia
 
     {
-        if (!temp)
+        if (!droppedAtStoryboard)
         {
             for (int i = 0; i < board.Count; i++)
             {
@@ -958,7 +958,7 @@ public class TouchInput : InputNotifier
                 if (i == board.Count - 1)
                 {
                     whoIsDragging = -1;
-                    temp = true;
+                    droppedAtStoryboard = true;
                 }
             }
         }
