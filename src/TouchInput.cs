@@ -423,19 +423,19 @@ public class TouchInput : InputNotifier
 
     void CheckIfScreensEmpty()
     {
-        int cont = 0;
+        int emptySlots = 0;
 
         for (int i = 0; i < board.Count; i++)
         {
             if (board[i].sprite.name == "EmptySlotSingle")
             {
-                cont++;
+                emptySlots++;
             }
         }
 
         // The close button shows only when at least one slot holds something other than the
         // "EmptySlotSingle" sprite.
-        if (cont >= board.Count)
+        if (emptySlots >= board.Count)
         {
             closeButton.SetActive(false);
         }
@@ -528,7 +528,7 @@ public class TouchInput : InputNotifier
     public void Refresh(bool createButtons = false, bool updateBous = true,
                         [CallerMemberName] string callerName = "")
     {
-        int newGroup = group * kitsPerGroup;
+        int groupStart = group * kitsPerGroup;
         int newKitSelected = kitSelected;
 
         // Creating buttons is allowed with no kits loaded. A plain refresh is not, since it reads
@@ -543,9 +543,9 @@ public class TouchInput : InputNotifier
         {
             KitDetails kit = null;
 
-            if (CatalogManager.kitList.Count > newGroup + i)
+            if (CatalogManager.kitList.Count > groupStart + i)
             {
-                kit = CatalogManager.kitList[newGroup + i];
+                kit = CatalogManager.kitList[groupStart + i];
             }
 
             if (createButtons)
@@ -564,11 +564,11 @@ public class TouchInput : InputNotifier
                     // The current kit's button is disabled, as is the button of a kit with no
                     // items.
                     b.interactable = kit.id != kitSelected && KitHasBous(kit.id);
-                    int kbi = i + 1;
+                    int buttonIndex = i + 1;
                     // A fresh local is made on each pass so every lambda keeps its own index.
                     // Button i calls SetKit(i+1), offset by one because the first kit button
                     // stands for kit id 1.
-                    b.onClick.AddListener(() => SetKit(kbi));
+                    b.onClick.AddListener(() => SetKit(buttonIndex));
                 }
 
                 kits.Add(b);
