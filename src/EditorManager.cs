@@ -133,10 +133,10 @@ public class EditorManager : InputNotifier
 			}
 		}
 		// Pieces are listed in catalog file order; unknown titles get -1 and come first.
-		IOrderedEnumerable<Bou> ordened = bous.OrderBy(e => CatalogManager.getOrder(e.title));
+		IOrderedEnumerable<Bou> ordered = bous.OrderBy(e => CatalogManager.getOrder(e.title));
 
 		List<Dropdown.OptionData> options = new List<Dropdown.OptionData>();
-		foreach (Bou bou in ordened) {
+		foreach (Bou bou in ordered) {
 			try {
 				options.Add(new Dropdown.OptionData(bou.title, bou.sprite));
 			} catch (System.Exception ex) {

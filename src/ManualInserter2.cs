@@ -62,10 +62,10 @@ public class ManualInserter2 : InputNotifier
             }
         }
         // Same order as the catalog file; titles not found get -1 and sort first.
-        IOrderedEnumerable<Bou> ordened = bous.OrderBy(e => CatalogManager.getOrder(e.title));
+        IOrderedEnumerable<Bou> ordered = bous.OrderBy(e => CatalogManager.getOrder(e.title));
 
         List<Dropdown.OptionData> options = new List<Dropdown.OptionData>();
-        foreach (Bou bou in ordened)
+        foreach (Bou bou in ordered)
         {
             try
             {
