@@ -134,7 +134,7 @@ public class GridManager : InputNotifier
                     {
                         // Slots are added by cloning the template under the grid, in order, so
                         // child index matches id index.
-                        GameObject clone = Instantiate(slotTemplate, Vector3.zero, Quaternion.identity, grid.transform);
+                        Instantiate(slotTemplate, Vector3.zero, Quaternion.identity, grid.transform);
                     }
                 }
                 else if (from > to)
@@ -169,8 +169,7 @@ public class GridManager : InputNotifier
             List<int> keys = new List<int>(sprites.Keys);
             for (int i = 0; i < keys.Count; i++)
             {
-                int index = inputIDs.IndexOf(keys[i]);
-                if (index < 0)
+                if (inputIDs.IndexOf(keys[i]) < 0)
                 {
                     sprites.Remove(keys[i]);
                 }
