@@ -96,9 +96,9 @@ public class Recorder : MonoBehaviour
         active = false;
     }
 
-    public void InputText(string inputT)
+    public void InputText(string text)
     {
-        savedText.GetComponent<Text>().text = inputT;
+        savedText.GetComponent<Text>().text = text;
     }
 
     public void Save()
