@@ -83,7 +83,7 @@ public class EditorManager : InputNotifier
 			path = "catalog.xml";
 		}
 		// Progress p is a fraction in 0..1 scaled by the bar width, e.g. 0.25 of 400 gives 100.
-		float progressMax = (progressRect.transform as RectTransform).rect.width;
+		float progressMax = progressRect.rect.width;
 		progressRect.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0, 0);
 		System.Action<float> action = (float p) => {
 			float size = p * progressMax;
