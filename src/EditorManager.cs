@@ -83,7 +83,7 @@ public class EditorManager : InputNotifier
 			path = "catalog.xml";
 		}
 		// Progress p is a fraction in 0..1 scaled by the bar width, e.g. 0.25 of 400 gives 100.
-		float progressMax = (progressRect.transform as RectTransform).rect.width;
+		float progressMax = progressRect.rect.width;
 		progressRect.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0, 0);
 		System.Action<float> action = (float p) => {
 			float size = p * progressMax;
@@ -133,10 +133,10 @@ public class EditorManager : InputNotifier
 			}
 		}
 		// Pieces are listed in catalog file order; unknown titles get -1 and come first.
-		IOrderedEnumerable<Bou> ordened = bous.OrderBy(e => CatalogManager.getOrder(e.title));
+		IOrderedEnumerable<Bou> ordered = bous.OrderBy(e => CatalogManager.getOrder(e.title));
 
 		List<Dropdown.OptionData> options = new List<Dropdown.OptionData>();
-		foreach (Bou bou in ordened) {
+		foreach (Bou bou in ordered) {
 			try {
 				options.Add(new Dropdown.OptionData(bou.title, bou.sprite));
 			} catch (System.Exception ex) {
