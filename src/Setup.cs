@@ -133,8 +133,8 @@ public class Setup : MonoBehaviour
         Color c = BelviRen.Colors.main;
         if (colors != null && colors.Length > 0)
         {
-            int v = UnityEngine.Random.Range(0, colors.Length);
-            Colors.main = colors[v];
+            int index = UnityEngine.Random.Range(0, colors.Length);
+            Colors.main = colors[index];
         }
         rotateRoutine = StartCoroutine(Rotate());
         Recheck();
@@ -390,13 +390,13 @@ public class Setup : MonoBehaviour
                     Debug.Log("android wait");
                     // Starts polling progress before the await, since the await does not return
                     // until the transfer has ended.
-                    StartCoroutine(WatForResponse(www));
+                    StartCoroutine(WaitForResponse(www));
                     Debug.Log("android done");
 
                     await www.SendWebRequest();
                     
                     Debug.Log("web request done");
-                    // Stops the WatForResponse loop. The flag is never reset, so a second download
+                    // Stops the WaitForResponse loop. The flag is never reset, so a second download
                     // in the same object would not show progress.
                     finished = true;
                     downloadSlider.gameObject.SetActive(false);
@@ -424,7 +424,7 @@ public class Setup : MonoBehaviour
     /// Copies the request's 0..1 progress into the slider once per frame until DownloadFile sets
     /// finished.
     /// </summary>
-    IEnumerator WatForResponse(UnityWebRequest request)
+    IEnumerator WaitForResponse(UnityWebRequest request)
     {
         while(finished == false)
         {
