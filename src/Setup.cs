@@ -187,7 +187,7 @@ public class Setup : MonoBehaviour
         decompressIsDone = false;
         decompressImage.gameObject.SetActive(true);
         downloadSlider.gameObject.SetActive(false);
-        var progressMax = (progressRect.transform as RectTransform).rect.width;
+        var progressMax = progressRect.rect.width;
         progressRect.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0, 0);
         // Unpacking runs on a worker thread so the wheel keeps turning. Every Unity UI call in
         // this method happens before this line, on the main thread.
@@ -572,7 +572,7 @@ public class Setup : MonoBehaviour
         }
         if (path.Length < 1)
             path = "catalog.xml";
-        var progressMax = (progressRect.transform as RectTransform).rect.width;
+        var progressMax = progressRect.rect.width;
         progressRect.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0, 0);
         // Maps a 0..1 fraction onto the bar width. For example, with a 400 px bar, p = 0.25 gives
         // a 100 px fill.

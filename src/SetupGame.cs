@@ -108,7 +108,7 @@ public class SetupGame : MonoBehaviour
         if (progressRect == null)
             progressRect = progress.transform as RectTransform;
         // progressMax is read before the width is set to zero, so it keeps the full width.
-        progressMax = (progressRect.transform as RectTransform).rect.width;
+        progressMax = progressRect.rect.width;
         progressRect.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0, 0);
         progress.color = progressColorLoading;
 
