@@ -586,7 +586,7 @@ public class SerialListener : InputNotifier
     /// </summary>
     private void Write(string msg, bool hexadecimal = false, SerialPort overport = null)
     {
-        SerialPort newsp = sp;
+        SerialPort current = sp;
         if (overport == null)
         {
             if (sp == null)
@@ -600,7 +600,7 @@ public class SerialListener : InputNotifier
         }
         else
         {
-            newsp = overport;
+            current = overport;
             if (!overport.IsOpen)
             {
                 overport.Open();
@@ -614,12 +614,12 @@ public class SerialListener : InputNotifier
                 // The hex form parses space-separated byte pairs, so "AF" sends the single byte
                 // 0xAF.
                 byte[] code = msg.Split(' ').Select(s => Convert.ToByte(s, 16)).ToArray();
-                newsp.Write(code, 0, code.Length);
+                current.Write(code, 0, code.Length);
             }
             else
             {
                 // The text form sends the characters themselves plus a newline.
-                newsp.Write(msg + '\n');
+                current.Write(msg + '\n');
             }
         }
         catch (TimeoutException)

@@ -78,18 +78,18 @@ public class SerialListener2 : BelviRen.InputNotifier {
         bool header = false;
         bool simple = false;
         int sign = -1;
-        int atemptCount2 = 0;
-        int atemptCount3 = 0;
+        int openAttempts = 0;
+        int readAttempts = 0;
         // count is static and shared by every concurrent probe. Resetting it to -1 drives the
         // loops below, and any probe finding a count ends the others' loops too.
         count = -1;
 
-        while (atemptCount2 < atemptLimit && atemptCount3 < atemptLimit && count < 0) {
+        while (openAttempts < atemptLimit && readAttempts < atemptLimit && count < 0) {
             if (abortExploration) { break; }
             sign = -1;
-            // Open failures spend atemptCount2. Once it reaches atemptLimit, the outer loop also
+            // Open failures spend openAttempts. Once it reaches atemptLimit, the outer loop also
             // ends.
-            while (!port.IsOpen && atemptCount2 < atemptLimit) {
+            while (!port.IsOpen && openAttempts < atemptLimit) {
                 if (abortExploration) { break; }
                 try {
                     port.Open();
@@ -100,14 +100,14 @@ public class SerialListener2 : BelviRen.InputNotifier {
                     UnityEngine.Debug.LogWarning(message);
                     Logger.log(message);
                 }
-                atemptCount2++;
+                openAttempts++;
             }
             if (!port.IsOpen) { continue; }
 
             port.DiscardInBuffer();
             port.DiscardOutBuffer();
 
-            while (port.IsOpen && atemptCount3 < atemptLimit && count < 0) {
+            while (port.IsOpen && readAttempts < atemptLimit && count < 0) {
                 if (abortExploration) { break; }
                 try {
                     sign = -1;
@@ -147,16 +147,16 @@ public class SerialListener2 : BelviRen.InputNotifier {
                     port.Close();
 
                 } catch (System.TimeoutException) {
-                    atemptCount3++;
+                    readAttempts++;
                 } catch (System.Exception ex) {
                     string message = $"{ex.GetType().Name}@TestPort.Check: {ex.Message}";
                     UnityEngine.Debug.LogWarning(message);
                     Logger.log(message);
 
                     port.Close();
-                    atemptCount3++;
+                    readAttempts++;
                 }
-                if (atemptCount3 >= atemptLimit) {
+                if (readAttempts >= atemptLimit) {
                     lock (portsVerified) {
                         portsVerified.Add(null);
                         notify(count, null, null);
