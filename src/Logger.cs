@@ -19,9 +19,9 @@ public static class Logger
         {
             // Each call opens the file again, so concurrent calls from probe threads can fail to
             // open it.
-            using (StreamWriter newTask = new StreamWriter(path, append))
+            using (StreamWriter writer = new StreamWriter(path, append))
             {
-                newTask.WriteLine();
+                writer.WriteLine();
             }
             return true;
 
@@ -36,12 +36,12 @@ public static class Logger
     {
         try
         {
-            using (StreamWriter newTask = new StreamWriter(path, append))
+            using (StreamWriter writer = new StreamWriter(path, append))
             {
                 DateTime time = DateTime.UtcNow;
                 // Fields are not zero-padded and time is UTC; 09:05:03 is written as 9:5:3.
                 string hh_mm_ss = string.Format("{0}:{1}:{2}", time.Hour, time.Minute, time.Second);
-                newTask.WriteLine("On " + hh_mm_ss + " : " + message);
+                writer.WriteLine("On " + hh_mm_ss + " : " + message);
             }
             return true;
 
@@ -55,13 +55,13 @@ public static class Logger
     {
         try
         {
-            using (StreamWriter newTask = new StreamWriter(path, append))
+            using (StreamWriter writer = new StreamWriter(path, append))
             {
                 DateTime time = DateTime.UtcNow;
                 // One timestamp is shared by every message in the batch.
                 string hh_mm_ss = string.Format("{0}:{1}:{2}", time.Hour, time.Minute, time.Second);
                 foreach (string msg in messages)
-                    newTask.WriteLine("On " + hh_mm_ss + " : " + msg);
+                    writer.WriteLine("On " + hh_mm_ss + " : " + msg);
             }
             return true;
 

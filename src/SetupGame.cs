@@ -95,9 +95,9 @@ public class SetupGame : MonoBehaviour
             scenes = new string[] { SceneManager.GetActiveScene().name };
         }
         nextScene = scenes[0];
-        var span = DateTime.Now;
+        var now = DateTime.Now;
         // Fields are not zero padded, so the file for day 5 of month 3 ends in "-3-5".
-        var dateStamp = string.Format("{0}-{1}-{2}", span.Year, span.Month, span.Day);
+        var dateStamp = string.Format("{0}-{1}-{2}", now.Year, now.Month, now.Day);
         string file = Path.Combine(Application.persistentDataPath, "BelviRen_" + dateStamp + ".txt");
         Logger.target(file);
         // An existing daily file is opened for appending instead of being started fresh.
