@@ -191,17 +191,17 @@ public class DeviceProbe2 : MonoBehaviour
     /// </summary>
     private static bool StaticRead()
     {
-        int tmp = -1;
-        tmp = atemptSerialPort.ReadByte();
-        int other = -1;
-        if (tmp == 254)
-            other = atemptSerialPort.ReadByte();
+        int marker = -1;
+        marker = atemptSerialPort.ReadByte();
+        int slotCount = -1;
+        if (marker == 254)
+            slotCount = atemptSerialPort.ReadByte();
         else
         {
-            other = tmp;
-            tmp = atemptSerialPort.ReadByte();
+            slotCount = marker;
+            marker = atemptSerialPort.ReadByte();
         }
-        return tmp == 254 && other >= 0;
+        return marker == 254 && slotCount >= 0;
     }
     public static void StopFinding()
     {
@@ -227,12 +227,12 @@ public class DeviceProbe2 : MonoBehaviour
             if (!sp.IsOpen)
                 sp.Open();
             bool isBlue = false;
-            int tmp = -1;
-            tmp = sp.ReadByte();
+            int read = -1;
+            read = sp.ReadByte();
 
-            if (tmp >= 0)
+            if (read >= 0)
             {
-                if (tmp == 254)
+                if (read == 254)
                 {
                     // A zero count clears the grid, then falls through and reads the 255 end byte.
                     count = sp.ReadByte();
@@ -246,7 +246,7 @@ public class DeviceProbe2 : MonoBehaviour
                 else
                 {
                     isBlue = true;
-                    count = tmp;
+                    count = read;
 
                     // A count-first frame of zero ends here, before any 254 marker is read.
                     if (count == 0)
@@ -256,13 +256,13 @@ public class DeviceProbe2 : MonoBehaviour
                         slots = new int[0];
                         return;
                     }
-                    tmp = sp.ReadByte();
+                    read = sp.ReadByte();
                 }
 
 
                 // A nonzero count-first frame must be followed by 254 to be accepted.
-                if (tmp != 254)
-                    throw new UnexpectedException($"Bad Start: {tmp} is not 254");
+                if (read != 254)
+                    throw new UnexpectedException($"Bad Start: {read} is not 254");
 
                 // Slots are replaced before the slot bytes are read, so a timeout part way leaves
                 // trailing zeros.
@@ -308,9 +308,9 @@ public class DeviceProbe2 : MonoBehaviour
                     slots[i] = sp.ReadByte();
                     outputGrid.transform.GetChild(i).GetComponent<Text>().text = slots[i].ToString();
                 }
-                tmp = sp.ReadByte();
-                if (tmp != 255)
-                    throw new UnexpectedException($"Bad End: {tmp} is not 255");
+                read = sp.ReadByte();
+                if (read != 255)
+                    throw new UnexpectedException($"Bad End: {read} is not 255");
                 if (bluetooth != isBlue)
                     bluetooth = isBlue;
             }
@@ -328,13 +328,13 @@ public class DeviceProbe2 : MonoBehaviour
         {
             // Any other failure zeroes the readings and closes the port, and Check reopens it on
             // the next call.
-            string tmp = $"{e.GetType().Name}@DeviceProbe2: {e.Message}";
+            string error = $"{e.GetType().Name}@DeviceProbe2: {e.Message}";
             if (slots != null)
                 for (int i = 0; i < slots.Length; i++)
                     slots[i] = 0;
 
             sp.Close();
-            Debug.LogError(tmp);
+            Debug.LogError(error);
         }
     }
 
