@@ -175,7 +175,7 @@ public class DeviceProbe2 : MonoBehaviour
         if (hexadecimal)
         {
             // Hex input is space separated pairs, so "AF 01" becomes two bytes, 0xAF then 0x01.
-            byte[] messageData = (msg.Split(Convert.ToChar(32)).Select(str => Convert.ToByte(str, 16)).ToArray());
+            byte[] messageData = (msg.Split(' ').Select(str => Convert.ToByte(str, 16)).ToArray());
             atemptSerialPort.Write(messageData, 0, messageData.Length);
         }
         else
@@ -348,7 +348,7 @@ public class DeviceProbe2 : MonoBehaviour
                 sp.Open();
             if (hexadecimal)
             {
-                byte[] messageData = (msg.Split(Convert.ToChar(32)).Select(str => Convert.ToByte(str, 16)).ToArray());
+                byte[] messageData = (msg.Split(' ').Select(str => Convert.ToByte(str, 16)).ToArray());
                 sp.Write(messageData, 0, messageData.Length);
             }
             else
@@ -393,7 +393,7 @@ public class DeviceProbe2 : MonoBehaviour
         if (sp == null)
         {
             sp = new SerialPort();
-            sp.Parity = global::System.IO.Ports.Parity.None;
+            sp.Parity = Parity.None;
             sp.DataBits = 8;
             sp.StopBits = StopBits.One;
             sp.WriteTimeout = timeout;
