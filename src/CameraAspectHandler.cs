@@ -9,7 +9,6 @@ public class CameraAspectHandler : MonoBehaviour {
     public bool allowSleep = true;
     public float ratio = 1.7777778f;
     private void Start() {
-        float ratio = this.ratio;
         // Screen aspect over target aspect, e.g. 1920x1200 at 16:9 gives 1.6/1.777 = 0.9, so the
         // view is full width and 90% high, with 5% bars top and bottom.
         float ratiow = (float)Screen.width / (float)Screen.height / ratio;

@@ -130,7 +130,6 @@ public class Setup : MonoBehaviour
         settingsMenu.SetActive(false);
         black.gameObject.SetActive(true);
         // Picks a random theme colour before any screen is drawn.
-        Color c = BelviRen.Colors.main;
         if (colors != null && colors.Length > 0)
         {
             int index = UnityEngine.Random.Range(0, colors.Length);
