@@ -145,8 +145,8 @@ public class DeviceProbe : MonoBehaviour
 
                     if (child == null)
                     {
-                        GameObject text = new GameObject("f");
-                        Text item = text.AddComponent<Text>();
+                        GameObject itemObject = new GameObject("f");
+                        Text item = itemObject.AddComponent<Text>();
                         item.font = itemFont;
                         item.color = Color.white;
                         item.fontSize = 96;
@@ -154,8 +154,8 @@ public class DeviceProbe : MonoBehaviour
                         item.horizontalOverflow = HorizontalWrapMode.Overflow;
                         item.verticalOverflow = VerticalWrapMode.Overflow;
 
-                        text.transform.SetParent(outputGrid.transform);
-                        child = text.transform;
+                        itemObject.transform.SetParent(outputGrid.transform);
+                        child = itemObject.transform;
                     }
 
                     if (j >= count)

@@ -47,14 +47,14 @@ public class Scaler : MonoBehaviour {
                         // For Text, only size.x is used, as the font size.
                         text.fontSize = Mathf.RoundToInt(scale * element.size.x);
                     } else {
-                        RectTransform transform = element.component.GetComponent<RectTransform>();
-                        if (transform != null) {
+                        RectTransform rectTransform = element.component.GetComponent<RectTransform>();
+                        if (rectTransform != null) {
                             // A zero or negative size component leaves that axis at its current
                             // size.
                             if (element.size.x > 0)
-                                transform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, scale * element.size.x); ;
+                                rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, scale * element.size.x); ;
                             if (element.size.y > 0)
-                                transform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, scale * element.size.y); ;
+                                rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, scale * element.size.y); ;
                         }
                     }
                 }
