@@ -130,11 +130,10 @@ public class Setup : MonoBehaviour
         settingsMenu.SetActive(false);
         black.gameObject.SetActive(true);
         // Picks a random theme colour before any screen is drawn.
-        Color c = BelviRen.Colors.main;
         if (colors != null && colors.Length > 0)
         {
-            int v = UnityEngine.Random.Range(0, colors.Length);
-            Colors.main = colors[v];
+            int index = UnityEngine.Random.Range(0, colors.Length);
+            Colors.main = colors[index];
         }
         rotateRoutine = StartCoroutine(Rotate());
         Recheck();
@@ -187,7 +186,7 @@ public class Setup : MonoBehaviour
         decompressIsDone = false;
         decompressImage.gameObject.SetActive(true);
         downloadSlider.gameObject.SetActive(false);
-        var progressMax = (progressRect.transform as RectTransform).rect.width;
+        var progressMax = progressRect.rect.width;
         progressRect.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0, 0);
         // Unpacking runs on a worker thread so the wheel keeps turning. Every Unity UI call in
         // this method happens before this line, on the main thread.
@@ -390,13 +389,13 @@ public class Setup : MonoBehaviour
                     Debug.Log("android wait");
                     // Starts polling progress before the await, since the await does not return
                     // until the transfer has ended.
-                    StartCoroutine(WatForResponse(www));
+                    StartCoroutine(WaitForResponse(www));
                     Debug.Log("android done");
 
                     await www.SendWebRequest();
                     
                     Debug.Log("web request done");
-                    // Stops the WatForResponse loop. The flag is never reset, so a second download
+                    // Stops the WaitForResponse loop. The flag is never reset, so a second download
                     // in the same object would not show progress.
                     finished = true;
                     downloadSlider.gameObject.SetActive(false);
@@ -424,7 +423,7 @@ public class Setup : MonoBehaviour
     /// Copies the request's 0..1 progress into the slider once per frame until DownloadFile sets
     /// finished.
     /// </summary>
-    IEnumerator WatForResponse(UnityWebRequest request)
+    IEnumerator WaitForResponse(UnityWebRequest request)
     {
         while(finished == false)
         {
@@ -572,7 +571,7 @@ public class Setup : MonoBehaviour
         }
         if (path.Length < 1)
             path = "catalog.xml";
-        var progressMax = (progressRect.transform as RectTransform).rect.width;
+        var progressMax = progressRect.rect.width;
         progressRect.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0, 0);
         // Maps a 0..1 fraction onto the bar width. For example, with a 400 px bar, p = 0.25 gives
         // a 100 px fill.
