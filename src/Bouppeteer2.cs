@@ -13,7 +13,7 @@ public class Bouppeteer2 : MonoBehaviour
     public float wait = 1;
     public float reactionDelay = 1;
 
-    [System.SerializableAttribute]
+    [System.Serializable]
     public class BeyBou
     {
         public int id;
