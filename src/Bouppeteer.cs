@@ -462,14 +462,14 @@ public class Bouppeteer: MonoBehaviour {
 
 			// Add or replace the entity
 			int id = slotsList[i];
-			Bou n = converter.getBeyBou(id);
+			Bou copy = converter.getBeyBou(id);
 
 			// An id the converter cannot map is still tracked, so it is not treated as new again
 			// on every read.
-			if (n == null) {
+			if (copy == null) {
 				b.id = id;
 				b.go = null;
-			} else if (n != b.go) {
+			} else if (copy != b.go) {
 
 				// Remove old entity's entry
 				if (b.go != null) {
@@ -485,23 +485,23 @@ public class Bouppeteer: MonoBehaviour {
 
 				// Replace the entry
 				b.id = id;
-				b.go = n.gameObject;
+				b.go = copy.gameObject;
 				b.lastSeen = Time.time;
 
-				Bou actual = n.GetComponent<Bou>();
+				Bou actual = copy.GetComponent<Bou>();
 				name = actual.title;
 
 				int subarea = 0;
 
 				if (actual.isItem) {
-					Item i1 = b.go.GetComponent<Item>();
+					Item item = b.go.GetComponent<Item>();
 
 					// Only a living protagonist with empty hands can pick up a new item; if none
 					// exists the item is shown with setPuff instead.
 					BeyBou firstProt = LastOfType(BouType.Protagonist, true);
 					Entity firstProtEnt = null;
 					if (firstProt == null) {
-						i1.setPuff(true);
+						item.setPuff(true);
 					}
 
 					Mood m = mood.GetComponent<Mood>();
@@ -516,7 +516,7 @@ public class Bouppeteer: MonoBehaviour {
 									firstProtEnt.act("play", 0, false);
 								} else if (actual.type == BouType.Object) {
 									if (actual.title == "Jutti") {
-										i1.use(firstProtEnt);
+										item.use(firstProtEnt);
 										firstProtEnt.act("use", 0, true);
 									} else {
 										firstProtEnt.act("hold");
@@ -787,8 +787,8 @@ public class Bouppeteer: MonoBehaviour {
 			return null;
 		}
 
-		int rBou = Random.Range(0, bFilter.Count);
-		return bFilter[rBou];
+		int pick = Random.Range(0, bFilter.Count);
+		return bFilter[pick];
 	}
 
 	public int CountBous(BouType type, bool includeFainted = false) {
