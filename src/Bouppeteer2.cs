@@ -211,21 +211,21 @@ public class Bouppeteer2 : MonoBehaviour
             Debug.LogWarningFormat("Unexpected@Bouppeteer.UpdateSlots: The count ({0}) doesn't match the number of slots given ({1})", count, slots.Length);
         }
         
-        int i2 = 0;
+        int bbsAlive = 0;
         for (int i = 0; i < bbs.Count; i++)
         {
             if (bbs[i] != null)
             {
                 if (bbs[i].go != null)
                 {
-                    i2 += 1;
+                    bbsAlive += 1;
                 }
             }
         }
         
         if (bbs.Count < count)
         {
-            for (int i = i2; i < count; i++)
+            for (int i = bbsAlive; i < count; i++)
             {
                 BeyBou bb = new BeyBou();
                 bb.id = 0;
@@ -249,7 +249,7 @@ public class Bouppeteer2 : MonoBehaviour
 			// the later Remove(null) pass finds nothing from here.
 			if (bb.id == 0 && bb.go == null)
 			{
-				if (i2 > slots.Length)
+				if (bbsAlive > slots.Length)
 				{
 					bb = null;
 				}
@@ -270,29 +270,29 @@ public class Bouppeteer2 : MonoBehaviour
                             name = b.title;
                             if (b.isItem)
 							{
-							    Item b2 = b.GetComponent<Item>();
-								if (b2 != null)
+							    Item item = b.GetComponent<Item>();
+								if (item != null)
 								{
-									if (b2.Holder != null)
+									if (item.Holder != null)
 									{
 										// A locked item stays with its holder even after its slot
 										// is gone.
-										if (!b2.Locked)
+										if (!item.Locked)
 										{
-											Entity h = b2.Holder.GetComponent<Entity>();
+											Entity h = item.Holder.GetComponent<Entity>();
 											if (h != null)
 											{
 												h.drop();
-												b2.show(false);
+												item.show(false);
 											}
-                                            Instrument i3 = b2.GetComponent<Instrument>();
-											if (i3 != null)
+                                            Instrument instrument = item.GetComponent<Instrument>();
+											if (instrument != null)
 											{
-												if (i3.isPlaying)
+												if (instrument.isPlaying)
 												{
-													i3.play(false);
+													instrument.play(false);
 												}
-												Instruments.Remove(i3);
+												Instruments.Remove(instrument);
 												// When the last instrument leaves, the music ends
 												// and everyone stops dancing.
 												if (Instruments.Count == 0)
@@ -1005,24 +1005,24 @@ public class Bouppeteer2 : MonoBehaviour
 	private void SearchAndEngage(BeyBou who)
 	{
 		UpdateCount();
-		BeyBou who2 = null;
+		BeyBou against = null;
 		// Antagonists go after animals first and pick a random protagonist only when there are no
 		// animals.
 		if (TotalAnims > 0)
 		{
-			who2 = RandomOfType(BouType.Animal);
+			against = RandomOfType(BouType.Animal);
 		}
 		else
 		{
-			who2 = RandomOfType(BouType.Protagonist);
+			against = RandomOfType(BouType.Protagonist);
 		}
-		if (who2 != null && who2.go != null)
+		if (against != null && against.go != null)
 		{
-			Entity whoE = who2.go.GetComponent<Entity>();
-			if (whoE != null && whoE.health > 0)
+			Entity ent = against.go.GetComponent<Entity>();
+			if (ent != null && ent.health > 0)
 			{
-				StartConflict(who, who2);
-				Logger.log(who.go.GetComponent<Entity>().title + " begun a Conflict with " + whoE.title);
+				StartConflict(who, against);
+				Logger.log(who.go.GetComponent<Entity>().title + " begun a Conflict with " + ent.title);
 			}
 		}
 	}
@@ -1136,8 +1136,8 @@ public class Bouppeteer2 : MonoBehaviour
 			}
 			if (WhoIsPlaying != null)
 			{
-			    Bou playerBB = WhoIsPlaying.GetComponent<Bou>();
-				if (playerBB != null)
+			    Bou player = WhoIsPlaying.GetComponent<Bou>();
+				if (player != null)
 				{
     				if (bb.go == WhoIsPlaying.gameObject)
     				{
@@ -1153,7 +1153,7 @@ public class Bouppeteer2 : MonoBehaviour
     						if (e.doing != "dance")
     						{
     							e.halt();
-    							e.lookAt(playerBB);
+    							e.lookAt(player);
     							e.act("dance");
     						}
     					}
