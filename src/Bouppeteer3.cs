@@ -279,8 +279,8 @@ public class Bouppeteer3 : MonoBehaviour
         st.callBefore = null;
         // The match's link is cleared only if it still points back at the starter, because the
         // match may have been retargeted by another conflict.
-        var g = which.match.target == which.starter;
-        if(g){ ve.callBefore = null; }
+        var matchTargetsStarter = which.match.target == which.starter;
+        if(matchTargetsStarter){ ve.callBefore = null; }
         if(!unconscious)
         {
             // make sure they're awake again
@@ -291,7 +291,7 @@ public class Bouppeteer3 : MonoBehaviour
 
         
         which.starter.target = null;
-        if(g) { which.match.target = null; }
+        if(matchTargetsStarter) { which.match.target = null; }
 
         
         
@@ -421,11 +421,11 @@ public class Bouppeteer3 : MonoBehaviour
                 // if it's not been seen in the occupied alots, check the time it have been not seen
                 if(bb.lastSeen + wait < now)
                 {
-                    BelviRen.Bou holder = bb.go.GetComponent<BelviRen.Bou>();
-                    if(holder == null) { continue;}
-                    var title = holder.title;
+                    BelviRen.Bou oldBou = bb.go.GetComponent<BelviRen.Bou>();
+                    if(oldBou == null) { continue;}
+                    var title = oldBou.title;
 
-                    if(holder.isItem)
+                    if(oldBou.isItem)
                     {
 
                         BelviRen.Item item = bb.go.GetComponent<BelviRen.Item>();
@@ -481,15 +481,15 @@ public class Bouppeteer3 : MonoBehaviour
 
 
                     }
-                    else if(holder.isEntity)
+                    else if(oldBou.isEntity)
                     {
                         // End conflicts if the item is in one
                         EndConflicts(bb);
 
-                        if(holder.type == BelviRen.BouType.Protagonist)
+                        if(oldBou.type == BelviRen.BouType.Protagonist)
                         {
                             // remove curiosities of the starter, if any
-                            BelviRen.Entity ent = holder.GetComponent<BelviRen.Entity>();
+                            BelviRen.Entity ent = oldBou.GetComponent<BelviRen.Entity>();
 
                             if(ent != null) 
                             {
@@ -526,7 +526,7 @@ public class Bouppeteer3 : MonoBehaviour
                     // react again.
                     if(mood.mood == 4)
                     {
-                        var ent = holder.GetComponent<BelviRen.Entity>();
+                        var ent = oldBou.GetComponent<BelviRen.Entity>();
                         if(ent != null)
                         {
                             if(ent.type != BelviRen.BouType.Protagonist || ent.GetComponent<BelviRen.Protagonist>().inGround) 
@@ -605,7 +605,7 @@ public class Bouppeteer3 : MonoBehaviour
             }
 
 
-            var n = 0;
+            var bbsAlive = 0;
             for(int i = 0; i < bbs.Count; i ++)
             {
                 if(bbs[i] == null) { continue; }
@@ -615,13 +615,13 @@ public class Bouppeteer3 : MonoBehaviour
                 }
                 else
                 {
-                    ++n;
+                    ++bbsAlive;
                 }
             }
             // Grows the slot pool so that every reported id can get an entry.
             if(bbs.Count < count)
             {
-                for(int i = n; i < count; i ++)
+                for(int i = bbsAlive; i < count; i ++)
                 {
                     BeyBou bb = new BeyBou();
                     bb.id = 0;
@@ -630,10 +630,10 @@ public class Bouppeteer3 : MonoBehaviour
                     bbs.Add(bb); 
                 }
             }
-            List<int> s = new List<int>(slots);
+            List<int> freeIds = new List<int>(slots);
 
-            var show = String.Empty;
-            var y = bbs.Count;
+            var title = String.Empty;
+            var bbsInit = bbs.Count;
             for(int i = 0; i < bbs.Count; i ++)
             {
                 BeyBou bb = bbs[i];
@@ -641,18 +641,18 @@ public class Bouppeteer3 : MonoBehaviour
 
                 // Slots missing from the new list are kept for wait seconds before removal, so
                 // brief read gaps do not remove figures.
-                if(s.IndexOf(bb.id) == -1)
+                if(freeIds.IndexOf(bb.id) == -1)
                 {
                     if(bb.lastSeen + wait >= Time.time) 
                     { 
                         continue;
                     }
                     if(bb == null || bb.go == null) continue;
-                    BelviRen.Bou holder = bb.go.GetComponent<BelviRen.Bou>();
-                    if(holder == null) continue;
-                    show = holder.title;
+                    BelviRen.Bou oldBou = bb.go.GetComponent<BelviRen.Bou>();
+                    if(oldBou == null) continue;
+                    title = oldBou.title;
 
-                    if(holder.isItem)
+                    if(oldBou.isItem)
                     {
 
                         BelviRen.Item item = bb.go.GetComponent<BelviRen.Item>();
@@ -677,15 +677,15 @@ public class Bouppeteer3 : MonoBehaviour
                             
                         }
                     }
-                    else if(holder.isEntity)
+                    else if(oldBou.isEntity)
                     {
                         // End conflicts if the item is in one
                         EndConflicts(bb);
 
-                        if(holder.type == BelviRen.BouType.Protagonist)
+                        if(oldBou.type == BelviRen.BouType.Protagonist)
                         {
                             // remove curiosities of the starter, if any
-                            BelviRen.Entity ent = holder.GetComponent<BelviRen.Entity>();
+                            BelviRen.Entity ent = oldBou.GetComponent<BelviRen.Entity>();
 
                             if(ent != null) 
                             {
@@ -717,7 +717,7 @@ public class Bouppeteer3 : MonoBehaviour
                     }
                     
                     Debug.Log(bb.go.name);
-                    Logger.log(show + " removed.");
+                    Logger.log(title + " removed.");
 
                         stage.took(bb.go);
                         bb.id = 0;
@@ -729,15 +729,15 @@ public class Bouppeteer3 : MonoBehaviour
                 }
                 else
                 {
-                    // Ids already on stage are removed from s, leaving only new ids to be placed
-                    // below.
-                    s.Remove(bb.id);
+                    // Ids already on stage are removed from freeIds, leaving only new ids to be
+                    // placed below.
+                    freeIds.Remove(bb.id);
                     bb.lastSeen = Time.time;
                 }
             }
-            if(y < bbs.Count)
+            if(bbsInit < bbs.Count)
             {
-                for(int b = y; b < bbs.Count; b ++)
+                for(int b = bbsInit; b < bbs.Count; b ++)
                 {
                     bbs.Remove(null);
                 }
@@ -745,25 +745,25 @@ public class Bouppeteer3 : MonoBehaviour
 
             // Each remaining id gets a slot; any exception for one id is swallowed so the others
             // are still placed.
-            for(int i = 0; i < s.Count; i ++)
+            for(int i = 0; i < freeIds.Count; i ++)
             {
                 try
                 {
                     // Id 0 means an empty reader position.
-                    if(s[i] == 0) { continue;}
+                    if(freeIds[i] == 0) { continue;}
                     int id = 0;
                     
                     BeyBou bb = GetFreeBeyBou();
                     bb.lastSeen = Time.time;
-                    show = "Unknown (" + bb.id + ")";
+                    title = "Unknown (" + bb.id + ")";
                     id = 0;
 
-                    id = s[i];
+                    id = freeIds[i];
 
-                    var a = Global.Catalog.copyBou(id);
+                    var copy = Global.Catalog.copyBou(id);
                     // Unknown ids still occupy a slot with a null object, so they are not looked
                     // up again while present.
-                    if(a == null) // Bou with such ID wasn't found, either its NULL or its id is < 4)
+                    if(copy == null) // Bou with such ID wasn't found, either its NULL or its id is < 4)
                     {
                         bb.id = id;
                         bb.go = null;   // was 'unknown' one; now set to 'none'
@@ -771,7 +771,7 @@ public class Bouppeteer3 : MonoBehaviour
                     else // generate, if possible, bou with such ID
                     {
                         // Same Bou, nothing to do here:
-                        if(a == bb.go)
+                        if(copy == bb.go)
                         {
                             continue;
                         }
@@ -788,10 +788,10 @@ public class Bouppeteer3 : MonoBehaviour
                         }
 
                         bb.id = id;
-                        bb.go = a.gameObject;
+                        bb.go = copy.gameObject;
                         bb.lastSeen = Time.time;
-                        BelviRen.Bou bou = a.GetComponent<BelviRen.Bou>();
-                        show = bou.title;
+                        BelviRen.Bou bou = copy.GetComponent<BelviRen.Bou>();
+                        title = bou.title;
 
                         int order = 0;
                         bool audibleOutput = true;
@@ -876,7 +876,7 @@ public class Bouppeteer3 : MonoBehaviour
                             else { bou.GetComponent<BelviRen.Entity>().busy = false; DoReaction(bb); }
                         }
                         
-                        Logger.log(show + " added.");
+                        Logger.log(title + " added.");
                         stage.placed(bb.go, audibleOutput);
 
                         if(bou.isEntity)
@@ -1215,7 +1215,7 @@ public class Bouppeteer3 : MonoBehaviour
     {   // all bous are set to do a specific animation stopping
         // the action they are currently doing. 
         // Nomally called by Mood, on seting a call     
-        var e = new List<BelviRen.Item>();
+        var items = new List<BelviRen.Item>();
         
         foreach (var bb in bbs)
         {
@@ -1236,7 +1236,7 @@ public class Bouppeteer3 : MonoBehaviour
                     var item = r.holding;           // activate it
                     if(item != null)
                     {
-                        e.Add(item);
+                        items.Add(item);
                     }
                 }
             }
@@ -1245,7 +1245,7 @@ public class Bouppeteer3 : MonoBehaviour
             // every later slot; drop is only called while an item still has a holder.
             if(then.Length > 0)
             {
-                foreach (var i in e)
+                foreach (var i in items)
                 {
                     if(i.Holder != null) {Debug.Log(callerName + " " + number); i.drop(false);};
                 }
@@ -1302,7 +1302,7 @@ public class Bouppeteer3 : MonoBehaviour
     /// </summary>
     public void EveryoneSpecial(string then = "")
     {
-        var e = new List<BelviRen.Item>();
+        var items = new List<BelviRen.Item>();
         
         foreach (var bb in bbs)
         {
@@ -1320,14 +1320,14 @@ public class Bouppeteer3 : MonoBehaviour
                     var item = r.holding;
                     if(item != null)
                     {
-                        e.Add(item);
+                        items.Add(item);
                     }
                 } 
             }
         
             if(then.Length > 0)
             {
-                foreach (var i in e)
+                foreach (var i in items)
                 {
                     if(i.Holder != null) i.drop(false); 
                 }
