@@ -254,29 +254,29 @@ public class Stage : MonoBehaviour
         }
         Vector3 ppos = new Vector3(0, 0, 1);
 
-        BelviRen.Bou type = bb.GetComponent<BelviRen.Bou>();
+        BelviRen.Bou bou = bb.GetComponent<BelviRen.Bou>();
 
         #region scenario
-        if (type.type == BelviRen.BouType.Scenario)
+        if (bou.type == BelviRen.BouType.Scenario)
         {
-            BelviRen.Scenario d = type.GetComponent<BelviRen.Scenario>();
-            d.gameObject.SetActive(true);
-            d.BackLayer = this.ScenarioLayer;
-            d.FrontLayer = this.SceneryFrontLayer;
+            BelviRen.Scenario scenario = bou.GetComponent<BelviRen.Scenario>();
+            scenario.gameObject.SetActive(true);
+            scenario.BackLayer = this.ScenarioLayer;
+            scenario.FrontLayer = this.SceneryFrontLayer;
             // The new scenario is shown before the old one is hidden so the current state value
             // carries over.
-            d.Show(state);
+            scenario.Show(state);
             if (CurrentScenario != null)
             {
                 CurrentScenario.Hide();
             }
-            CurrentScenario = d;
+            CurrentScenario = scenario;
         }
         #endregion
         #region state
-        else if (type.type == BelviRen.BouType.State)
+        else if (bou.type == BelviRen.BouType.State)
         {
-            BelviRen.State s = type.GetComponent<BelviRen.State>();
+            BelviRen.State s = bou.GetComponent<BelviRen.State>();
             if (s != null)
             {
                 state = s.value;
@@ -289,7 +289,7 @@ public class Stage : MonoBehaviour
         }
         #endregion
         #region weather
-        else if (type.type == BelviRen.BouType.Weather)
+        else if (bou.type == BelviRen.BouType.Weather)
         {
             // Parent first so the loop below also sees the new block and can skip it by reference.
             bb.transform.parent = WeatherLayer;
@@ -308,7 +308,7 @@ public class Stage : MonoBehaviour
         }
         #endregion
         #region entity(Animal, Protagonist, Antagonist)
-        else if (type.isEntity)
+        else if (bou.isEntity)
         {
             ppos = new Vector3(0, 0, 1);
 
@@ -323,15 +323,15 @@ public class Stage : MonoBehaviour
             float selectedXPos = Random.Range(subarea[0].x, subarea[3].width);
             ppos.x = selectedXPos;
 
-            if (type.type == BelviRen.BouType.Protagonist)
+            if (bou.type == BelviRen.BouType.Protagonist)
             {
                 ppos.y = bottom;
             }
-            else if (type.type == BelviRen.BouType.Animal)
+            else if (bou.type == BelviRen.BouType.Animal)
             {
                 ppos.y = top;
             }
-            else if (type.type == BelviRen.BouType.Antagonist)
+            else if (bou.type == BelviRen.BouType.Antagonist)
             {
                 //set center
                 ppos.y = middle;
@@ -339,11 +339,11 @@ public class Stage : MonoBehaviour
 
             bb.transform.SetPositionAndRotation(ppos, Quaternion.identity);
             bb.transform.parent = EntityLayer;
-            type.setVisible(true);
+            bou.setVisible(true);
         }
         #endregion
         #region item(Object, Instrument)
-        else if (type.isItem)
+        else if (bou.isItem)
         {
             //wall
             ppos = new Vector3(0, 0, 1);
@@ -362,7 +362,7 @@ public class Stage : MonoBehaviour
 
             bb.transform.SetPositionAndRotation(ppos, Quaternion.identity);
             bb.transform.parent = ItemLayer;
-            type.setVisible(false);
+            bou.setVisible(false);
         }
         #endregion
         else
@@ -380,7 +380,7 @@ public class Stage : MonoBehaviour
                 i.Value.GetComponent<BelviRen.Mood>().Hide();
             }
             // Add throws if the same block is placed twice without being taken first.
-            MoodList.Add(type, bb);
+            MoodList.Add(bou, bb);
 
             //Mood는 매번 초기화
             m.Restart(ApplyMood, false);
@@ -432,16 +432,16 @@ public class Stage : MonoBehaviour
                 GameObject old = GetLastAfter(bb);
                 if (old != null)
                 {
-                    BelviRen.Scenario e1 = old.GetComponent<BelviRen.Scenario>();
-                    e1.Show(state);
-                    CurrentScenario = e1;
+                    BelviRen.Scenario previous = old.GetComponent<BelviRen.Scenario>();
+                    previous.Show(state);
+                    CurrentScenario = previous;
                 }
                 else
                 {
                     CurrentScenario = null;
                 }
-                BelviRen.Scenario e = block.GetComponent<BelviRen.Scenario>();
-                e.Remove();
+                BelviRen.Scenario scenario = block.GetComponent<BelviRen.Scenario>();
+                scenario.Remove();
             }
             else
             {
