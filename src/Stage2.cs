@@ -117,32 +117,32 @@ public class Stage2 : MonoBehaviour
     {
         if (MoodList.Count == 0) return null;
 
-        Bou E = null;
+        Bou selected = null;
         foreach (KeyValuePair<Bou, GameObject> mood in MoodList)
         {
-            // Once E is set, the key equal to last also reaches this comparison; it is never
+            // Once selected is set, the key equal to last also reaches this comparison; it is never
             // picked because its createdOn is not less than its own.
-            if (E == null && mood.Key != last)
+            if (selected == null && mood.Key != last)
             {
-                E = mood.Key;
+                selected = mood.Key;
             }
             else
             {
-                Bou eby = mood.Key;
+                Bou candidate = mood.Key;
                 // The first key other than last becomes the starting candidate; a later key wins
                 // only if it is newer than that candidate and older than last, so the result is
                 // the newest mood created before last. If every key created before last is older
                 // than the starting candidate, the candidate is returned anyway.
-                if (eby.createdOn < last.createdOn && eby.createdOn > E.createdOn)
+                if (candidate.createdOn < last.createdOn && candidate.createdOn > selected.createdOn)
                 {
-                    E = mood.Key;
+                    selected = mood.Key;
                 }
             }
         }
 
-        if(E != null)
+        if(selected != null)
         {
-            return new KeyValuePair<Bou, GameObject>(E, MoodList[E]);
+            return new KeyValuePair<Bou, GameObject>(selected, MoodList[selected]);
         }
 
         return null;
@@ -152,7 +152,7 @@ public class Stage2 : MonoBehaviour
     {
         if (like == null) return null;
 
-        Bou E = null;
+        Bou selected = null;
 
         Bou bob = like.GetComponent<Bou>();
         if (bob == null) return null;
@@ -163,20 +163,20 @@ public class Stage2 : MonoBehaviour
         {
             for (int i = 0; i < layer.childCount; i++)
             {
-                GameObject z = layer.GetChild(i).gameObject;
-                Bou eby = z.GetComponent<Bou>();
+                GameObject child = layer.GetChild(i).gameObject;
+                Bou candidate = child.GetComponent<Bou>();
 
-                if (z == like) continue;
+                if (child == like) continue;
 
-                // Picks the newest other child on the same layer. A child without a Bou makes eby
-                // null, and the catch then turns the whole lookup into null.
-                if (E == null || (eby.createdOn > E.createdOn))
+                // Picks the newest other child on the same layer. A child without a Bou makes
+                // candidate null, and the catch then turns the whole lookup into null.
+                if (selected == null || (candidate.createdOn > selected.createdOn))
                 {
-                    E = eby;
+                    selected = candidate;
                 }
             }
 
-            return E == null ? null : E.gameObject;
+            return selected == null ? null : selected.gameObject;
         }
         catch
         {
