@@ -72,17 +72,17 @@ public class Stage3 : MonoBehaviour
 
         MoodList = new Dictionary<Bou, GameObject>();
 
-        var area4 = area.width / 2;
-        var dist = area4 / 2;
+        var half = area.width / 2;
+        var quarter = half / 2;
 
         // Each Rect here stores its right edge (not a width) in the width slot and its bottom edge
         // in the height slot; CountBousByArea, findEmptyAreaX and placed read width as a right
-        // edge. Example: area x=-8, width=16 gives area4=8, dist=4, so the quarters span -8..-4,
+        // edge. Example: area x=-8, width=16 gives half=8, quarter=4, so the quarters span -8..-4,
         // -4..0, 0..4, 4..8.
-        subarea[0] = new Rect(area.x, area.y, area.x + dist, area.y + area.height);
-        subarea[1] = new Rect(area.x + dist, area.y, area.x + area4, area.y + area.height);
-        subarea[2] = new Rect(area.x + area4, area.y, area.x + area4 + dist, area.y + area.height);
-        subarea[3] = new Rect(area.x + area4 + dist, area.y, area.x + area.width, area.y + area.height);
+        subarea[0] = new Rect(area.x, area.y, area.x + quarter, area.y + area.height);
+        subarea[1] = new Rect(area.x + quarter, area.y, area.x + half, area.y + area.height);
+        subarea[2] = new Rect(area.x + half, area.y, area.x + half + quarter, area.y + area.height);
+        subarea[3] = new Rect(area.x + half + quarter, area.y, area.x + area.width, area.y + area.height);
 
         DebugArea = new GameObject("m");
         DebugArea.name = "ScenarioArea";
@@ -106,26 +106,26 @@ public class Stage3 : MonoBehaviour
         // Picks the mood created most recently before last, skipping last itself. The first key
         // that is not last seeds the search, so if that seed is newer than last, no older key can
         // replace it and the seed is returned.
-        Bou lastTime = null;
+        Bou selected = null;
         foreach (var it in MoodList)
-            if (lastTime == null && it.Key != last)
-                lastTime = it.Key;
+            if (selected == null && it.Key != last)
+                selected = it.Key;
             else
             {
                 var bou = it.Key;
-                if (lastTime != null && bou.createdOn< last.createdOn && bou.createdOn > lastTime.createdOn)
-                    lastTime = it.Key;
+                if (selected != null && bou.createdOn< last.createdOn && bou.createdOn > selected.createdOn)
+                    selected = it.Key;
             }
 
         // Returns null when last is the only mood in the list.
-        return lastTime != null ? (KeyValuePair<Bou, GameObject>?)new KeyValuePair<Bou, GameObject>(lastTime, MoodList[lastTime]) : null;
+        return selected != null ? (KeyValuePair<Bou, GameObject>?)new KeyValuePair<Bou, GameObject>(selected, MoodList[selected]) : null;
     }
 
     public GameObject GetLastAfter(GameObject like)
     {
         if (like == null) return null;
 
-        Bou lastTime = null;
+        Bou selected = null;
 
         Bou obj = like.GetComponent<Bou>();
         if (obj == null) return null;
@@ -143,11 +143,11 @@ public class Stage3 : MonoBehaviour
                 // Skips the piece being removed so that its predecessor is found. A child without
                 // a Bou component throws on createdOn, and the catch turns that into null.
                 if (item == like) continue;
-                if (lastTime == null || bob.createdOn > lastTime.createdOn)
-                    lastTime = bob;
+                if (selected == null || bob.createdOn > selected.createdOn)
+                    selected = bob;
             }
 
-            return lastTime== null ? null:lastTime.gameObject;
+            return selected== null ? null:selected.gameObject;
         }catch
         {
             return null;
