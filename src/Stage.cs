@@ -147,14 +147,14 @@ public class Stage : MonoBehaviour
         }
         // Only blocks in the same layer are candidates, so Animal, Protagonist and Antagonist
         // compete with each other, and Object with Instrument.
-        Transform p = TypeToLayer[l.type];
+        Transform layer = TypeToLayer[l.type];
 
         // Any failure, such as a child without Bou, yields null rather than an exception.
         try
         {
-            for (int i = 0; i < p.childCount; i++)
+            for (int i = 0; i < layer.childCount; i++)
             {
-                GameObject child = p.GetChild(i).gameObject;
+                GameObject child = layer.GetChild(i).gameObject;
                 Bou block = child.GetComponent<Bou>();
                 if (child == like)
                 {
@@ -180,10 +180,10 @@ public class Stage : MonoBehaviour
     public int[] CountBousByArea(BouType type, Bou except = null)
     {
         int[] result = new int[this.subarea.Length];
-        Transform key = TypeToLayer[type];
-        for (int i = 0; i < key.childCount; i++)
+        Transform layer = TypeToLayer[type];
+        for (int i = 0; i < layer.childCount; i++)
         {
-            Bou t = key.GetChild(i).GetComponent<Bou>();
+            Bou t = layer.GetChild(i).GetComponent<Bou>();
             // The type check is still needed because one layer holds several types.
             if (except == null || except != t)
             {
@@ -205,10 +205,10 @@ public class Stage : MonoBehaviour
     public int CountBous(BouType type, Bou except = null)
     {
         int result = 0;
-        Transform key = TypeToLayer[type];
-        for (int i = 0; i < key.childCount; i++)
+        Transform layer = TypeToLayer[type];
+        for (int i = 0; i < layer.childCount; i++)
         {
-            Bou t = key.GetChild(i).GetComponent<Bou>();
+            Bou t = layer.GetChild(i).GetComponent<Bou>();
             if (except != null && except == t)
             {
                 continue;
